@@ -13,6 +13,8 @@ namespace TeddyGame
     public sealed class AdminPuzzle : RoomPuzzle
     {
         public const int Clear = 10, Back = 11;
+        // Room events: a wrong code, the solve, and the plain key click.
+        public const int EvFail = 1, EvSolved = 2, EvError = 5;
 
         public static readonly int[] ZoneSize = { 4, 4, 4, 3 };
         static readonly string[] Positions = { "FIRST", "SECOND", "THIRD", "LAST" };

@@ -68,6 +68,7 @@ namespace TeddyGame
             foreach (string path in rooms)
             {
                 string room = Path.GetFileNameWithoutExtension(path);
+                UnityEngine.SceneManagement.SceneManager.LoadScene(path);
                 // Let the freshly loaded room settle for a frame and a physics step.
                 yield return null;
                 yield return new WaitForFixedUpdate();
@@ -151,6 +152,7 @@ namespace TeddyGame
 
         void Finish(int code)
         {
+            Application.Quit(code);
         }
 
         public static void Check(bool value, string label)
@@ -169,7 +171,7 @@ namespace TeddyGame
             Check(visuals.Length > 0 && Array.TrueForAll(visuals, b => !b.isPlayer || cfg.teddyEnabled), "prop bears present; Teddy player only when enabled");
             Check(m.teddy.gameObject.activeSelf == cfg.teddyEnabled, "Teddy player visibility follows settings");
             var poses = TeddyPoseLibrary.Instance;
-            Check(poses && poses.poses[0].kind == BearPose.Kind.Player && poses.poses[poses.dead].kind != BearPose.Kind.Player
+            Check(poses && poses.poses[0].kind == BearPoseKind.Stand && poses.poses[poses.dead].kind != BearPoseKind.Stand
                         && Array.TrueForAll(poses.poses, p => p.baked && p.joints.Length == 5),
                 "pose library: every pose baked and jointed");
             Check(Array.TrueForAll(world.PropBears, b => b.pose > 0 && b.pose < poses.Count
@@ -305,8 +307,8 @@ namespace TeddyGame
                 $"G1 {bears.Length} prop bears (1,500-3,000), each drawing its pose's baked mesh");
             // G17: two thirds of the lamps are lit from the start; the rest are dead or flickering.
             var lamps = FindObjectsByType<FactoryLamp>(FindObjectsSortMode.None);
-            int failing = Array.FindAll(lamps, l => l.fault != FactoryLamp.Fault.On).Length;
-            Check(lamps.Length > 0 && Array.TrueForAll(lamps, l => l.lamp.enabled || l.fault != FactoryLamp.Fault.On),
+            int failing = Array.FindAll(lamps, l => l.fault != FactoryLamp.Fault.None).Length;
+            Check(lamps.Length > 0 && Array.TrueForAll(lamps, l => l.lamp.enabled || l.fault != FactoryLamp.Fault.None),
                 $"the room's {lamps.Length} lamps are lit from the start, except failing ones");
             Check(failing == lamps.Length / 3
                         && Array.Exists(lamps, l => l.fault == FactoryLamp.Fault.Dead)

@@ -151,7 +151,7 @@ namespace TeddyGame
         private void Music(MatchSnapshot s)
         {
             if (s.state == MatchState.PLAYING) inGame = true;
-            else if (s.state == MatchState.MENU) inGame = false;
+            else if (s.state == MatchState.LOBBY) inGame = false;
             AudioClip want = inGame ? backgroundMusic : introMusic;
             float to = inGame ? backgroundVolume : introVolume;
             float rate = Time.unscaledDeltaTime / Mathf.Max(.01f, musicFade);

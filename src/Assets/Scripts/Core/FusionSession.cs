@@ -268,7 +268,7 @@ namespace TeddyGame
         public void OnConnectRequest(NetworkRunner r, NetworkRunnerCallbackArgs.ConnectRequest request, byte[] token)
         {
             var count = 0; foreach (var _ in r.ActivePlayers) count++;
-            if (count < 2 && session.match.State.state == MatchState.Menu) request.Accept(); else request.Refuse();
+            if (count < 2 && session.match.State.state == MatchState.LOBBY) request.Accept(); else request.Refuse();
         }
         public void OnInputMissing(NetworkRunner r, PlayerRef player, NetworkInput input) => input.Set(default(NetCommand));
         public void OnConnectedToServer(NetworkRunner r) { }

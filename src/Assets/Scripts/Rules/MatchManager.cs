@@ -69,7 +69,7 @@ namespace TeddyGame
             attack.Reset();
             interaction = new HumanInteraction();
             world.SyncBears(State);
-            State.state = start ? MatchState.STARTING : MatchState.WAITING;
+            State.state = start ? MatchState.STARTING : MatchState.LOBBY;
             State.stateUntil = 1.5f;
         }
 
@@ -205,5 +205,11 @@ namespace TeddyGame
                 case 8: State.roomSolved = true; break;               // skip
             }
         }
+    }
+
+    // MatchManager.DebugCommand's numbers, as the room checks name them.
+    public static class RoomDebugCommand
+    {
+        public const int KillHuman = 1;
     }
 }

@@ -139,7 +139,7 @@ namespace TeddyGame
                 repathAt = 0f;
                 reading = 0f;
             }
-            if (current.action == BotAction.Idle)
+            if (current.action == BotAction.None)
             {
                 Activity = "Nothing left to do";
                 return Finish(command);

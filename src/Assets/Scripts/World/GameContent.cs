@@ -188,7 +188,7 @@ namespace TeddyGame
         {
             var library = TeddyPoseLibrary.Instance;
             var roll = random.NextDouble();
-            var kind = roll < 0.5 ? BearPoseKind.Sitting : roll < 0.7 ? BearPoseKind.Lying : BearPoseKind.Sprawled;
+            var kind = roll < 0.5 ? BearPoseKind.Sit : roll < 0.7 ? BearPoseKind.Slump : BearPoseKind.Sprawl;
             var pose = library[library.Random(kind, random)];
             r.model.SetLocalPositionAndRotation(pose.offset, pose.tilt);
             r.mesh.sharedMesh = pose.baked;

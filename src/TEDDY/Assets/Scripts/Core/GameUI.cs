@@ -98,7 +98,7 @@ namespace TeddyGame
                 if (instructions) Instructions();
                 return;
             }
-            if (s.state == MatchState.WAITING_FOR_PLAYERS)
+            if (s.state == MatchState.LOBBY)
             {
                 Panel(new Rect(340, 170, 600, 390));
                 GUILayout.BeginArea(new Rect(375, 200, 530, 330));

@@ -1,0 +1,198 @@
+// Stand-in for Unity's NavMesh: the walkable surfaces are the solid colliders the build collected,
+// samples drop onto them, and every path is the straight line between its ends.
+using System.Collections.Generic;
+
+namespace UnityEngine.AI
+{
+    public enum NavMeshPathStatus
+    {
+        PathComplete,
+        PathPartial,
+        PathInvalid,
+    }
+
+    public enum NavMeshCollectGeometry
+    {
+        RenderMeshes,
+        PhysicsColliders,
+    }
+
+    public enum NavMeshBuildSourceShape
+    {
+        Mesh,
+        Terrain,
+        Box,
+        Sphere,
+        Capsule,
+        ModifierBox,
+    }
+
+    public struct NavMeshHit
+    {
+        public Vector3 position;
+        public Vector3 normal;
+        public float distance;
+        public int mask;
+        public bool hit;
+    }
+
+    public struct NavMeshBuildMarkup
+    {
+    }
+
+    public struct NavMeshBuildSource
+    {
+        public NavMeshBuildSourceShape shape;
+        public Vector3 size;
+        public Matrix4x4 transform;
+        public int area;
+        public Component component;
+    }
+
+    public struct NavMeshBuildSettings
+    {
+        public int agentTypeID;
+        public float agentRadius;
+        public float agentHeight;
+        public float agentClimb;
+        public float agentSlope;
+    }
+
+    public class NavMeshPath
+    {
+        Vector3[] points = new Vector3[0];
+
+        public Vector3[] corners => points;
+        public NavMeshPathStatus status { get; private set; } = NavMeshPathStatus.PathInvalid;
+
+        public void ClearCorners()
+        {
+            points = new Vector3[0];
+            status = NavMeshPathStatus.PathInvalid;
+        }
+
+        internal void Set(Vector3 from, Vector3 to)
+        {
+            points = new[] { from, to };
+            status = NavMeshPathStatus.PathComplete;
+        }
+    }
+
+    public sealed class NavMeshData : Object
+    {
+        // Surfaces to stand on, and boxes marked not walkable (area 1), as local-to-box matrices.
+        internal readonly List<Collider> floors = new List<Collider>();
+        internal readonly List<(Matrix4x4 toLocal, Vector3 half)> blocked = new List<(Matrix4x4, Vector3)>();
+    }
+
+    public struct NavMeshDataInstance
+    {
+        internal NavMeshData data;
+
+        public bool valid => data != null && NavMesh.added.Contains(data);
+    }
+
+    public static class NavMeshBuilder
+    {
+        public static void CollectSources(Bounds includedWorldBounds, int includedLayerMask, NavMeshCollectGeometry geometry,
+            int defaultArea, List<NavMeshBuildMarkup> markups, List<NavMeshBuildSource> results)
+        {
+            results.Clear();
+            foreach (Collider c in Physics.Live())
+            {
+                if ((includedLayerMask & (1 << c.gameObject.layer)) == 0 || c.isTrigger || !c.enabled || !c.gameObject.activeInHierarchy) continue;
+                if (!c.bounds.Intersects(includedWorldBounds)) continue;
+                results.Add(new NavMeshBuildSource
+                {
+                    shape = c is MeshCollider ? NavMeshBuildSourceShape.Mesh : c is CharacterController ? NavMeshBuildSourceShape.Capsule : NavMeshBuildSourceShape.Box,
+                    size = c is BoxCollider box ? box.size : Vector3.zero,
+                    transform = c.transform.localToWorldMatrix,
+                    area = defaultArea,
+                    component = c,
+                });
+            }
+        }
+
+        public static NavMeshData BuildNavMeshData(NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources,
+            Bounds localBounds, Vector3 position, Quaternion rotation)
+        {
+            var data = new NavMeshData();
+            foreach (var s in sources)
+            {
+                if (s.area == 1) data.blocked.Add((s.transform.inverse, s.size * 0.5f));
+                else if (s.component is Collider c) data.floors.Add(c);
+            }
+            return data;
+        }
+    }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+
+        internal static readonly List<NavMeshData> added = new List<NavMeshData>();
+
+        public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) => new NavMeshBuildSettings
+        {
+            agentTypeID = agentTypeID,
+            agentRadius = 0.5f,
+            agentHeight = 2f,
+            agentClimb = 0.75f,
+            agentSlope = 45f,
+        };
+
+        public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData)
+        {
+            added.Add(navMeshData);
+            return new NavMeshDataInstance { data = navMeshData };
+        }
+
+        public static void RemoveNavMeshData(NavMeshDataInstance handle) => added.Remove(handle.data);
+
+        // The floor below the point (from a little above it), within maxDistance of it.
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = default;
+            const float Lift = 0.5f;
+            Vector3 from = sourcePosition + Vector3.up * Lift;
+            float reach = Lift + maxDistance, best = float.PositiveInfinity;
+            Physics.Sync();
+            foreach (NavMeshData data in added)
+                foreach (Collider floor in data.floors)
+                {
+                    if (!floor || !floor.Cached(out Shape s)) continue;
+                    // Only what lies under the point can be hit.
+                    if (from.x < s.lo.x || from.x > s.hi.x || from.z < s.lo.z || from.z > s.hi.z || s.lo.y > from.y || s.hi.y < from.y - reach) continue;
+                    if (!floor.enabled || !floor.gameObject.activeInHierarchy) continue;
+                    if (!Geo.Cast(s, from, Vector3.down, 0f, reach, out RaycastHit h) || h.distance >= best) continue;
+                    if (Vector3.Distance(h.point, sourcePosition) > maxDistance || Blocked(data, h.point)) continue;
+                    best = h.distance;
+                    hit = new NavMeshHit
+                    {
+                        position = h.point,
+                        normal = h.normal,
+                        distance = Vector3.Distance(h.point, sourcePosition),
+                        mask = 1,
+                        hit = true,
+                    };
+                }
+            return hit.hit;
+        }
+
+        static bool Blocked(NavMeshData data, Vector3 point)
+        {
+            foreach (var (toLocal, half) in data.blocked)
+            {
+                Vector3 p = toLocal.MultiplyPoint3x4(point);
+                if (Mathf.Abs(p.x) <= half.x && Mathf.Abs(p.z) <= half.z && Mathf.Abs(p.y) <= half.y + 0.5f) return true;
+            }
+            return false;
+        }
+
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            path.Set(sourcePosition, targetPosition);
+            return true;
+        }
+    }
+}

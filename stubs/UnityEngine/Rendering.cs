@@ -1,0 +1,780 @@
+// Stand-in for Unity's rendering: renderers, meshes, materials, textures, cameras, lights,
+// text meshes, particles and animators kept as plain state. Nothing is ever drawn; what the
+// scripts read back (bounds, viewport projection, texture pixels) is computed for real.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    // URP's per-camera settings live on a component of the camera's object, as in Unity.
+    public sealed class UniversalAdditionalCameraData : MonoBehaviour
+    {
+        public bool renderPostProcessing;
+    }
+
+    public static class CameraExtensions
+    {
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera)
+        {
+            var data = camera.GetComponent<UniversalAdditionalCameraData>();
+            return data ? data : camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAlignment { Left, Center, Right }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
+    public class Renderer : Component
+    {
+        // A Component, not a Behaviour, so it keeps its own switch.
+        public bool enabled { get; set; } = true;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+
+        // Replaced, never written into, so a cloned renderer doesn't share its array.
+        private Material[] materials = new Material[0];
+
+        public Material sharedMaterial
+        {
+            get { return materials.Length > 0 ? materials[0] : null; }
+            set
+            {
+                var next = materials.Length > 0 ? (Material[])materials.Clone() : new Material[1];
+                next[0] = value;
+                materials = next;
+            }
+        }
+
+        public Material[] sharedMaterials
+        {
+            get { return (Material[])materials.Clone(); }
+            set { materials = value == null ? new Material[0] : (Material[])value.Clone(); }
+        }
+
+        // The world box around what it draws: a text mesh's text, else its mesh filter's mesh,
+        // else a unit box at the transform.
+        public Bounds bounds
+        {
+            get
+            {
+                Vector3 min = new Vector3(-0.5f, -0.5f, -0.5f), max = new Vector3(0.5f, 0.5f, 0.5f);
+                var text = GetComponent<TextMesh>();
+                if (text) text.LocalBox(out min, out max);
+                else
+                {
+                    var filter = GetComponent<MeshFilter>();
+                    Mesh mesh = filter ? filter.sharedMesh : null;
+                    if (mesh)
+                    {
+                        Bounds local = mesh.bounds;
+                        min = local.min;
+                        max = local.max;
+                    }
+                }
+                return WorldBox(transform, min, max);
+            }
+        }
+
+        internal static Bounds WorldBox(Transform t, Vector3 min, Vector3 max)
+        {
+            Vector3 lo = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
+            Vector3 hi = new Vector3(float.MinValue, float.MinValue, float.MinValue);
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 p = t.TransformPoint(new Vector3((i & 1) == 0 ? min.x : max.x,
+                    (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z));
+                lo = new Vector3(Mathf.Min(lo.x, p.x), Mathf.Min(lo.y, p.y), Mathf.Min(lo.z, p.z));
+                hi = new Vector3(Mathf.Max(hi.x, p.x), Mathf.Max(hi.y, p.y), Mathf.Max(hi.z, p.z));
+            }
+            return new Bounds((lo + hi) * 0.5f, hi - lo);
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+
+    public sealed class Mesh : Object
+    {
+        private Vector3[] verts = new Vector3[0];
+        private Vector3[] norms = new Vector3[0];
+        private Vector2[] uvs = new Vector2[0];
+        private int[] tris = new int[0];
+
+        // Set by hand or from the vertices (RecalculateBounds, or assigning triangles as Unity does).
+        public Bounds bounds { get; set; }
+
+        public int vertexCount => verts.Length;
+
+        public Vector3[] vertices
+        {
+            get { return (Vector3[])verts.Clone(); }
+            set { verts = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
+        }
+
+        public Vector3[] normals
+        {
+            get { return (Vector3[])norms.Clone(); }
+            set { norms = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
+        }
+
+        public Vector2[] uv
+        {
+            get { return (Vector2[])uvs.Clone(); }
+            set { uvs = value == null ? new Vector2[0] : (Vector2[])value.Clone(); }
+        }
+
+        public int[] triangles
+        {
+            get { return (int[])tris.Clone(); }
+            set { tris = value == null ? new int[0] : (int[])value.Clone(); RecalculateBounds(); }
+        }
+
+        public void Clear()
+        {
+            verts = new Vector3[0]; norms = new Vector3[0]; uvs = new Vector2[0]; tris = new int[0];
+            bounds = default;
+        }
+
+        public void RecalculateBounds()
+        {
+            if (verts.Length == 0) { bounds = default; return; }
+            Vector3 lo = verts[0], hi = verts[0];
+            foreach (var v in verts)
+            {
+                lo = new Vector3(Mathf.Min(lo.x, v.x), Mathf.Min(lo.y, v.y), Mathf.Min(lo.z, v.z));
+                hi = new Vector3(Mathf.Max(hi.x, v.x), Mathf.Max(hi.y, v.y), Mathf.Max(hi.z, v.z));
+            }
+            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+        }
+
+        // Area-weighted face normals summed at each vertex.
+        public void RecalculateNormals()
+        {
+            var sum = new Vector3[verts.Length];
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                int a = tris[i], b = tris[i + 1], c = tris[i + 2];
+                Vector3 n = Vector3.Cross(verts[b] - verts[a], verts[c] - verts[a]);
+                sum[a] += n; sum[b] += n; sum[c] += n;
+            }
+            for (int i = 0; i < sum.Length; i++) sum[i] = sum[i].normalized;
+            norms = sum;
+        }
+    }
+
+    public sealed class Shader : Object
+    {
+        private static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
+
+        // Every name is found: the shader is only its name here.
+        public static Shader Find(string name)
+        {
+            if (name == null) return null;
+            if (!found.TryGetValue(name, out var shader))
+            {
+                shader = new Shader { name = name };
+                found[name] = shader;
+            }
+            return shader;
+        }
+    }
+
+    public class Material : Object
+    {
+        private Dictionary<string, Color> colors = new Dictionary<string, Color>();
+        private Dictionary<string, float> floats = new Dictionary<string, float>();
+        private Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
+        private HashSet<string> keywords = new HashSet<string>();
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = 2000;
+
+        public Material(Shader shader)
+        {
+            this.shader = shader;
+        }
+
+        public Material(Material source)
+        {
+            name = source.name;
+            shader = source.shader;
+            renderQueue = source.renderQueue;
+            colors = new Dictionary<string, Color>(source.colors);
+            floats = new Dictionary<string, float>(source.floats);
+            textures = new Dictionary<string, Texture>(source.textures);
+            keywords = new HashSet<string>(source.keywords);
+        }
+
+        // URP's main colour and texture properties.
+        public Color color
+        {
+            get { return GetColor("_BaseColor"); }
+            set { SetColor("_BaseColor", value); }
+        }
+
+        public Texture mainTexture
+        {
+            get { return GetTexture("_BaseMap"); }
+            set { SetTexture("_BaseMap", value); }
+        }
+
+        public void SetColor(string property, Color value) { colors[property] = value; }
+        public Color GetColor(string property) => colors.TryGetValue(property, out var c) ? c : Color.white;
+        public void SetFloat(string property, float value) { floats[property] = value; }
+        public float GetFloat(string property) => floats.TryGetValue(property, out var f) ? f : 0f;
+        public void SetTexture(string property, Texture value) { textures[property] = value; }
+        public Texture GetTexture(string property) => textures.TryGetValue(property, out var t) ? t : null;
+        public void EnableKeyword(string keyword) { keywords.Add(keyword); }
+        public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+    }
+
+    public abstract class Texture : Object
+    {
+        public int width { get; protected set; }
+        public int height { get; protected set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+
+        // Pixels row by row from the bottom, as Unity's GetPixel counts them.
+        internal Color[] pixels;
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        private static Texture2D white;
+
+        public TextureFormat format { get; private set; }
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            this.width = width;
+            this.height = height;
+            this.format = format;
+            pixels = new Color[width * height];
+        }
+
+        public static Texture2D whiteTexture
+        {
+            get
+            {
+                if (white == null)
+                {
+                    white = new Texture2D(4, 4) { name = "UnityWhite" };
+                    for (int i = 0; i < white.pixels.Length; i++) white.pixels[i] = Color.white;
+                }
+                return white;
+            }
+        }
+
+        public Color GetPixel(int x, int y)
+        {
+            x = Mathf.Clamp(x, 0, width - 1);
+            y = Mathf.Clamp(y, 0, height - 1);
+            return pixels[y * width + x];
+        }
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
+        }
+
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+
+        public void SetPixels(Color[] colors)
+        {
+            Array.Copy(colors, pixels, Mathf.Min(colors.Length, pixels.Length));
+        }
+
+        public Color32[] GetPixels32()
+        {
+            var result = new Color32[pixels.Length];
+            for (int i = 0; i < pixels.Length; i++) result[i] = pixels[i];
+            return result;
+        }
+
+        public void SetPixels32(Color32[] colors)
+        {
+            int n = Mathf.Min(colors.Length, pixels.Length);
+            for (int i = 0; i < n; i++) pixels[i] = colors[i];
+        }
+
+        // Nothing to upload: the pixels are already where GetPixel reads them.
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+
+        // Copies from RenderTexture.active (bottom-left origin); with none active the screen is black.
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            RenderTexture from = RenderTexture.active;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y;
+                    Color c = Color.black;
+                    if (from != null && sx >= 0 && sy >= 0 && sx < from.width && sy < from.height)
+                        c = from.Pixels[sy * from.width + sx];
+                    SetPixel(destX + x, destY + y, c);
+                }
+        }
+
+        // A real 8-bit RGBA PNG, top row first.
+        public byte[] EncodeToPNG()
+        {
+            var raw = new MemoryStream();
+            for (int y = height - 1; y >= 0; y--)
+            {
+                raw.WriteByte(0);
+                for (int x = 0; x < width; x++)
+                {
+                    Color32 c = pixels[y * width + x];
+                    raw.WriteByte(c.r); raw.WriteByte(c.g); raw.WriteByte(c.b); raw.WriteByte(c.a);
+                }
+            }
+            var packed = new MemoryStream();
+            using (var z = new ZLibStream(packed, CompressionLevel.Fastest, true)) raw.WriteTo(z);
+
+            var png = new MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            var header = new byte[13];
+            BigEndian(header, 0, (uint)width);
+            BigEndian(header, 4, (uint)height);
+            header[8] = 8;      // bits per channel
+            header[9] = 6;      // RGBA
+            Chunk(png, "IHDR", header);
+            Chunk(png, "IDAT", packed.ToArray());
+            Chunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+
+        private static void Chunk(Stream png, string type, byte[] data)
+        {
+            var word = new byte[4];
+            BigEndian(word, 0, (uint)data.Length);
+            png.Write(word);
+            var body = new byte[4 + data.Length];
+            for (int i = 0; i < 4; i++) body[i] = (byte)type[i];
+            Array.Copy(data, 0, body, 4, data.Length);
+            png.Write(body);
+            BigEndian(word, 0, Crc(body));
+            png.Write(word);
+        }
+
+        private static void BigEndian(byte[] to, int at, uint v)
+        {
+            to[at] = (byte)(v >> 24); to[at + 1] = (byte)(v >> 16); to[at + 2] = (byte)(v >> 8); to[at + 3] = (byte)v;
+        }
+
+        private static uint Crc(byte[] data)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in data)
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+            }
+            return crc ^ 0xFFFFFFFF;
+        }
+    }
+
+    public sealed class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+
+        public int depth { get; private set; }
+
+        public RenderTexture(int width, int height, int depth)
+        {
+            this.width = width;
+            this.height = height;
+            this.depth = depth;
+        }
+
+        internal Color[] Pixels => pixels ??= new Color[width * height];
+
+        public bool Create() { return true; }
+        public void Release() { pixels = null; }
+    }
+
+    public sealed class Camera : Behaviour
+    {
+        private float fixedAspect;
+
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public RenderTexture targetTexture { get; set; }
+
+        // Width over height of what it renders into: its target texture, else the 1280 x 720 screen.
+        public float aspect
+        {
+            get
+            {
+                if (fixedAspect > 0f) return fixedAspect;
+                if (targetTexture != null) return (float)targetTexture.width / targetTexture.height;
+                return (float)Screen.width / Screen.height;
+            }
+            set { fixedAspect = value; }
+        }
+
+        public void ResetAspect() { fixedAspect = 0f; }
+
+        // Nothing is drawn: a render leaves only the cleared background in its target.
+        public void Render()
+        {
+            if (targetTexture == null || clearFlags != CameraClearFlags.SolidColor) return;
+            var pixels = targetTexture.Pixels;
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = backgroundColor;
+        }
+
+        // Perspective projection from the camera's position and rotation: x and y in 0..1 across
+        // the view (y up), z the distance in front of the camera in metres.
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            Vector3 v = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            float tan = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            return new Vector3(0.5f + 0.5f * v.x / (v.z * tan * aspect), 0.5f + 0.5f * v.y / (v.z * tan), v.z);
+        }
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
+        public LightShadows shadows { get; set; } = LightShadows.None;
+    }
+
+    public static class RenderSettings
+    {
+        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f);
+    }
+
+    public sealed class Font : Object
+    {
+        private Material fontMaterial;
+
+        public Font() { }
+        public Font(string name) { this.name = name; }
+
+        public Material material
+        {
+            get { return fontMaterial ??= new Material(Shader.Find("GUI/Text Shader")) { name = name }; }
+            set { fontMaterial = value; }
+        }
+    }
+
+    // Text drawn in the world through the MeshRenderer it brings along, as in Unity.
+    public sealed class TextMesh : Component
+    {
+        public string text { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public float characterSize { get; set; } = 1f;
+        public float lineSpacing { get; set; } = 1f;
+        public TextAnchor anchor { get; set; } = TextAnchor.UpperLeft;
+        public TextAlignment alignment { get; set; } = TextAlignment.Left;
+        public Color color { get; set; } = Color.white;
+        public bool richText { get; set; } = true;
+
+        internal override void OnAttached()
+        {
+            base.OnAttached();
+            if (!GetComponent<MeshRenderer>()) gameObject.AddComponent<MeshRenderer>();
+        }
+
+        // A plain estimate of the text's box in local space: a line is fontSize * characterSize / 10
+        // tall (font size 0 counts as 13) and a character half a line wide; placed by the anchor.
+        internal void LocalBox(out Vector3 min, out Vector3 max)
+        {
+            float line = (fontSize > 0 ? fontSize : 13) * characterSize * 0.1f;
+            int lines = 1, longest = 0, run = 0;
+            foreach (char c in text ?? "")
+            {
+                if (c == '\n') { lines++; run = 0; continue; }
+                longest = Mathf.Max(longest, ++run);
+            }
+            float w = longest * line * 0.5f, h = line * (1 + (lines - 1) * lineSpacing);
+            int column = (int)anchor % 3, row = (int)anchor / 3;
+            float left = column == 0 ? 0f : column == 1 ? -w / 2f : -w;
+            float top = row == 0 ? 0f : row == 1 ? h / 2f : h;
+            min = new Vector3(left, top - h, 0f);
+            max = new Vector3(left + w, top, 0f);
+        }
+    }
+
+    public struct Keyframe
+    {
+        public float time, value, inTangent, outTangent;
+
+        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
+
+        public Keyframe(float time, float value, float inTangent, float outTangent)
+        {
+            this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
+        }
+    }
+
+    public sealed class AnimationCurve
+    {
+        private Keyframe[] frames;
+
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+
+        public Keyframe[] keys
+        {
+            get { return (Keyframe[])frames.Clone(); }
+            set
+            {
+                frames = value == null ? new Keyframe[0] : (Keyframe[])value.Clone();
+                Array.Sort(frames, (a, b) => a.time.CompareTo(b.time));
+            }
+        }
+
+        public int length => frames.Length;
+
+        // Hermite between keys by their tangents; held flat beyond the ends.
+        public float Evaluate(float time)
+        {
+            if (frames.Length == 0) return 0f;
+            if (time <= frames[0].time) return frames[0].value;
+            if (time >= frames[frames.Length - 1].time) return frames[frames.Length - 1].value;
+            int i = 1;
+            while (frames[i].time < time) i++;
+            Keyframe a = frames[i - 1], b = frames[i];
+            float dt = b.time - a.time;
+            if (dt <= 0f) return b.value;
+            float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
+            return (2 * t3 - 3 * t2 + 1) * a.value + (t3 - 2 * t2 + t) * dt * a.outTangent
+                 + (-2 * t3 + 3 * t2) * b.value + (t3 - t2) * dt * b.inTangent;
+        }
+    }
+
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+    }
+
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    public sealed class Gradient
+    {
+        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
+        {
+            this.colorKeys = colorKeys;
+            this.alphaKeys = alphaKeys;
+        }
+
+        // Linear between keys (assumed in time order).
+        public Color Evaluate(float time)
+        {
+            Color c = colorKeys[0].color;
+            for (int i = 1; i < colorKeys.Length; i++)
+                if (time >= colorKeys[i - 1].time)
+                    c = Color.Lerp(colorKeys[i - 1].color, colorKeys[i].color,
+                        Mathf.InverseLerp(colorKeys[i - 1].time, colorKeys[i].time, time));
+            float alpha = alphaKeys[0].alpha;
+            for (int i = 1; i < alphaKeys.Length; i++)
+                if (time >= alphaKeys[i - 1].time)
+                    alpha = Mathf.Lerp(alphaKeys[i - 1].alpha, alphaKeys[i].alpha,
+                        Mathf.InverseLerp(alphaKeys[i - 1].time, alphaKeys[i].time, time));
+            c.a = alpha;
+            return c;
+        }
+    }
+
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5 }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
+    public enum ParticleSystemCollisionType { Planes, World }
+
+    public sealed class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode { get; set; }
+        public float lengthScale { get; set; } = 2f;
+        public float velocityScale { get; set; }
+    }
+
+    // Particles as settings only: nothing is simulated.
+    public sealed class ParticleSystem : Component
+    {
+        public struct MinMaxCurve
+        {
+            public float constantMin, constantMax;
+            public MinMaxCurve(float constant) { constantMin = constantMax = constant; }
+            public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; }
+            public float constant { get { return constantMax; } set { constantMin = constantMax = value; } }
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+
+        public struct MinMaxGradient
+        {
+            public Color colorMin, colorMax;
+            public Gradient gradient;
+            public MinMaxGradient(Color color) { colorMin = colorMax = color; gradient = null; }
+            public MinMaxGradient(Color min, Color max) { colorMin = min; colorMax = max; gradient = null; }
+            public MinMaxGradient(Gradient gradient) { colorMin = colorMax = Color.white; this.gradient = gradient; }
+            public Color color { get { return colorMax; } set { colorMin = colorMax = value; } }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+        }
+
+        // All module settings in one object, copied for a cloned system (see OnAttached).
+        private sealed class Settings
+        {
+            public float duration = 5f;
+            public bool loop = true, playOnAwake = true;
+            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, gravityModifier = 0f;
+            public MinMaxGradient startColor = Color.white;
+            public int maxParticles = 1000;
+            public bool emissionEnabled = true;
+            public MinMaxCurve rateOverTime = 10f;
+            public bool shapeEnabled = true;
+            public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
+            public float angle = 25f, radius = 1f;
+            public bool colorEnabled;
+            public MinMaxGradient colorOverLifetime = Color.white;
+            public bool collisionEnabled;
+            public ParticleSystemCollisionType collisionType;
+            public MinMaxCurve dampen = 0f, bounce = 1f, lifetimeLoss = 0f;
+            public int collidesWith = -1;
+            public Settings Copy() => (Settings)MemberwiseClone();
+        }
+
+        private Settings settings;
+        private Settings S => settings ??= new Settings();
+
+        public bool isPlaying { get; private set; }
+
+        internal override void OnAttached()
+        {
+            base.OnAttached();
+            if (settings != null) settings = settings.Copy();
+            if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>();
+        }
+
+        public void Play(bool withChildren = true) { isPlaying = true; }
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { isPlaying = false; }
+        public void Emit(int count) { }
+        public void Clear(bool withChildren = true) { }
+
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public ShapeModule shape => new ShapeModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public CollisionModule collision => new CollisionModule(this);
+
+        // Modules are views onto their system, so setting one through a copy sets the system.
+        public struct MainModule
+        {
+            private readonly ParticleSystem p;
+            internal MainModule(ParticleSystem p) { this.p = p; }
+            public float duration { get { return p.S.duration; } set { p.S.duration = value; } }
+            public bool loop { get { return p.S.loop; } set { p.S.loop = value; } }
+            public bool playOnAwake { get { return p.S.playOnAwake; } set { p.S.playOnAwake = value; } }
+            public MinMaxCurve startLifetime { get { return p.S.startLifetime; } set { p.S.startLifetime = value; } }
+            public MinMaxCurve startSpeed { get { return p.S.startSpeed; } set { p.S.startSpeed = value; } }
+            public MinMaxCurve startSize { get { return p.S.startSize; } set { p.S.startSize = value; } }
+            public MinMaxCurve gravityModifier { get { return p.S.gravityModifier; } set { p.S.gravityModifier = value; } }
+            public MinMaxGradient startColor { get { return p.S.startColor; } set { p.S.startColor = value; } }
+            public int maxParticles { get { return p.S.maxParticles; } set { p.S.maxParticles = value; } }
+        }
+
+        public struct EmissionModule
+        {
+            private readonly ParticleSystem p;
+            internal EmissionModule(ParticleSystem p) { this.p = p; }
+            public bool enabled { get { return p.S.emissionEnabled; } set { p.S.emissionEnabled = value; } }
+            public MinMaxCurve rateOverTime { get { return p.S.rateOverTime; } set { p.S.rateOverTime = value; } }
+        }
+
+        public struct ShapeModule
+        {
+            private readonly ParticleSystem p;
+            internal ShapeModule(ParticleSystem p) { this.p = p; }
+            public bool enabled { get { return p.S.shapeEnabled; } set { p.S.shapeEnabled = value; } }
+            public ParticleSystemShapeType shapeType { get { return p.S.shapeType; } set { p.S.shapeType = value; } }
+            public float angle { get { return p.S.angle; } set { p.S.angle = value; } }
+            public float radius { get { return p.S.radius; } set { p.S.radius = value; } }
+        }
+
+        public struct ColorOverLifetimeModule
+        {
+            private readonly ParticleSystem p;
+            internal ColorOverLifetimeModule(ParticleSystem p) { this.p = p; }
+            public bool enabled { get { return p.S.colorEnabled; } set { p.S.colorEnabled = value; } }
+            public MinMaxGradient color { get { return p.S.colorOverLifetime; } set { p.S.colorOverLifetime = value; } }
+        }
+
+        public struct CollisionModule
+        {
+            private readonly ParticleSystem p;
+            internal CollisionModule(ParticleSystem p) { this.p = p; }
+            public bool enabled { get { return p.S.collisionEnabled; } set { p.S.collisionEnabled = value; } }
+            public ParticleSystemCollisionType type { get { return p.S.collisionType; } set { p.S.collisionType = value; } }
+            public MinMaxCurve dampen { get { return p.S.dampen; } set { p.S.dampen = value; } }
+            public MinMaxCurve bounce { get { return p.S.bounce; } set { p.S.bounce = value; } }
+            public MinMaxCurve lifetimeLoss { get { return p.S.lifetimeLoss; } set { p.S.lifetimeLoss = value; } }
+            public int collidesWith { get { return p.S.collidesWith; } set { p.S.collidesWith = value; } }
+        }
+    }
+
+    // Animation as parameters and the state last crossfaded to; no clips are played.
+    public sealed class Animator : Behaviour
+    {
+        private Dictionary<string, float> floats;
+        internal string state;
+
+        internal override void OnAttached()
+        {
+            base.OnAttached();
+            if (floats != null) floats = new Dictionary<string, float>(floats);
+        }
+
+        public void SetFloat(string name, float value) { (floats ??= new Dictionary<string, float>())[name] = value; }
+        public float GetFloat(string name) => floats != null && floats.TryGetValue(name, out var v) ? v : 0f;
+
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
+        {
+            state = stateName;
+        }
+    }
+}
