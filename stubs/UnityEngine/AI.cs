@@ -7,32 +7,24 @@ namespace UnityEngine.AI
     public enum NavMeshPathStatus
     {
         PathComplete,
-        PathPartial,
-        PathInvalid,
+        PathInvalid = 2,
     }
 
     public enum NavMeshCollectGeometry
     {
-        RenderMeshes,
-        PhysicsColliders,
+        PhysicsColliders = 1,
     }
 
     public enum NavMeshBuildSourceShape
     {
         Mesh,
-        Terrain,
-        Box,
-        Sphere,
-        Capsule,
-        ModifierBox,
+        Box = 2,
+        Capsule = 4,
     }
 
     public struct NavMeshHit
     {
         public Vector3 position;
-        public Vector3 normal;
-        public float distance;
-        public int mask;
         public bool hit;
     }
 
@@ -51,7 +43,6 @@ namespace UnityEngine.AI
 
     public struct NavMeshBuildSettings
     {
-        public int agentTypeID;
         public float agentRadius;
         public float agentHeight;
         public float agentClimb;
@@ -134,7 +125,6 @@ namespace UnityEngine.AI
 
         public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) => new NavMeshBuildSettings
         {
-            agentTypeID = agentTypeID,
             agentRadius = 0.5f,
             agentHeight = 2f,
             agentClimb = 0.75f,
@@ -170,9 +160,6 @@ namespace UnityEngine.AI
                     hit = new NavMeshHit
                     {
                         position = h.point,
-                        normal = h.normal,
-                        distance = Vector3.Distance(h.point, sourcePosition),
-                        mask = 1,
                         hit = true,
                     };
                 }

@@ -3,7 +3,7 @@
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public enum AudioSourceCurveType { CustomRolloff }
 
     public static class AudioSettings
     {
@@ -18,7 +18,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -37,33 +36,18 @@ namespace UnityEngine
             System.Array.Copy(values, 0, data, at, n);
             return true;
         }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            int at = offsetSamples * channels;
-            int n = Mathf.Min(values.Length, data.Length - at);
-            if (n <= 0) return false;
-            System.Array.Copy(data, at, values, 0, n);
-            return true;
-        }
     }
 
     public sealed class AudioListener : Behaviour
     {
-        public static float volume = 1f;
     }
 
     public sealed class AudioSource : Behaviour
     {
-        private AnimationCurve customRolloff;
-
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public float time { get; set; }
         public float spatialBlend { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
@@ -74,16 +58,13 @@ namespace UnityEngine
         // Playing from Play until Stop; as in Unity, a source without a clip doesn't start.
         public bool isPlaying { get; private set; }
 
-        public void Play() { time = 0f; isPlaying = clip != null; }
+        public void Play() { isPlaying = clip != null; }
         public void PlayScheduled(double when) { Play(); }
         public void Stop() { isPlaying = false; }
 
         // A one-shot sounds over whatever plays and leaves isPlaying alone.
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }
 
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve)
-        {
-            if (type == AudioSourceCurveType.CustomRolloff) customRolloff = curve;
-        }
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { }
     }
 }

@@ -23,8 +23,8 @@ namespace UnityEngine
         static double frameClock, fixedClock;
         internal static double elapsed;
         internal static int pendingLoad = -1;
-        internal static Scene activeScene = new Scene(-1, "", "");
-        internal static readonly Scene keptScene = new Scene(-1, "", "DontDestroyOnLoad");
+        internal static Scene activeScene = new Scene(-1);
+        internal static readonly Scene keptScene = new Scene(-1);
 
         // Set by Application.Quit; the player exits with it.
         public static int? QuitCode { get; set; }
@@ -56,8 +56,7 @@ namespace UnityEngine
             if (index < 0 || index >= scenes.Count) throw new ArgumentOutOfRangeException(nameof(index), $"No scene {index} in the build list.");
             pendingLoad = -1;
             World.Unload();
-            string path = scenes[index].path;
-            activeScene = new Scene(index, path, System.IO.Path.GetFileNameWithoutExtension(path));
+            activeScene = new Scene(index);
             World.loading = true;
             try { scenes[index].build(); }
             finally { World.loading = false; }
@@ -114,7 +113,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static int frameCount { get; internal set; }
 
@@ -142,7 +141,6 @@ namespace UnityEngine
         public static bool isDebugBuild => true;
 
         public static void Log(object message) => Write("", message);
-        public static void LogWarning(object message) => Write("Warning: ", message);
         public static void LogError(object message) => Write("Error: ", message);
         public static void LogException(Exception exception) => Write("Exception: ", exception);
 
@@ -172,7 +170,6 @@ namespace UnityEngine
 
     public class TextAsset : Object
     {
-        public TextAsset(string text) { this.text = text; }
         public string text { get; }
     }
 
@@ -203,16 +200,12 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        internal Scene(int buildIndex, string path, string name)
+        internal Scene(int buildIndex)
         {
             this.buildIndex = buildIndex;
-            this.path = path;
-            this.name = name;
         }
 
         public int buildIndex { get; }
-        public string path { get; }
-        public string name { get; }
     }
 
     public static class SceneManager

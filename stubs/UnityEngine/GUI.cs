@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { KeyDown = 4, Repaint = 7, Used = 12 }
 
     // One pass a frame: a KeyDown event in a frame where a key went down, else Repaint.
     public sealed class Event
@@ -24,13 +24,11 @@ namespace UnityEngine
     {
         public string text;
         public GUIContent() { text = ""; }
-        public GUIContent(string text) { this.text = text; }
     }
 
     public sealed class GUIStyleState
     {
         public Color textColor = Color.black;
-        public Texture2D background;
         internal GUIStyleState Copy() => (GUIStyleState)MemberwiseClone();
     }
 
@@ -81,35 +79,17 @@ namespace UnityEngine
             return new Vector2(fixedWidth > 0 ? fixedWidth : longest * size * 0.5f,
                 fixedHeight > 0 ? fixedHeight : lines * size * 1.2f);
         }
-
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (fixedHeight > 0) return fixedHeight;
-            float size = fontSize > 0 ? fontSize : 13;
-            int perLine = Mathf.Max(1, (int)(width / (size * 0.5f)));
-            int lines = 1, run = 0;
-            foreach (char c in content.text ?? "")
-            {
-                if (c == '\n') { lines++; run = 0; continue; }
-                if (wordWrap && ++run > perLine) { lines++; run = 1; }
-            }
-            return lines * size * 1.2f;
-        }
     }
 
     public sealed class GUISkin
     {
-        public GUIStyle label { get; set; } = new GUIStyle { normal = { textColor = Color.white }, wordWrap = true };
-        public GUIStyle button { get; set; } = new GUIStyle { normal = { textColor = Color.white }, alignment = TextAnchor.MiddleCenter };
-        public GUIStyle box { get; set; } = new GUIStyle { normal = { textColor = Color.white }, alignment = TextAnchor.UpperCenter };
-        public GUIStyle textField { get; set; } = new GUIStyle { normal = { textColor = Color.white } };
-        public GUIStyle toggle { get; set; } = new GUIStyle { normal = { textColor = Color.white } };
+        public GUIStyle label { get; } = new GUIStyle { normal = { textColor = Color.white }, wordWrap = true };
+        public GUIStyle button { get; } = new GUIStyle { normal = { textColor = Color.white }, alignment = TextAnchor.MiddleCenter };
     }
 
     public sealed class GUILayoutOption
     {
-        internal readonly float width, height;
-        internal GUILayoutOption(float width, float height) { this.width = width; this.height = height; }
+        internal GUILayoutOption() { }
     }
 
     public static class GUIUtility
@@ -145,19 +125,15 @@ namespace UnityEngine
 
         public static bool enabled { get; set; } = true;
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        public static int depth { get; set; }
-        public static GUISkin skin { get; set; } = new GUISkin();
+        public static GUISkin skin { get; } = new GUISkin();
 
         // Called by EngineHost before the frame's OnGUI calls.
         internal static void BeginPass()
         {
             enabled = true;
-            color = backgroundColor = contentColor = Color.white;
+            color = Color.white;
             matrix = Matrix4x4.identity;
-            depth = 0;
             pass.Clear();
             fields = 0;
 
@@ -206,7 +182,7 @@ namespace UnityEngine
             pass.Add(new Entry { kind = Kind.Label, text = text, enabled = enabled });
         }
 
-        // A button (or toolbar item, or toggle): true once, when the host's click names it.
+        // A button (or toolbar item): true once, when the host's click names it.
         internal static bool RecordButton(string text, bool on)
         {
             pass.Add(new Entry { kind = Kind.Button, text = text, enabled = enabled, on = on });
@@ -251,17 +227,8 @@ namespace UnityEngine
             return lines;
         }
 
-        public static void Label(Rect position, string text) { RecordLabel(text); }
         public static void Label(Rect position, string text, GUIStyle style) { RecordLabel(text); }
-        public static void Box(Rect position, string text) { RecordLabel(text); }
-        public static void Box(Rect position, string text, GUIStyle style) { RecordLabel(text); }
-        public static bool Button(Rect position, string text) => RecordButton(text, false);
         public static bool Button(Rect position, string text, GUIStyle style) => RecordButton(text, false);
-        public static bool Toggle(Rect position, bool value, string text) => RecordButton(text, value) ? !value : value;
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => RecordButton(text, value) ? !value : value;
-        public static string TextField(Rect position, string text) => RecordField(text, 0);
-        public static string TextField(Rect position, string text, int maxLength) => RecordField(text, maxLength);
-        public static int Toolbar(Rect position, int selected, string[] texts) => RecordToolbar(selected, texts);
         public static int Toolbar(Rect position, int selected, string[] texts, GUIStyle style) => RecordToolbar(selected, texts);
         public static void DrawTexture(Rect position, Texture image) { }
     }
@@ -269,22 +236,13 @@ namespace UnityEngine
     // Layout calls keep their order; areas, groups and spaces place nothing.
     public static class GUILayout
     {
-        public static GUILayoutOption Width(float width) => new GUILayoutOption(width, 0f);
-        public static GUILayoutOption Height(float height) => new GUILayoutOption(0f, height);
+        public static GUILayoutOption Width(float width) => new GUILayoutOption();
+        public static GUILayoutOption Height(float height) => new GUILayoutOption();
 
-        public static void Label(string text, params GUILayoutOption[] options) { GUI.RecordLabel(text); }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.RecordLabel(text); }
-        public static void Box(string text, params GUILayoutOption[] options) { GUI.RecordLabel(text); }
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.RecordLabel(text); }
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.RecordButton(text, false);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.RecordButton(text, false);
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.RecordButton(text, value) ? !value : value;
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.RecordButton(text, value) ? !value : value;
-        public static string TextField(string text, params GUILayoutOption[] options) => GUI.RecordField(text, 0);
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.RecordField(text, maxLength);
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUI.RecordField(text, maxLength);
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GUI.RecordToolbar(selected, texts);
-        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) => GUI.RecordToolbar(selected, texts);
 
         public static void BeginArea(Rect screenRect) { }
         public static void EndArea() { }
@@ -295,7 +253,6 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
     }
 
     // The host's screen, keyboard and mouse (used by the player, not by the game).
@@ -319,7 +276,7 @@ namespace UnityEngine
         // Added to the next frame's Input.inputString ('\b' for Backspace).
         public static void Type(string text) { Input.queuedText.Append(text); }
 
-        // The next pass's first enabled button, toolbar item or toggle with this text returns
+        // The next pass's first enabled button or toolbar item with this text returns
         // true (once). LastClickHit tells, after that pass, whether one did.
         public static void Click(string text) { pendingClick = text; }
         public static bool LastClickHit { get; internal set; }

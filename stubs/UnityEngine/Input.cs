@@ -10,12 +10,12 @@ namespace UnityEngine
     {
         None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        A = 97, B, D = 100, E, F, Q = 113, R, S, W = 119, Z = 122,
+        F3 = 284,
         LeftShift = 304, Mouse0 = 323, Mouse1 = 324,
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -40,7 +40,6 @@ namespace UnityEngine
         // This frame's input.
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> before = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         private static readonly List<KeyCode> down = new List<KeyCode>();
         private static float mouseX, mouseY;
 
@@ -63,7 +62,6 @@ namespace UnityEngine
             before.UnionWith(held);
             held.Clear();
             down.Clear();
-            up.Clear();
             foreach (var k in holding) held.Add(k);
 
             // A pressed key is down for one frame; a press of a key still down from the last one
@@ -78,7 +76,6 @@ namespace UnityEngine
                 presses.RemoveAt(i);
             }
             foreach (var k in holding) if (!before.Contains(k) && !down.Contains(k)) down.Add(k);
-            foreach (var k in before) if (!held.Contains(k)) up.Add(k);
 
             // Keys typed as text as well, the way a keyboard types them.
             bool shift = held.Contains(KeyCode.LeftShift);
@@ -100,11 +97,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
 
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         // Keys give -1, 0 or 1; the mouse axes are the frame's movement. No smoothing.
         public static float GetAxisRaw(string axisName)
@@ -118,7 +112,5 @@ namespace UnityEngine
                 default: throw new System.ArgumentException("Input Axis " + axisName + " is not setup.");
             }
         }
-
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
     }
 }

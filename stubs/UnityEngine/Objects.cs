@@ -9,9 +9,8 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum Space { World, Self }
+    public enum FindObjectsSortMode { None }
+    public enum Space { Self = 1 }
 
     public class Object
     {
@@ -43,22 +42,14 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj) => World.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) => World.KeepOnLoad(target);
 
-        public static T Instantiate<T>(T original) where T : Object =>
-            (T)World.Instantiate(original, null, true, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object =>
-            (T)World.Instantiate(original, parent, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)World.Instantiate(original, parent, worldPositionStays, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)World.Instantiate(original, null, true, true, position, rotation);
+            (T)World.Instantiate(original, null, false, true, position, rotation);
 
-        public static T FindFirstObjectByType<T>() where T : Object => World.FindFirst<T>(false);
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object =>
-            World.FindFirst<T>(inactive == FindObjectsInactive.Include);
-        public static T FindAnyObjectByType<T>() where T : Object => World.FindFirst<T>(false);
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => World.FindAll<T>(false);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object =>
-            World.FindAll<T>(inactive == FindObjectsInactive.Include);
+        // Active objects only, as Unity's defaults.
+        public static T FindFirstObjectByType<T>() where T : Object => World.FindFirst<T>();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => World.FindAll<T>();
     }
 
     public sealed class GameObject : Object
@@ -71,8 +62,6 @@ namespace UnityEngine
 
         public int layer;
         public Transform transform { get; }
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -135,11 +124,11 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public T GetComponentInParent<T>(bool includeInactive = false)
+        public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.parentT)
             {
-                if (!includeInactive && !t.owner.activeInHierarchy) continue;
+                if (!t.owner.activeInHierarchy) continue;
                 var c = t.owner.GetComponent<T>();
                 if (c != null) return c;
             }
@@ -170,7 +159,7 @@ namespace UnityEngine
         public T GetComponent<T>() => owner.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -195,8 +184,6 @@ namespace UnityEngine
         internal int serial, order;
         internal bool awake, live, started, pending;
         internal Messages messages;
-
-        public Coroutine StartCoroutine(IEnumerator routine) => World.StartCoroutine(this, routine);
     }
 
     public class ScriptableObject : Object
@@ -230,8 +217,7 @@ namespace UnityEngine
             set => localRot = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; }
 
         // The scale along each of the object's own axes, with every parent's scale folded in.
         public Vector3 lossyScale
@@ -246,11 +232,11 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
-        public Transform parent { get => parentT; set => SetParent(value, true); }
+        public Transform parent { get => parentT; }
 
         public Transform root
         {
@@ -262,7 +248,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
 
         // foreach over a Transform walks its children.
@@ -291,8 +276,6 @@ namespace UnityEngine
             }
             return at;
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -323,19 +306,12 @@ namespace UnityEngine
             localRot = localRotation;
         }
 
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) =>
-            Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self)
         {
-            Quaternion turn = Quaternion.Euler(eulers);
+            Quaternion turn = Quaternion.Euler(xAngle, yAngle, zAngle);
             if (relativeTo == Space.Self) localRot = localRot * turn;
             else rotation = turn * rotation;
         }
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp) => rotation = Quaternion.LookRotation(worldPosition - position, worldUp);
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -357,9 +333,6 @@ namespace UnityEngine
             return parentT == null ? local : parentT.TransformVector(local);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
         public Matrix4x4 localToWorldMatrix
         {
             get
@@ -368,8 +341,6 @@ namespace UnityEngine
                 return parentT == null ? m : parentT.localToWorldMatrix * m;
             }
         }
-
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         static Vector3 Divide(Vector3 a, Vector3 b) =>
             new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
@@ -392,30 +363,25 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public sealed class TooltipAttribute : Attribute
     {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
+        public TooltipAttribute(string tooltip) { }
     }
 
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public sealed class HeaderAttribute : Attribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
+        public HeaderAttribute(string header) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class RangeAttribute : Attribute
     {
-        public readonly float min, max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+        public RangeAttribute(float min, float max) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class CreateAssetMenuAttribute : Attribute
     {
         public string menuName { get; set; }
-        public string fileName { get; set; }
-        public int order { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -790,18 +756,14 @@ namespace UnityEngine
             GameObject copy = CloneTree(source, map, created);
             copy.name = source.name + "(Clone)";
 
-            Transform from = source.transform, to = copy.transform;
-            if (parent != null && !worldPositionStays)
+            // The copy takes the original's local placement under the parent, or keeps its world placement.
+            if (parent != null && worldPositionStays)
             {
-                to.SetParent(parent, false);
+                copy.transform.localScale = source.transform.lossyScale;
+                copy.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
             }
-            else
-            {
-                to.localScale = from.lossyScale;
-                to.SetPositionAndRotation(from.position, from.rotation);
-                if (parent != null) to.SetParent(parent, true);
-            }
-            if (place) to.SetPositionAndRotation(position, rotation);
+            if (parent != null) copy.transform.SetParent(parent, worldPositionStays);
+            if (place) copy.transform.SetPositionAndRotation(position, rotation);
 
             foreach (var part in created) RemapFields(part, part.GetType(), map, 0);
             foreach (var part in created) part.OnAttached();
@@ -889,26 +851,26 @@ namespace UnityEngine
 
         // ---- Finding ----
 
-        internal static T FindFirst<T>(bool includeInactive) where T : Object
+        internal static T FindFirst<T>() where T : Object
         {
             Prune();
             for (int i = 0; i < objects.Count; i++)
             {
                 GameObject go = objects[i];
-                if (go.destroyed || !includeInactive && !go.activeInHierarchy || IsAsset(go)) continue;
+                if (go.destroyed || !go.activeInHierarchy || IsAsset(go)) continue;
                 foreach (var c in go.components) if (c is T t) return t;
             }
             return null;
         }
 
-        internal static T[] FindAll<T>(bool includeInactive) where T : Object
+        internal static T[] FindAll<T>() where T : Object
         {
             Prune();
             var found = new List<T>();
             for (int i = 0; i < objects.Count; i++)
             {
                 GameObject go = objects[i];
-                if (go.destroyed || !includeInactive && !go.activeInHierarchy || IsAsset(go)) continue;
+                if (go.destroyed || !go.activeInHierarchy || IsAsset(go)) continue;
                 foreach (var c in go.components) if (c is T t) found.Add(t);
             }
             return found.ToArray();

@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         UseGlobal,
         Ignore,
-        Collide,
     }
 
     [System.Flags]
@@ -23,10 +22,8 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
-        public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     // A collider's world shape: an oriented box (centre, unit axes, half extents) or an upright
@@ -150,11 +147,7 @@ namespace UnityEngine
                 var local = new Vector3(Vector3.Dot(v, s.ax), Vector3.Dot(v, s.ay), Vector3.Dot(v, s.az));
                 var dir = new Vector3(Vector3.Dot(d, s.ax), Vector3.Dot(d, s.ay), Vector3.Dot(d, s.az));
                 if (!Slab(lo, s.h, local, dir, out float t0, out float t1) || t0 < 0f || t0 > max) return false;
-                Vector3 at = local + dir * t0;
-                // The face hit is the one the entry point lies on.
-                float fx = Mathf.Abs(Mathf.Abs(at.x) - s.h.x), fy = Mathf.Abs(Mathf.Abs(at.y) - s.h.y), fz = Mathf.Abs(Mathf.Abs(at.z) - s.h.z);
-                Vector3 n = fx <= fy && fx <= fz ? s.ax * Mathf.Sign(at.x) : fy <= fz ? s.ay * Mathf.Sign(at.y) : s.az * Mathf.Sign(at.z);
-                hit.point = o + d * t0; hit.distance = t0; hit.normal = n;
+                hit.point = o + d * t0; hit.distance = t0;
                 return true;
             }
             var grow = new Vector3(r, r, r);
@@ -169,7 +162,6 @@ namespace UnityEngine
                 if (gap < 1e-4f)
                 {
                     hit.point = q; hit.distance = t;
-                    hit.normal = (p - q).sqrMagnitude > 1e-12f ? (p - q).normalized : -d;
                     return true;
                 }
                 t += gap;

@@ -8,7 +8,7 @@ using System.IO.Compression;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { On = 1 }
 }
 
 namespace UnityEngine.Rendering.Universal
@@ -31,15 +31,13 @@ namespace UnityEngine.Rendering.Universal
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextAlignment { Left, Center, Right }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightType { Spot, Point = 2 }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
+    public enum FontStyle { Bold = 1 }
 
     public class Renderer : Component
     {
@@ -116,14 +114,10 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         private Vector3[] verts = new Vector3[0];
-        private Vector3[] norms = new Vector3[0];
-        private Vector2[] uvs = new Vector2[0];
         private int[] tris = new int[0];
 
         // Set by hand or from the vertices (RecalculateBounds, or assigning triangles as Unity does).
         public Bounds bounds { get; set; }
-
-        public int vertexCount => verts.Length;
 
         public Vector3[] vertices
         {
@@ -131,28 +125,10 @@ namespace UnityEngine
             set { verts = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         }
 
-        public Vector3[] normals
-        {
-            get { return (Vector3[])norms.Clone(); }
-            set { norms = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
-        }
-
-        public Vector2[] uv
-        {
-            get { return (Vector2[])uvs.Clone(); }
-            set { uvs = value == null ? new Vector2[0] : (Vector2[])value.Clone(); }
-        }
-
         public int[] triangles
         {
             get { return (int[])tris.Clone(); }
             set { tris = value == null ? new int[0] : (int[])value.Clone(); RecalculateBounds(); }
-        }
-
-        public void Clear()
-        {
-            verts = new Vector3[0]; norms = new Vector3[0]; uvs = new Vector2[0]; tris = new int[0];
-            bounds = default;
         }
 
         public void RecalculateBounds()
@@ -165,20 +141,6 @@ namespace UnityEngine
                 hi = new Vector3(Mathf.Max(hi.x, v.x), Mathf.Max(hi.y, v.y), Mathf.Max(hi.z, v.z));
             }
             bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
-        }
-
-        // Area-weighted face normals summed at each vertex.
-        public void RecalculateNormals()
-        {
-            var sum = new Vector3[verts.Length];
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                int a = tris[i], b = tris[i + 1], c = tris[i + 2];
-                Vector3 n = Vector3.Cross(verts[b] - verts[a], verts[c] - verts[a]);
-                sum[a] += n; sum[b] += n; sum[c] += n;
-            }
-            for (int i = 0; i < sum.Length; i++) sum[i] = sum[i].normalized;
-            norms = sum;
         }
     }
 
@@ -202,9 +164,7 @@ namespace UnityEngine
     public class Material : Object
     {
         private Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        private Dictionary<string, float> floats = new Dictionary<string, float>();
         private Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-        private HashSet<string> keywords = new HashSet<string>();
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
@@ -220,9 +180,7 @@ namespace UnityEngine
             shader = source.shader;
             renderQueue = source.renderQueue;
             colors = new Dictionary<string, Color>(source.colors);
-            floats = new Dictionary<string, float>(source.floats);
             textures = new Dictionary<string, Texture>(source.textures);
-            keywords = new HashSet<string>(source.keywords);
         }
 
         // URP's main colour and texture properties.
@@ -240,13 +198,9 @@ namespace UnityEngine
 
         public void SetColor(string property, Color value) { colors[property] = value; }
         public Color GetColor(string property) => colors.TryGetValue(property, out var c) ? c : Color.white;
-        public void SetFloat(string property, float value) { floats[property] = value; }
-        public float GetFloat(string property) => floats.TryGetValue(property, out var f) ? f : 0f;
+        public void SetFloat(string property, float value) { }
         public void SetTexture(string property, Texture value) { textures[property] = value; }
         public Texture GetTexture(string property) => textures.TryGetValue(property, out var t) ? t : null;
-        public void EnableKeyword(string keyword) { keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public abstract class Texture : Object
@@ -264,15 +218,12 @@ namespace UnityEngine
     {
         private static Texture2D white;
 
-        public TextureFormat format { get; private set; }
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            this.format = format;
             pixels = new Color[width * height];
         }
 
@@ -301,18 +252,9 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
         }
 
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-
         public void SetPixels(Color[] colors)
         {
             Array.Copy(colors, pixels, Mathf.Min(colors.Length, pixels.Length));
-        }
-
-        public Color32[] GetPixels32()
-        {
-            var result = new Color32[pixels.Length];
-            for (int i = 0; i < pixels.Length; i++) result[i] = pixels[i];
-            return result;
         }
 
         public void SetPixels32(Color32[] colors)
@@ -403,28 +345,21 @@ namespace UnityEngine
     {
         public static RenderTexture active { get; set; }
 
-        public int depth { get; private set; }
-
         public RenderTexture(int width, int height, int depth)
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
         }
 
         internal Color[] Pixels => pixels ??= new Color[width * height];
 
-        public bool Create() { return true; }
         public void Release() { pixels = null; }
     }
 
     public sealed class Camera : Behaviour
     {
-        private float fixedAspect;
-
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
@@ -434,14 +369,10 @@ namespace UnityEngine
         {
             get
             {
-                if (fixedAspect > 0f) return fixedAspect;
                 if (targetTexture != null) return (float)targetTexture.width / targetTexture.height;
                 return (float)Screen.width / Screen.height;
             }
-            set { fixedAspect = value; }
         }
-
-        public void ResetAspect() { fixedAspect = 0f; }
 
         // Nothing is drawn: a render leaves only the cleared background in its target.
         public void Render()
@@ -469,7 +400,6 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
         public float innerSpotAngle { get; set; } = 21.8f;
-        public LightShadows shadows { get; set; } = LightShadows.None;
     }
 
     public static class RenderSettings
@@ -482,12 +412,10 @@ namespace UnityEngine
         private Material fontMaterial;
 
         public Font() { }
-        public Font(string name) { this.name = name; }
 
         public Material material
         {
             get { return fontMaterial ??= new Material(Shader.Find("GUI/Text Shader")) { name = name }; }
-            set { fontMaterial = value; }
         }
     }
 
@@ -496,14 +424,11 @@ namespace UnityEngine
     {
         public string text { get; set; } = "";
         public Font font { get; set; }
-        public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
+        public int fontSize { get; }
         public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
+        public float lineSpacing { get; } = 1f;
         public TextAnchor anchor { get; set; } = TextAnchor.UpperLeft;
-        public TextAlignment alignment { get; set; } = TextAlignment.Left;
         public Color color { get; set; } = Color.white;
-        public bool richText { get; set; } = true;
 
         internal override void OnAttached()
         {
@@ -533,98 +458,39 @@ namespace UnityEngine
 
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent;
-
         public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
 
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
-            this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
         }
     }
 
     public sealed class AnimationCurve
     {
-        private Keyframe[] frames;
-
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-
-        public Keyframe[] keys
-        {
-            get { return (Keyframe[])frames.Clone(); }
-            set
-            {
-                frames = value == null ? new Keyframe[0] : (Keyframe[])value.Clone();
-                Array.Sort(frames, (a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        public int length => frames.Length;
-
-        // Hermite between keys by their tangents; held flat beyond the ends.
-        public float Evaluate(float time)
-        {
-            if (frames.Length == 0) return 0f;
-            if (time <= frames[0].time) return frames[0].value;
-            if (time >= frames[frames.Length - 1].time) return frames[frames.Length - 1].value;
-            int i = 1;
-            while (frames[i].time < time) i++;
-            Keyframe a = frames[i - 1], b = frames[i];
-            float dt = b.time - a.time;
-            if (dt <= 0f) return b.value;
-            float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
-            return (2 * t3 - 3 * t2 + 1) * a.value + (t3 - 2 * t2 + t) * dt * a.outTangent
-                 + (-2 * t3 + 3 * t2) * b.value + (t3 - t2) * dt * b.inTangent;
-        }
+        public AnimationCurve(params Keyframe[] keys) { }
     }
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+        public GradientColorKey(Color color, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public sealed class Gradient
     {
-        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
-
-        // Linear between keys (assumed in time order).
-        public Color Evaluate(float time)
-        {
-            Color c = colorKeys[0].color;
-            for (int i = 1; i < colorKeys.Length; i++)
-                if (time >= colorKeys[i - 1].time)
-                    c = Color.Lerp(colorKeys[i - 1].color, colorKeys[i].color,
-                        Mathf.InverseLerp(colorKeys[i - 1].time, colorKeys[i].time, time));
-            float alpha = alphaKeys[0].alpha;
-            for (int i = 1; i < alphaKeys.Length; i++)
-                if (time >= alphaKeys[i - 1].time)
-                    alpha = Mathf.Lerp(alphaKeys[i - 1].alpha, alphaKeys[i].alpha,
-                        Mathf.InverseLerp(alphaKeys[i - 1].time, alphaKeys[i].time, time));
-            c.a = alpha;
-            return c;
         }
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5 }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
-    public enum ParticleSystemCollisionType { Planes, World }
+    public enum ParticleSystemShapeType { Cone = 4 }
+    public enum ParticleSystemRenderMode { Stretch = 1 }
+    public enum ParticleSystemCollisionType { World = 1 }
 
     public sealed class ParticleSystemRenderer : Renderer
     {
@@ -638,21 +504,16 @@ namespace UnityEngine
     {
         public struct MinMaxCurve
         {
-            public float constantMin, constantMax;
-            public MinMaxCurve(float constant) { constantMin = constantMax = constant; }
-            public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; }
-            public float constant { get { return constantMax; } set { constantMin = constantMax = value; } }
+            public MinMaxCurve(float constant) { }
+            public MinMaxCurve(float min, float max) { }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct MinMaxGradient
         {
-            public Color colorMin, colorMax;
-            public Gradient gradient;
-            public MinMaxGradient(Color color) { colorMin = colorMax = color; gradient = null; }
-            public MinMaxGradient(Color min, Color max) { colorMin = min; colorMax = max; gradient = null; }
-            public MinMaxGradient(Gradient gradient) { colorMin = colorMax = Color.white; this.gradient = gradient; }
-            public Color color { get { return colorMax; } set { colorMin = colorMax = value; } }
+            public MinMaxGradient(Color color) { }
+            public MinMaxGradient(Color min, Color max) { }
+            public MinMaxGradient(Gradient gradient) { }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
@@ -660,14 +521,11 @@ namespace UnityEngine
         // All module settings in one object, copied for a cloned system (see OnAttached).
         private sealed class Settings
         {
-            public float duration = 5f;
             public bool loop = true, playOnAwake = true;
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, gravityModifier = 0f;
             public MinMaxGradient startColor = Color.white;
             public int maxParticles = 1000;
-            public bool emissionEnabled = true;
             public MinMaxCurve rateOverTime = 10f;
-            public bool shapeEnabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float angle = 25f, radius = 1f;
             public bool colorEnabled;
@@ -682,8 +540,6 @@ namespace UnityEngine
         private Settings settings;
         private Settings S => settings ??= new Settings();
 
-        public bool isPlaying { get; private set; }
-
         internal override void OnAttached()
         {
             base.OnAttached();
@@ -691,10 +547,9 @@ namespace UnityEngine
             if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>();
         }
 
-        public void Play(bool withChildren = true) { isPlaying = true; }
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { isPlaying = false; }
+        public void Play(bool withChildren = true) { }
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { }
         public void Emit(int count) { }
-        public void Clear(bool withChildren = true) { }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -707,7 +562,6 @@ namespace UnityEngine
         {
             private readonly ParticleSystem p;
             internal MainModule(ParticleSystem p) { this.p = p; }
-            public float duration { get { return p.S.duration; } set { p.S.duration = value; } }
             public bool loop { get { return p.S.loop; } set { p.S.loop = value; } }
             public bool playOnAwake { get { return p.S.playOnAwake; } set { p.S.playOnAwake = value; } }
             public MinMaxCurve startLifetime { get { return p.S.startLifetime; } set { p.S.startLifetime = value; } }
@@ -722,7 +576,6 @@ namespace UnityEngine
         {
             private readonly ParticleSystem p;
             internal EmissionModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get { return p.S.emissionEnabled; } set { p.S.emissionEnabled = value; } }
             public MinMaxCurve rateOverTime { get { return p.S.rateOverTime; } set { p.S.rateOverTime = value; } }
         }
 
@@ -730,7 +583,6 @@ namespace UnityEngine
         {
             private readonly ParticleSystem p;
             internal ShapeModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get { return p.S.shapeEnabled; } set { p.S.shapeEnabled = value; } }
             public ParticleSystemShapeType shapeType { get { return p.S.shapeType; } set { p.S.shapeType = value; } }
             public float angle { get { return p.S.angle; } set { p.S.angle = value; } }
             public float radius { get { return p.S.radius; } set { p.S.radius = value; } }
@@ -757,11 +609,10 @@ namespace UnityEngine
         }
     }
 
-    // Animation as parameters and the state last crossfaded to; no clips are played.
+    // Animation as parameters; no clips are played.
     public sealed class Animator : Behaviour
     {
         private Dictionary<string, float> floats;
-        internal string state;
 
         internal override void OnAttached()
         {
@@ -774,7 +625,6 @@ namespace UnityEngine
 
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
         {
-            state = stateName;
         }
     }
 }
