@@ -311,9 +311,9 @@ namespace TeddyGame
             var v = p.gameObject.AddComponent<QAPuzzleView>();
             Clue("Test instructions", StartSlot, 180, true);
             var st = new[] { West("STRETCH station", 6), East("X-RAY station", 6), Sw(null, "DROP station", new Vector3(-5, 0, 23.4f), 180), Sw(null, "Test console", new Vector3(0, 0, 10), 180) };
-            // The crusher is crossed west to east (or back), out of the way of every walk between the
-            // stations and the exit: walking is straight there, so nothing else must lead across it.
-            var crusher = Node(room, "Crusher", new Vector3(0, 0, 17), 90).gameObject.AddComponent<RoomHazard>();
+            // The crusher is crossed west to east (or back), east of every walk between the stations,
+            // the console and the exit: walking is straight there, so nothing else must lead across it.
+            var crusher = Node(room, "Crusher", new Vector3(7, 0, 16), 90).gameObject.AddComponent<RoomHazard>();
             crusher.size = new Vector3(.5f, 2.2f, .6f);
             p.hazards = new[] { crusher };
             var c = crusher.transform;

@@ -1,0 +1,31 @@
+// Jobs 35 and 36: the player's smoke runs, as separate processes, judged by their log and exit code.
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace TeddyGame.Tests
+{
+    public class SmokeRunTests
+    {
+        [Fact]
+        public void Job35_FactorySmokeRun_PassesAndExitsZero()
+        {
+            using var run = new PlayerProcess(PlayerProcess.FreePort(), "--smoke");
+            int? code = run.Exit(120);
+            Assert.True(code == 0 && run.Output.Contains("TEDDY_SMOKE_PASS"), $"exit {code}:\n" + run.Output);
+        }
+
+        [Fact]
+        public void Job36_RoomSmokeRun_ReportsTheFirstRoomAndExitsWithItsResult()
+        {
+            using var run = new PlayerProcess(PlayerProcess.FreePort(), "--smoke-rooms");
+            int? code = run.Exit(170);
+            var first = Regex.Match(run.Output, @"TEDDY_ROOM_SMOKE_(PASS|FAIL) (\w+)");
+            Assert.True(code != null && first.Success, $"exit {code}, no room result:\n" + run.Output);
+            Assert.Equal("Cutting", first.Groups[2].Value);
+            // The run stops at the first failing room with 1, or passes all nine with 0.
+            bool failed = run.Output.Contains("TEDDY_ROOM_SMOKE_FAIL");
+            Assert.Equal(failed ? 1 : 0, code);
+            Assert.Equal(!failed, run.Output.Contains("TEDDY_ROOMS_SMOKE_PASS " + Scenes.RoomNames.Length));
+        }
+    }
+}
