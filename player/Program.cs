@@ -107,16 +107,9 @@ namespace TeddyGame
         {
             EngineHost.Frame(Dt);
             double now = clock.Elapsed.TotalSeconds;
-            if (!Online()) { paced = now; return; }
+            if (!EngineHost.RealTime) { paced = now; return; }
             paced = Math.Max(paced + Dt, now - .25);
             if (paced > now) Thread.Sleep(TimeSpan.FromSeconds(paced - now));
-        }
-
-        static bool Online()
-        {
-            if (EngineHost.RealTime) return true;
-            var fusion = Object.FindFirstObjectByType<FusionSession>();
-            return fusion && fusion.runner;
         }
 
         // The local actor: its state, eye height and the look LocalPlayerInput steers.
@@ -154,7 +147,7 @@ namespace TeddyGame
             Vector3 at = readable ? readable.Center : body ? body.bounds.center : target.transform.position;
             Vector3 aim = Quaternion.LookRotation(at - (actor.position + Vector3.up * eye)).eulerAngles;
             Turn(input, aim.y, Mathf.DeltaAngle(0, aim.x));
-            Step();
+            Run(3);   // the look reaches the match on a fixed step
             Console.WriteLine("face " + name + ": yaw " + input.yaw.ToString("0.0") + " pitch " + input.pitch.ToString("0.0"));
         }
 

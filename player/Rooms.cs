@@ -160,7 +160,7 @@ namespace TeddyGame
             // Four pipe lanes across the ceiling, and the crossings that join neighbouring lanes.
             v.lanes = Many(4, i => Node(room, "Pipe lane " + (i + 1), new Vector3(0, 5, 7 + 4 * i)));
             v.straights = Many(4, i => Block(v.lanes[i], "Straight pipe", Vector3.zero, new Vector3(18.8f, .15f, .15f), M("Pipe", .5f, .5f, .55f)).gameObject);
-            v.crossings = Many(3, i => Block(room, "Crossing pipe", new Vector3(0, 4.7f, 9 + 4 * i), new Vector3(.15f, .15f, 4), M("Pipe", 0, 0, 0)).gameObject);
+            v.crossings = Many(3, i => Block(room, "Crossing pipe " + (i + 1) + "&" + (i + 2), new Vector3(0, 4.7f, 9 + 4 * i), new Vector3(.15f, .15f, 4), M("Pipe", 0, 0, 0)).gameObject);
             v.wheels = Many(4, i => Block(v.valves[i].transform, "Valve wheel", new Vector3(0, 1.35f, .2f), new Vector3(.3f, .3f, .05f), M("Pipe", 0, 0, 0)).transform);
             v.valveLamps = Many(4, i => Dot(v.valves[i].transform, "Valve lamp", new Vector3(0, 1.55f, .1f), v.lampOff));
             v.bursts = Many(4, i => Burst(v.valves[i].transform, "Blowback", new Vector3(0, 1.4f, .3f)));

@@ -39,6 +39,9 @@ namespace TeddyGame.Tests
             Frames(1);
         }
 
+        // Distance on the floor, height left out.
+        public static float Flat(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z));
+
         public static int RoomIndex(string name) => Array.IndexOf(Scenes.RoomNames, name) + 1;
 
         // One frame of 1/60 s; while online, paced to the wall clock as the player does.

@@ -8,8 +8,6 @@ namespace TeddyGame.Tests
     {
         static GameSettings Cfg => Game.Match.settings;
 
-        static float Flat(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z));
-
         [Fact]
         public void Job05_HumanMovesLooksSprintsAndJumps()
         {
@@ -17,7 +15,7 @@ namespace TeddyGame.Tests
             Game.Play("HUMAN (SOLO)");
             Vector3 start = Game.State.human.position;
             Game.Hold(KeyCode.W, 1);
-            Assert.InRange(Flat(start, Game.State.human.position), Cfg.humanWalk * .85f, Cfg.humanWalk * 1.1f);
+            Assert.InRange(Game.Flat(start, Game.State.human.position), Cfg.humanWalk * .85f, Cfg.humanWalk * 1.1f);
 
             // The mouse turns the look by its delta times the sensitivity.
             float yaw = Game.State.human.yaw;
@@ -29,7 +27,7 @@ namespace TeddyGame.Tests
             HostInput.Hold(KeyCode.LeftShift);
             Game.Hold(KeyCode.W, 1);
             HostInput.Release(KeyCode.LeftShift);
-            Assert.InRange(Flat(start, Game.State.human.position), Cfg.humanSprint * .85f, Cfg.humanSprint * 1.1f);
+            Assert.InRange(Game.Flat(start, Game.State.human.position), Cfg.humanSprint * .85f, Cfg.humanSprint * 1.1f);
             Assert.InRange(Game.State.human.stamina, .7f, .9f);   // 1 s of staminaSeconds' 5 spent
 
             float ground = Game.State.human.position.y;
@@ -134,7 +132,7 @@ namespace TeddyGame.Tests
             Assert.True(Game.State.human.dead, "respawned early");
             Game.Seconds(.4f);
             Assert.False(Game.State.human.dead);
-            Assert.True(Flat(Game.State.human.position, Game.Match.spawns.HumanSpawn) < .1f, "not back at the spawn");
+            Assert.True(Game.Flat(Game.State.human.position, Game.Match.spawns.HumanSpawn) < .1f, "not back at the spawn");
 
             Game.Click("Remove Human life");
             Assert.Equal(MatchState.TEDDY_WIN, Game.State.state);

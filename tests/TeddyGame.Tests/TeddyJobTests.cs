@@ -8,8 +8,6 @@ namespace TeddyGame.Tests
     {
         static GameSettings Cfg => Game.Match.settings;
 
-        static float Flat(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z));
-
         // The Teddy starts in the Processing Room, out of the AI Human's sight behind the shut doors.
         static void PlayTeddy()
         {
@@ -31,12 +29,12 @@ namespace TeddyGame.Tests
             Turn(270);
             Vector3 start = Game.State.teddy.position;
             Game.Hold(KeyCode.W, 1);
-            Assert.InRange(Flat(start, Game.State.teddy.position), Cfg.teddyWalk * .85f, Cfg.teddyWalk * 1.1f);
+            Assert.InRange(Game.Flat(start, Game.State.teddy.position), Cfg.teddyWalk * .85f, Cfg.teddyWalk * 1.1f);
             start = Game.State.teddy.position;
             HostInput.Hold(KeyCode.LeftShift);
             Game.Hold(KeyCode.W, 1);
             HostInput.Release(KeyCode.LeftShift);
-            Assert.InRange(Flat(start, Game.State.teddy.position), Cfg.teddySprint * .85f, Cfg.teddySprint * 1.1f);
+            Assert.InRange(Game.Flat(start, Game.State.teddy.position), Cfg.teddySprint * .85f, Cfg.teddySprint * 1.1f);
             float ground = Game.State.teddy.position.y;
             Game.Press(KeyCode.Space);
             Game.Seconds(.15f);
@@ -53,7 +51,7 @@ namespace TeddyGame.Tests
             Assert.True(Game.Shows("PLAYING DEAD"), Game.Screen);
             Vector3 start = Game.State.teddy.position;
             Game.Hold(KeyCode.W, .5f);
-            Assert.True(Flat(start, Game.State.teddy.position) < .01f, "moved while playing dead");
+            Assert.True(Game.Flat(start, Game.State.teddy.position) < .01f, "moved while playing dead");
             Game.Press(KeyCode.Q);
             Assert.False(Game.State.teddy.playingDead);
             Assert.True(Game.State.teddy.wakeAt > Game.State.time, "no delay before acting again");
@@ -61,7 +59,7 @@ namespace TeddyGame.Tests
             Game.Seconds(Cfg.playDeadExitDelay);
             Turn(270);
             Game.Hold(KeyCode.W, .5f);
-            Assert.True(Flat(start, Game.State.teddy.position) > 1, "can't move after standing up");
+            Assert.True(Game.Flat(start, Game.State.teddy.position) > 1, "can't move after standing up");
         }
 
         [Fact]
@@ -92,15 +90,15 @@ namespace TeddyGame.Tests
             Vector3 at = Game.State.teddy.position;
             TeddyVisual bear = null;
             foreach (var b in Game.Match.world.PropBears)
-                if (Flat(b.transform.position, at) > 1 && (!bear || Flat(b.transform.position, at) < Flat(bear.transform.position, at))) bear = b;
+                if (Game.Flat(b.transform.position, at) > 1 && (!bear || Game.Flat(b.transform.position, at) < Game.Flat(bear.transform.position, at))) bear = b;
             Vector3 bearAt = bear.transform.position;
             int bearPose = bear.pose;
             Game.Face(bearAt + Vector3.up * .2f);
             Assert.True(Game.Shows("R — SOUL SWAP INTO THIS BEAR"), Game.Screen);
             Game.Press(KeyCode.R);
-            Assert.True(Flat(Game.State.teddy.position, bearAt) < .05f, "the Teddy is not in the bear's place");
+            Assert.True(Game.Flat(Game.State.teddy.position, bearAt) < .05f, "the Teddy is not in the bear's place");
             Assert.True(Game.State.teddy.playingDead && Game.State.teddy.swapped && Game.State.teddy.pose == bearPose);
-            Assert.True(Flat(bear.transform.position, at) < .05f, "the bear was not left where the Teddy stood");
+            Assert.True(Game.Flat(bear.transform.position, at) < .05f, "the bear was not left where the Teddy stood");
             Assert.True(Game.Shows("SOUL SWAP  14.") || Game.Shows("SOUL SWAP  15.0s"), Game.Screen);
             Game.Face(at + Vector3.up * .2f);
             Game.Press(KeyCode.R);
