@@ -43,7 +43,7 @@ namespace TeddyGame
 
         float Swing(float angle, float target, float dt)
         {
-            float speed = Mathf.Abs(target) >= openAngle * 0.99f ? degreesPerSecond
+            float speed = Mathf.Abs(target) >= Mathf.Abs(openAngle) * 0.99f ? degreesPerSecond
                 : Mathf.Abs(target) > Mathf.Abs(angle) ? crackOpenSpeed : crackCloseSpeed;
             return Mathf.MoveTowards(angle, target, speed * dt);
         }
