@@ -12,7 +12,9 @@ namespace TeddyGame
     {
         public static readonly string[] RoomNames =
             { "Cutting", "Sewing", "Stuffing", "Packaging", "Shipping", "Admin", "Design", "Quality Assurance", "Frame Test" };
-        public static readonly string[] RoomPaths = Array.ConvertAll(RoomNames, n => "Assets/Scenes/" + n + ".unity");
+        public static readonly string[] RoomPaths = Array.ConvertAll(RoomNames, PathOf);
+
+        static string PathOf(string scene) => "Assets/Scenes/" + scene + ".unity";
 
         // Smoke runs: the Factory gets a GameplaySmoke, given these room paths (null: the Factory checks).
         public static bool Smoke;
@@ -30,8 +32,8 @@ namespace TeddyGame
             if (registered) return;
             registered = true;
             Assets();
-            EngineHost.AddScene("Assets/Scenes/Factory.unity", Factory);
-            foreach (var name in RoomNames) EngineHost.AddScene("Assets/Scenes/" + name + ".unity", () => Room(name));
+            EngineHost.AddScene(PathOf("Factory"), Factory);
+            foreach (var name in RoomNames) EngineHost.AddScene(PathOf(name), () => Room(name));
         }
 
         /// Builds the list if needed and loads a scene by build index, at once.

@@ -79,11 +79,11 @@ namespace Fusion
             => (D)typeof(NetworkedState).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic)
                 .MakeGenericMethod(t).CreateDelegate(typeof(D));
 
-        static byte[] ToBytes<T>(object value) where T : struct
-        {
-            var v = (T)value;
-            return MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(ref v, 1)).ToArray();
-        }
+        static byte[] ToBytes<T>(object value) where T : struct => Bytes((T)value);
+
+        // A value's raw bytes, as networked state and input travel.
+        internal static byte[] Bytes<T>(T value) where T : struct
+            => MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(ref value, 1)).ToArray();
 
         static object FromBytes<T>(byte[] data) where T : struct => MemoryMarshal.Read<T>(data);
     }

@@ -300,8 +300,7 @@ namespace Fusion
 
         public NetworkObject Spawn(NetworkObject prefab)
         {
-            var o = Instantiate(prefab, prefab.transform.position, prefab.transform.rotation);
-            Attach(o, nextObject++, prefab.name, true);
+            var o = Create(prefab, nextObject++, prefab.name, true);
             foreach (var b in o.behaviours) b.Spawned();
             Broadcast(Msg.Spawn, w => WriteSpawn(w, o));
             return o;
@@ -321,14 +320,15 @@ namespace Fusion
             var name = r.ReadString();
             var prefab = Resources.Load<NetworkObject>(name);
             if (!prefab) { Debug.LogError("NetworkRunner: no Resources prefab named " + name); return; }
-            var o = Instantiate(prefab, prefab.transform.position, prefab.transform.rotation);
-            Attach(o, id, name, false);
+            var o = Create(prefab, id, name, false);
             NetworkedState.Read(r, o);
             foreach (var b in o.behaviours) b.Spawned();
         }
 
-        void Attach(NetworkObject o, int id, string prefabName, bool authority)
+        // A copy of the prefab, registered under id with its behaviours bound to this runner.
+        NetworkObject Create(NetworkObject prefab, int id, string prefabName, bool authority)
         {
+            var o = Instantiate(prefab, prefab.transform.position, prefab.transform.rotation);
             o.id = id;
             o.prefabName = prefabName;
             o.behaviours = o.GetComponentsInChildren<NetworkBehaviour>(true);
@@ -338,6 +338,7 @@ namespace Fusion
                 b.HasStateAuthority = authority;
             }
             objects.Add(o);
+            return o;
         }
 
         public bool TryGetInputForPlayer<T>(PlayerRef player, out T input) where T : unmanaged, INetworkInput

@@ -45,8 +45,7 @@ namespace Fusion
     {
         internal byte[] data;
 
-        public void Set<T>(T input) where T : unmanaged, INetworkInput
-            => data = MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(ref input, 1)).ToArray();
+        public void Set<T>(T input) where T : unmanaged, INetworkInput => data = NetworkedState.Bytes(input);
     }
 
     public enum GameMode { Host, Client }

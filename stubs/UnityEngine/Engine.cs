@@ -20,8 +20,9 @@ namespace UnityEngine
         }
 
         static readonly List<SceneEntry> scenes = new List<SceneEntry>();
-        static double frameClock, fixedClock;
-        internal static double elapsed;
+        // Seconds of frames run so far; the fixed steps catch up with it.
+        internal static double frameClock;
+        static double fixedClock;
         internal static int pendingLoad = -1;
         internal static Scene activeScene = new Scene(-1);
         internal static readonly Scene keptScene = new Scene(-1);
@@ -71,7 +72,6 @@ namespace UnityEngine
         {
             Input.NewFrame();
             Time.frameCount++;
-            elapsed += deltaTime;
             frameClock += deltaTime;
             Time.unscaledDeltaTime = deltaTime;
             SetFrameTime(deltaTime);
@@ -118,7 +118,7 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
 
         // Real time, but never behind the frames run: the player may run faster than real time.
-        public static float realtimeSinceStartup => (float)Math.Max(clock.Elapsed.TotalSeconds, EngineHost.elapsed);
+        public static float realtimeSinceStartup => (float)Math.Max(clock.Elapsed.TotalSeconds, EngineHost.frameClock);
     }
 
     public static class Application

@@ -142,10 +142,13 @@ namespace UnityEngine
             click = HostInput.pendingClick;
             HostInput.pendingClick = null;
             clickHit = false;
-            clickLoose = click != null && !Shown(click, false);
-            if (clickLoose)
-                foreach (var e in last)
-                    if (e.kind == Kind.Button && e.enabled && Loose(e.text, click)) { click = e.text; clickLoose = false; break; }
+            clickLoose = false;
+            if (click != null && Shown(click, false) == null)
+            {
+                string shown = Shown(click, true);
+                if (shown != null) click = shown;
+                else clickLoose = true;
+            }
 
             fieldValues.Clear();
             foreach (var f in HostInput.pendingFields) fieldValues[f.Key] = f.Value;
@@ -167,11 +170,12 @@ namespace UnityEngine
             passes++;
         }
 
-        private static bool Shown(string text, bool loose)
+        // The text of the last pass's first enabled button that matches, or null.
+        private static string Shown(string text, bool loose)
         {
             foreach (var e in last)
-                if (e.kind == Kind.Button && e.enabled && (loose ? Loose(e.text, text) : e.text == text)) return true;
-            return false;
+                if (e.kind == Kind.Button && e.enabled && (loose ? Loose(e.text, text) : e.text == text)) return e.text;
+            return null;
         }
 
         private static bool Loose(string a, string b)

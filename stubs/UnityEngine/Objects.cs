@@ -114,13 +114,13 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             if (!includeInactive && !activeInHierarchy) return default;
-            return World.FirstInTree<T>(this, includeInactive);
+            return World.InTree<T>(this, includeInactive, null);
         }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
-            if (includeInactive || activeInHierarchy) World.AllInTree(this, includeInactive, found);
+            if (includeInactive || activeInHierarchy) World.InTree(this, includeInactive, found);
             return found.ToArray();
         }
 
@@ -138,7 +138,7 @@ namespace UnityEngine
         public static GameObject Find(string name)
         {
             foreach (var go in World.objects)
-                if (go && go.name == name && go.activeInHierarchy && !World.IsAsset(go)) return go;
+                if (go.name == name && World.Findable(go)) return go;
             return null;
         }
     }
@@ -282,7 +282,7 @@ namespace UnityEngine
             bool wasActive = owner.activeInHierarchy;
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
-            if (parentT != null) parentT.children.RemoveAt(World.IndexOf(parentT.children, this));
+            Detach();
             parentT = parent;
             if (parent != null) parent.children.Add(this);
             if (worldPositionStays)
@@ -292,6 +292,13 @@ namespace UnityEngine
                 localScl = parent == null ? scale : Divide(scale, parent.lossyScale);
             }
             if (owner.activeInHierarchy != wasActive) World.RefreshTree(owner);
+        }
+
+        // Out of its parent's children, by reference (a destroyed sibling equals null).
+        internal void Detach()
+        {
+            if (parentT != null) parentT.children.RemoveAt(World.IndexOf(parentT.children, this));
+            parentT = null;
         }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -570,31 +577,27 @@ namespace UnityEngine
             }
         }
 
-        internal static void FixedUpdatePass()
+        // One message to every live, started behaviour, in execution order.
+        static void Each(Func<Messages, Action> message)
         {
             Snapshot();
-            foreach (var mb in pass) if (mb.live && mb.started) Send(mb.messages.fixedUpdate);
+            foreach (var mb in pass) if (mb.live && mb.started) Send(message(mb.messages));
+        }
+
+        internal static void FixedUpdatePass()
+        {
+            Each(m => m.fixedUpdate);
             Resume(Wait.Fixed);
         }
 
         internal static void UpdatePass()
         {
-            Snapshot();
-            foreach (var mb in pass) if (mb.live && mb.started) Send(mb.messages.update);
+            Each(m => m.update);
             Resume(Wait.Frame);
         }
 
-        internal static void LateUpdatePass()
-        {
-            Snapshot();
-            foreach (var mb in pass) if (mb.live && mb.started) Send(mb.messages.lateUpdate);
-        }
-
-        internal static void GuiPass()
-        {
-            Snapshot();
-            foreach (var mb in pass) if (mb.live && mb.started) Send(mb.messages.onGUI);
-        }
+        internal static void LateUpdatePass() => Each(m => m.lateUpdate);
+        internal static void GuiPass() => Each(m => m.onGUI);
 
         // ---- Coroutines ----
 
@@ -684,9 +687,7 @@ namespace UnityEngine
                 foreach (var mb in parts)
                     if (mb.awake && !mb.destroyed) Send(mb.messages.onDestroy);
                 if (go.destroyed) return;
-                Transform t = go.transform;
-                if (t.parentT != null) t.parentT.children.RemoveAt(IndexOf(t.parentT.children, t));
-                t.parentT = null;
+                go.transform.Detach();
                 MarkDestroyed(go);
             }
             else if (obj is Component c)
@@ -851,48 +852,54 @@ namespace UnityEngine
 
         // ---- Finding ----
 
-        internal static T FindFirst<T>() where T : Object
+        // Live, active and in a scene (not part of a prefab asset): what the Find calls see.
+        internal static bool Findable(GameObject go) => !go.destroyed && go.activeInHierarchy && !IsAsset(go);
+
+        internal static T FindFirst<T>() where T : Object => Scan<T>(null);
+
+        internal static T[] FindAll<T>() where T : Object
+        {
+            var found = new List<T>();
+            Scan(found);
+            return found.ToArray();
+        }
+
+        // The T components on findable objects, in creation order: all of them into the list,
+        // or with no list the first one.
+        static T Scan<T>(List<T> into) where T : Object
         {
             Prune();
             for (int i = 0; i < objects.Count; i++)
             {
                 GameObject go = objects[i];
-                if (go.destroyed || !go.activeInHierarchy || IsAsset(go)) continue;
-                foreach (var c in go.components) if (c is T t) return t;
+                if (!Findable(go)) continue;
+                foreach (var c in go.components)
+                    if (c is T t)
+                    {
+                        if (into == null) return t;
+                        into.Add(t);
+                    }
             }
             return null;
         }
 
-        internal static T[] FindAll<T>() where T : Object
-        {
-            Prune();
-            var found = new List<T>();
-            for (int i = 0; i < objects.Count; i++)
-            {
-                GameObject go = objects[i];
-                if (go.destroyed || !go.activeInHierarchy || IsAsset(go)) continue;
-                foreach (var c in go.components) if (c is T t) found.Add(t);
-            }
-            return found.ToArray();
-        }
-
-        internal static T FirstInTree<T>(GameObject go, bool includeInactive)
+        // The T components in go's tree, depth first (inactive objects only when asked): all of
+        // them into the list, or with no list the first one.
+        internal static T InTree<T>(GameObject go, bool includeInactive, List<T> into)
         {
             if (!includeInactive && !go.active) return default;
-            foreach (var c in go.components) if (c is T t) return t;
+            foreach (var c in go.components)
+                if (c is T t)
+                {
+                    if (into == null) return t;
+                    into.Add(t);
+                }
             foreach (var child in go.transform.children)
             {
-                T found = FirstInTree<T>(child.owner, includeInactive);
+                T found = InTree(child.owner, includeInactive, into);
                 if (found != null) return found;
             }
             return default;
-        }
-
-        internal static void AllInTree<T>(GameObject go, bool includeInactive, List<T> into)
-        {
-            if (!includeInactive && !go.active) return;
-            foreach (var c in go.components) if (c is T t) into.Add(t);
-            foreach (var child in go.transform.children) AllInTree(child.owner, includeInactive, into);
         }
     }
 }

@@ -52,8 +52,8 @@ namespace UnityEngine
         {
             var s = new Shape { capsule = true, a = a, b = b, r = r, c = (a + b) * 0.5f };
             var e = new Vector3(r, r, r);
-            s.lo = Geo.Min(a, b) - e;
-            s.hi = Geo.Max(a, b) + e;
+            s.lo = Vector3.Min(a, b) - e;
+            s.hi = Vector3.Max(a, b) + e;
             return s;
         }
 
@@ -69,12 +69,6 @@ namespace UnityEngine
     // point moving along a segment to a convex shape is convex, so a ternary search finds it.
     internal static class Geo
     {
-        public static Vector3 Min(Vector3 p, Vector3 q) => new Vector3(Mathf.Min(p.x, q.x), Mathf.Min(p.y, q.y), Mathf.Min(p.z, q.z));
-        public static Vector3 Max(Vector3 p, Vector3 q) => new Vector3(Mathf.Max(p.x, q.x), Mathf.Max(p.y, q.y), Mathf.Max(p.z, q.z));
-
-        public static bool Overlaps(Vector3 lo1, Vector3 hi1, Vector3 lo2, Vector3 hi2) =>
-            lo1.x <= hi2.x && hi1.x >= lo2.x && lo1.y <= hi2.y && hi1.y >= lo2.y && lo1.z <= hi2.z && hi1.z >= lo2.z;
-
         public static Vector3 OnSegment(Vector3 a, Vector3 b, Vector3 p)
         {
             Vector3 ab = b - a;
@@ -419,7 +413,6 @@ namespace UnityEngine
 
         public CollisionFlags Move(Vector3 motion)
         {
-            Physics.Sync();
             collisionFlags = CollisionFlags.None;
             if (!enabled || !gameObject.activeInHierarchy) return collisionFlags;
             Transform t = transform;
@@ -431,16 +424,10 @@ namespace UnityEngine
             int steps = Mathf.Clamp(Mathf.CeilToInt(motion.magnitude / stepLength), 1, 500);
             Vector3 step = motion / steps;
 
-            // What could be touched anywhere along the way.
+            // What could be touched anywhere along the way: solid colliders of layers that collide with its own.
             var margin = new Vector3(body.r + 0.1f, body.r + 0.1f, body.r + 0.1f);
-            Vector3 lo = Geo.Min(body.lo, body.lo + motion) - margin, hi = Geo.Max(body.hi, body.hi + motion) + margin;
-            var near = new List<Shape>();
-            int layer = gameObject.layer;
-            foreach (Collider c in Physics.Live())
-            {
-                if (c == this || c.isTrigger || Physics.GetIgnoreLayerCollision(layer, c.gameObject.layer)) continue;
-                if (c.Cached(out Shape s) && Geo.Overlaps(lo, hi, s.lo, s.hi) && c.enabled && c.gameObject.activeInHierarchy) near.Add(s);
-            }
+            Vector3 lo = Vector3.Min(body.lo, body.lo + motion) - margin, hi = Vector3.Max(body.hi, body.hi + motion) + margin;
+            List<Collider> near = Physics.Seen(Physics.CollidesWith(gameObject.layer), QueryTriggerInteraction.Ignore, lo, hi);
 
             for (int i = 0; i < steps; i++)
             {
@@ -451,8 +438,8 @@ namespace UnityEngine
                     Shape me = body.Moved(pos - start);
                     float deepest = 1e-5f;
                     Vector3 push = Vector3.zero;
-                    foreach (Shape s in near)
-                        if (Geo.Penetration(me, s, out Vector3 dir, out float depth) && depth > deepest)
+                    foreach (Collider c in near)
+                        if (c != this && Geo.Penetration(me, c.cached, out Vector3 dir, out float depth) && depth > deepest)
                         {
                             deepest = depth;
                             push = dir;
@@ -490,21 +477,15 @@ namespace UnityEngine
             }
         }
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        // The game only ever turns a pair off, never back on.
+        public static void IgnoreLayerCollision(int layer1, int layer2)
         {
-            if (ignore)
-            {
-                ignored[layer1] |= 1 << layer2;
-                ignored[layer2] |= 1 << layer1;
-            }
-            else
-            {
-                ignored[layer1] &= ~(1 << layer2);
-                ignored[layer2] &= ~(1 << layer1);
-            }
+            ignored[layer1] |= 1 << layer2;
+            ignored[layer2] |= 1 << layer1;
         }
 
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (ignored[layer1] & (1 << layer2)) != 0;
+        // The mask of layers that collide with the given one.
+        internal static int CollidesWith(int layer) => ~ignored[layer];
 
         // Colliders not destroyed; the destroyed are dropped from the list.
         internal static List<Collider> Live()
@@ -516,7 +497,7 @@ namespace UnityEngine
         // The colliders a query sees whose world box meets lo-hi (a list reused by every query).
         static readonly List<Collider> seen = new List<Collider>();
 
-        static List<Collider> Seen(int layerMask, QueryTriggerInteraction q, Vector3 lo, Vector3 hi)
+        internal static List<Collider> Seen(int layerMask, QueryTriggerInteraction q, Vector3 lo, Vector3 hi)
         {
             Sync();
             seen.Clear();
@@ -560,7 +541,7 @@ namespace UnityEngine
             var grow = new Vector3(radius, radius, radius);
             Vector3 end = origin + d * maxDistance;
             bool any = false;
-            foreach (Collider c in Seen(layerMask, q, Geo.Min(origin, end) - grow, Geo.Max(origin, end) + grow))
+            foreach (Collider c in Seen(layerMask, q, Vector3.Min(origin, end) - grow, Vector3.Max(origin, end) + grow))
             {
                 if (!Geo.Cast(c.cached, origin, d, radius, maxDistance, out RaycastHit hit)) continue;
                 if (any && hit.distance >= hitInfo.distance) continue;

@@ -97,8 +97,8 @@ namespace UnityEngine
             {
                 Vector3 p = t.TransformPoint(new Vector3((i & 1) == 0 ? min.x : max.x,
                     (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z));
-                lo = new Vector3(Mathf.Min(lo.x, p.x), Mathf.Min(lo.y, p.y), Mathf.Min(lo.z, p.z));
-                hi = new Vector3(Mathf.Max(hi.x, p.x), Mathf.Max(hi.y, p.y), Mathf.Max(hi.z, p.z));
+                lo = Vector3.Min(lo, p);
+                hi = Vector3.Max(hi, p);
             }
             return new Bounds((lo + hi) * 0.5f, hi - lo);
         }
@@ -137,8 +137,8 @@ namespace UnityEngine
             Vector3 lo = verts[0], hi = verts[0];
             foreach (var v in verts)
             {
-                lo = new Vector3(Mathf.Min(lo.x, v.x), Mathf.Min(lo.y, v.y), Mathf.Min(lo.z, v.z));
-                hi = new Vector3(Mathf.Max(hi.x, v.x), Mathf.Max(hi.y, v.y), Mathf.Max(hi.z, v.z));
+                lo = Vector3.Min(lo, v);
+                hi = Vector3.Max(hi, v);
             }
             bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
         }
