@@ -186,6 +186,15 @@ namespace TeddyGame.Tests
             Game.Press(KeyCode.Escape);
             Game.Click("LEAVE MATCH");
             Assert.True(!Game.Session.connected && Game.Shows("[HUMAN (SOLO)]"), Game.Screen);
+            // Leaving shuts the menu and ESC on the main menu opens nothing: the next round takes input at once.
+            Assert.False(Game.LocalInput.menuOpen);
+            Game.Press(KeyCode.Escape);
+            Assert.False(Game.LocalInput.menuOpen);
+            Game.Play("HUMAN (SOLO)");
+            Assert.False(Game.Shows("KEEP LISTENING"), Game.Screen);
+            Vector3 start = Game.State.human.position;
+            Game.Hold(KeyCode.W, .5f);
+            Assert.True(Game.Flat(start, Game.State.human.position) > .5f, "the new round's controls are dead");
         }
 
         [Fact]

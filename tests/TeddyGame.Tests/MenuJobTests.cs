@@ -38,6 +38,11 @@ namespace TeddyGame.Tests
             Assert.True(Vector3.Distance(start, Game.State.human.position) > 1, "the AI Human never moved");
             foreach (var text in new[] { "TEDDY   /   2 LIVES", "HIDE. WAIT. POUNCE.", "POUNCE  READY", "SOUL SWAP  READY" })
                 Assert.True(Game.Shows(text), text + " missing from the Teddy's HUD:\n" + Game.Screen);
+            // Dead, with no cooldown running: the swap line shows no negative countdown.
+            Game.Press(KeyCode.F3);
+            Game.Click("Remove Teddy life");
+            Game.Seconds(1);
+            Assert.True(Game.State.teddy.dead && !Game.Shows("SOUL SWAP  -"), Game.Screen);
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace TeddyGame
         public void Leave()
         {
             network?.Disconnect();
-            connected = otherConnected = busy = offline = false; match.IsAuthority = true; match.ResetRound(false); status = "Disconnected.";
+            connected = otherConnected = busy = offline = input.menuOpen = false; match.IsAuthority = true; match.ResetRound(false); status = "Disconnected.";
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
         }
 

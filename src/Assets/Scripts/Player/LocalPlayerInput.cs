@@ -30,7 +30,7 @@ namespace TeddyGame
 
         void Update()
         {
-            if (Input.GetKeyDown(KeyCode.Escape))
+            if (session.connected && Input.GetKeyDown(KeyCode.Escape))
                 menuOpen = !menuOpen;
             // F3 toggles the debug panel.
             if (Input.GetKeyDown(KeyCode.F3))

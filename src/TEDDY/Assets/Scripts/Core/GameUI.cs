@@ -217,12 +217,12 @@ namespace TeddyGame
                 GUI.Label(new Rect(40, 100, 280, 25), pounceText, small);
 
                 bool ready = TeddySoulSwap.Ready(s);
-                int swapCeiling = ready ? 0
-                    : Mathf.CeilToInt((local.swapAt - s.time) * 10);
+                int swapCeiling = local.swapAt > s.time
+                    ? Mathf.CeilToInt((local.swapAt - s.time) * 10) : 0;
                 if (swapCeiling != swapKey)
                 {
                     swapKey = swapCeiling;
-                    swapText = ready ? "SOUL SWAP  READY" : "SOUL SWAP  " + (swapCeiling / 10f).ToString("0.0") + "s";
+                    swapText = swapCeiling > 0 ? "SOUL SWAP  " + (swapCeiling / 10f).ToString("0.0") + "s" : "SOUL SWAP  READY";
                 }
                 GUI.Label(new Rect(40, 122, 280, 25), swapText, small);
                 GUI.Label(new Rect(631, 347, 20, 26), "+", body);
