@@ -339,6 +339,7 @@ namespace TeddyGame
         static RoomPuzzle FrameTest()
         {
             var p = Puzzle<FrameTestPuzzle>();
+            Clue("Test notice", StartSlot, 180, true);
             Sw(null, "Test switch", new Vector3(-3, 0, 12), 90);
             return p;
         }

@@ -83,10 +83,12 @@ namespace TeddyGame
 
             music = new[]
             {
-                GameAudio.Synth("Generator start-up", 2.5f, 45, .5f), GameAudio.Synth("Generator whirr", 2, 50, .4f, true),
-                GameAudio.Synth("Intro music", 4, 110, .1f, true), GameAudio.Synth("Background music", 4, 82, .1f, true),
+                Silent("Generator start-up", 2.5f), Silent("Generator whirr", 2), Silent("Intro music", 4), Silent("Background music", 4),
             };
         }
+
+        // A blank placeholder for a recorded clip: silence of the clip's length.
+        static AudioClip Silent(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 22050), 1, 22050, false);
 
         static Texture2D Blank(string name, int w, int h)
         {
@@ -322,6 +324,7 @@ namespace TeddyGame
             (audio.human, audio.teddy) = (Source(a, "Human voice", Vector3.zero), Source(a, "Teddy voice", Vector3.zero));
             (audio.machine, audio.room) = (Source(a, "Generator", machineAt), Source(a, "Room tone", Vector3.zero));
             (audio.buzz, audio.distant) = (Source(a, "Ballast buzz", Vector3.up * 5), Source(a, "Distant rumble", new Vector3(0, 3, 30)));
+            audio.room.loop = audio.buzz.loop = audio.distant.loop = true;   // ambient loops, as the scene sets them
             (audio.generatorStart, audio.generatorLoop, audio.introMusic, audio.backgroundMusic) = (music[0], music[1], music[2], music[3]);
         }
 

@@ -20,7 +20,7 @@ namespace Fusion
     public sealed class NetworkRunner : MonoBehaviour
     {
         // Every message on the wire is [int32 length][byte kind][payload].
-        enum Msg : byte { Join, Welcome, Refused, Joined, Left, Spawn, State, Input, Ping, Pong }
+        enum Msg : byte { Join, Welcome, Refused, NotFound, Joined, Left, Spawn, State, Input, Ping, Pong }
 
         // One TCP link: the host keeps one per guest, a client one to its host.
         sealed class Peer
@@ -48,6 +48,7 @@ namespace Fusion
         readonly ConcurrentQueue<Action> inbox = new ConcurrentQueue<Action>();
         TaskCompletionSource<StartGameResult> start;
         TcpListener listener;
+        string session;
         volatile bool closed;
         bool running, counted;
         // Online play runs at real time, so both processes tick at the same rate; the player's own
@@ -67,10 +68,10 @@ namespace Fusion
             EngineHost.RealTime = counted = true;
             var host = Environment.GetEnvironmentVariable("TEDDY_RELAY_HOST");
             if (string.IsNullOrWhiteSpace(host)) host = "127.0.0.1";
-            var port = PortFor(args.SessionName);
-            var appId = args.CustomPhotonAppSettings?.AppIdFusion ?? "";
+            session = args.SessionName ?? "";
+            var port = PortFor(session);
             if (args.GameMode == GameMode.Host) Listen(host, port);
-            else Task.Run(() => Connect(host, port, appId));
+            else Task.Run(() => Connect(host, port));
             return start.Task;
         }
 
@@ -122,7 +123,7 @@ namespace Fusion
             });
         }
 
-        void Connect(string host, int port, string appId)
+        void Connect(string host, int port)
         {
             var tcp = new TcpClient();
             try { tcp.Connect(Address(host), port); }
@@ -137,7 +138,7 @@ namespace Fusion
             inbox.Enqueue(() =>
             {
                 peers.Add(peer);
-                Send(peer, Msg.Join, w => w.Write(appId));
+                Send(peer, Msg.Join, w => w.Write(session));
             });
             Read(peer);
         }
@@ -189,7 +190,7 @@ namespace Fusion
             var r = new BinaryReader(new MemoryStream(body));
             switch ((Msg)r.ReadByte())
             {
-                case Msg.Join: Request(peer); break;
+                case Msg.Join: Request(peer, r.ReadString()); break;
                 case Msg.Input:
                     if (!peer.accepted) break;
                     peer.inputs.Enqueue(r.ReadBytes(body.Length - 1));
@@ -209,6 +210,7 @@ namespace Fusion
                     Fire(c => c.OnConnectFailed(this, default, NetConnectFailedReason.ServerRefused));
                     Complete(ShutdownReason.ConnectionRefused);
                     break;
+                case Msg.NotFound: Complete(ShutdownReason.GameNotFound); break;
                 case Msg.Joined: Join(new PlayerRef(r.ReadInt32())); break;
                 case Msg.Left: Leave(new PlayerRef(r.ReadInt32())); break;
                 case Msg.Spawn: SpawnCopy(r); break;
@@ -220,14 +222,16 @@ namespace Fusion
             }
         }
 
-        // Host: a guest asks to join; the callbacks accept or refuse it.
-        void Request(Peer peer)
+        // Host: a guest asks to join; the callbacks accept or refuse it. A guest of another session
+        // (ports can collide, TEDDY_RELAY_PORT is one for all) finds no such game here.
+        void Request(Peer peer, string name)
         {
+            var found = name == session;
             var request = new NetworkRunnerCallbackArgs.ConnectRequest();
-            Fire(c => c.OnConnectRequest(this, request, null));
-            if (!request.accepted)
+            if (found) Fire(c => c.OnConnectRequest(this, request, null));
+            if (!found || !request.accepted)
             {
-                Send(peer, Msg.Refused);
+                Send(peer, found ? Msg.Refused : Msg.NotFound);
                 peers.Remove(peer);
                 peer.tcp.Close();
                 return;

@@ -1,5 +1,6 @@
 // Stand-in for Unity's NavMesh: the walkable surfaces are the solid colliders the build collected,
-// samples drop onto them, and every path is the straight line between its ends.
+// samples drop onto them, and a path is the straight line between its ends, except that it goes
+// round the boxes marked not walkable (area 1); walls are not looked at.
 using System.Collections.Generic;
 
 namespace UnityEngine.AI
@@ -62,9 +63,9 @@ namespace UnityEngine.AI
             status = NavMeshPathStatus.PathInvalid;
         }
 
-        internal void Set(Vector3 from, Vector3 to)
+        internal void Set(Vector3[] corners)
         {
-            points = new[] { from, to };
+            points = corners;
             status = NavMeshPathStatus.PathComplete;
         }
     }
@@ -176,10 +177,63 @@ namespace UnityEngine.AI
             return false;
         }
 
+        // Each leg through a box marked not walkable is replaced by the shortest way round its corners.
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
-            path.Set(sourcePosition, targetPosition);
+            var points = new List<Vector3> { sourcePosition, targetPosition };
+            foreach (NavMeshData data in added)
+                foreach (var (toLocal, half) in data.blocked)
+                    for (int i = points.Count - 2; i >= 0; i--)
+                        if (Crosses(toLocal, half, points[i], points[i + 1]))
+                            points.InsertRange(i + 1, Around(toLocal, half, points[i], points[i + 1]));
+            path.Set(points.ToArray());
             return true;
+        }
+
+        // Corners of the box grown by the agent's radius (and a little, so they lie outside it), taken
+        // one way round or the other; none if no such way clears the box (an end inside it).
+        static List<Vector3> Around(Matrix4x4 toLocal, Vector3 half, Vector3 from, Vector3 to)
+        {
+            float grow = GetSettingsByID(0).agentRadius + 0.05f, y = toLocal.MultiplyPoint3x4(from).y;
+            Matrix4x4 toWorld = toLocal.inverse;
+            var corners = new Vector3[4];
+            for (int k = 0; k < 4; k++)
+                corners[k] = toWorld.MultiplyPoint3x4(new Vector3((k == 0 || k == 3 ? 1f : -1f) * (half.x + grow), y, (k < 2 ? 1f : -1f) * (half.z + grow)));
+            var best = new List<Vector3>();
+            float bestLength = float.PositiveInfinity;
+            for (int first = 0; first < 4; first++)
+                foreach (int step in new[] { 1, 3 })
+                {
+                    if (Crosses(toLocal, half, from, corners[first])) continue;
+                    var way = new List<Vector3>();
+                    float length = 0f;
+                    for (int k = first; way.Count < 3; k = (k + step) % 4)
+                    {
+                        length += Vector3.Distance(way.Count > 0 ? way[way.Count - 1] : from, corners[k]);
+                        way.Add(corners[k]);
+                        float total = length + Vector3.Distance(corners[k], to);
+                        if (total < bestLength && !Crosses(toLocal, half, corners[k], to)) { best = new List<Vector3>(way); bestLength = total; }
+                    }
+                }
+            return best;
+        }
+
+        // Whether the segment passes through the box (in height, as far as Blocked looks), clipped axis by axis.
+        static bool Crosses(Matrix4x4 toLocal, Vector3 half, Vector3 from, Vector3 to)
+        {
+            Vector3 a = toLocal.MultiplyPoint3x4(from), d = toLocal.MultiplyPoint3x4(to) - a;
+            float enter = 0f, leave = 1f;
+            return Slab(a.x, d.x, half.x, ref enter, ref leave) && Slab(a.y, d.y, half.y + 0.5f, ref enter, ref leave)
+                && Slab(a.z, d.z, half.z, ref enter, ref leave);
+        }
+
+        static bool Slab(float start, float delta, float half, ref float enter, ref float leave)
+        {
+            if (Mathf.Abs(delta) < 1e-6f) return Mathf.Abs(start) < half;
+            float t0 = (-half - start) / delta, t1 = (half - start) / delta;
+            enter = Mathf.Max(enter, Mathf.Min(t0, t1));
+            leave = Mathf.Min(leave, Mathf.Max(t0, t1));
+            return enter < leave;
         }
     }
 }

@@ -7,8 +7,8 @@ namespace UnityEngine
 
     public static class AudioSettings
     {
-        // The audio clock: here the real-time clock.
-        public static double dspTime => Time.realtimeSinceStartup;
+        // The audio clock: here it plays as the frames run, so a clip lasts its length in game time.
+        public static double dspTime => EngineHost.frameClock;
     }
 
     public sealed class AudioClip : Object
@@ -55,12 +55,20 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
 
-        // Playing from Play until Stop; as in Unity, a source without a clip doesn't start.
-        public bool isPlaying { get; private set; }
+        // Playing from Play until Stop, or until a clip that doesn't loop has played its length;
+        // as in Unity, a source without a clip doesn't start.
+        public bool isPlaying => playing && (loop || AudioSettings.dspTime < endsAt);
 
-        public void Play() { isPlaying = clip != null; }
-        public void PlayScheduled(double when) { Play(); }
-        public void Stop() { isPlaying = false; }
+        private bool playing;
+        private double endsAt;
+
+        public void Play() { PlayScheduled(AudioSettings.dspTime); }
+        public void PlayScheduled(double when)
+        {
+            playing = clip != null;
+            if (playing) endsAt = when + (double)clip.samples / clip.frequency;
+        }
+        public void Stop() { playing = false; }
 
         // A one-shot sounds over whatever plays and leaves isPlaying alone.
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }

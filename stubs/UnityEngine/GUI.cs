@@ -1,5 +1,5 @@
 // Stand-in for Unity's immediate-mode GUI: nothing is drawn. Each pass records the labels,
-// buttons, text fields, toolbars and toggles drawn, in order, for the host (HostInput.Drawn),
+// buttons, text fields and toolbars drawn, in order, for the host (HostInput.Drawn),
 // and answers buttons and fields from what the host clicked and typed. Layout is not computed.
 using System;
 using System.Collections.Generic;

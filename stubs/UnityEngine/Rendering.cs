@@ -53,6 +53,7 @@ namespace UnityEngine
             get { return materials.Length > 0 ? materials[0] : null; }
             set
             {
+                if (materials.Length > 0 && materials[0] == value) return;   // nothing changes: nothing allocated
                 var next = materials.Length > 0 ? (Material[])materials.Clone() : new Material[1];
                 next[0] = value;
                 materials = next;

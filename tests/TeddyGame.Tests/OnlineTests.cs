@@ -76,7 +76,7 @@ namespace TeddyGame.Tests
         }
 
         [Fact]
-        public void ConnectRefusals_NoAppIdNoHostFullSessionAndRooms()
+        public void ConnectRefusals_NoAppIdNoHostWrongCodeFullSessionAndRooms()
         {
             // No App ID: refused before any connection.
             Game.Click("HOST GAME");
@@ -89,8 +89,16 @@ namespace TeddyGame.Tests
             Assert.True(Game.Until(() => !Game.Session.busy, 5));
             Assert.True(!Game.Session.connected && Game.Session.status == "Connection failed: GameNotFound", Game.Session.status);
 
-            // A third player is refused; when the guest leaves the host waits for a new one.
+            // Another session code on the host's port finds no game there; the host keeps waiting.
             Host();
+            using (var stranger = new PlayerProcess(port))
+            {
+                stranger.Send("field 0 OTHER02", "field 1 test-app-id", "click JOIN GAME");
+                Assert.True(stranger.WaitFor("Connection failed: GameNotFound", 10, Game.Step), "another session's guest got in:\n" + stranger.Output);
+            }
+            Assert.True(!Game.Session.otherConnected && Game.Session.status == "Waiting for Teddy to join…", Game.Session.status);
+
+            // A third player is refused; when the guest leaves the host waits for a new one.
             using (var first = Guest())
             using (var third = Guest())
             {

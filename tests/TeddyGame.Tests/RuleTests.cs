@@ -23,8 +23,7 @@ namespace TeddyGame.Tests
         [InlineData("Shipping")]
         [InlineData("Admin")]
         [InlineData("Design")]
-        [InlineData("Quality Assurance", Skip = "Q8 wants the AI to keep off the crusher pad except for the CRUSH test; the stand-in "
-            + "NavMesh gives straight paths, so after crossing the bot walks straight back over the pad to its next goal")]
+        [InlineData("Quality Assurance")]
         public void Room_RightAndWrongUsesAndTimers(string room)
         {
             Game.Load(Game.RoomIndex(room));

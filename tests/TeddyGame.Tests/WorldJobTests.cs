@@ -27,6 +27,9 @@ namespace TeddyGame.Tests
             Game.Press(KeyCode.F3);
             Game.Click("Activate generator");
             Assert.True(audio.machine.isPlaying && audio.machine.clip == audio.generatorStart && audio.buzz.isPlaying, "the generator is silent");
+            // The start-up plays its length and stops; the ambient loops play on.
+            Game.Seconds(3);
+            Assert.True(!audio.machine.isPlaying && audio.buzz.isPlaying && audio.room.isPlaying && audio.distant.isPlaying);
 
             // A room event plays its clip: the locked exit rattles.
             Game.Load(Game.RoomIndex("Frame Test"));
