@@ -103,7 +103,7 @@ namespace TeddyGame
         }
 
         // One frame of 1/60 s; while online, paced to the wall clock.
-        static void Step()
+        public static void Step()
         {
             EngineHost.Frame(Dt);
             double now = clock.Elapsed.TotalSeconds;
@@ -124,7 +124,7 @@ namespace TeddyGame
 
         // Moves the mouse so the look turns to (yaw, pitch): the input adds Mouse X * sensitivity
         // to its yaw and takes Mouse Y * sensitivity off its pitch.
-        static void Turn(LocalPlayerInput input, float yaw, float pitch)
+        public static void Turn(LocalPlayerInput input, float yaw, float pitch)
         {
             float k = MatchManager.Instance.settings.mouseSensitivity;
             HostInput.Mouse(Mathf.DeltaAngle(input.yaw, yaw) / k, (input.pitch - pitch) / k);
@@ -141,27 +141,42 @@ namespace TeddyGame
         {
             var target = Find(name);
             if (!target) return;
-            var actor = Local(out var input, out float eye);
             var readable = target.GetComponentInChildren<Readable>();
             var body = target.GetComponentInChildren<Collider>();
-            Vector3 at = readable ? readable.Center : body ? body.bounds.center : target.transform.position;
-            Vector3 aim = Quaternion.LookRotation(at - (actor.position + Vector3.up * eye)).eulerAngles;
-            Turn(input, aim.y, Mathf.DeltaAngle(0, aim.x));
-            Run(3);   // the look reaches the match on a fixed step
+            Face(readable ? readable.Center : body ? body.bounds.center : target.transform.position);
+            Local(out var input, out _);
             Console.WriteLine("face " + name + ": yaw " + input.yaw.ToString("0.0") + " pitch " + input.pitch.ToString("0.0"));
         }
 
-        // Holds W, steering along the NavMesh to where one would stand to use or read the object.
+        // Turns the local player's look to a point.
+        public static void Face(Vector3 at)
+        {
+            var actor = Local(out var input, out float eye);
+            Vector3 aim = GameplaySmoke.Aim(actor.position + Vector3.up * eye, at);
+            Turn(input, aim.y, aim.x);
+            Run(3);   // the look reaches the match on a fixed step
+        }
+
+        // Walks to where one would stand to use or read the object.
         static void Walk(string name)
         {
             var target = Find(name);
             if (!target) return;
-            var actor = Local(out var input, out _);
-            var world = MatchManager.Instance.world;
+            var actor = Local(out _, out _);
             var use = target.GetComponent<Interactable>();
             var read = target.GetComponent<Readable>();
-            HumanBot.EnsureNavMesh(world);
+            HumanBot.EnsureNavMesh(MatchManager.Instance.world);
             Vector3 goal = use ? HumanBot.StandPoint(use, actor.position) : read ? HumanBot.ReadPoint(read.transform) : target.transform.position;
+            bool arrived = WalkTo(goal);
+            actor = Local(out _, out _);
+            Console.WriteLine("walk " + name + ": " + (arrived ? "arrived" : "stopped") + " at " + actor.position.ToString("0.0"));
+        }
+
+        // Holds W, steering along the NavMesh to a point; whether it got there.
+        public static bool WalkTo(Vector3 goal)
+        {
+            var actor = Local(out var input, out _);
+            HumanBot.EnsureNavMesh(MatchManager.Instance.world);
             var path = new NavMeshPath();
             Vector3[] corners = NavMesh.SamplePosition(actor.position, out var from, 2, NavMesh.AllAreas)
                 && NavMesh.CalculatePath(from.position, goal, NavMesh.AllAreas, path) ? path.corners : new[] { goal };
@@ -195,8 +210,7 @@ namespace TeddyGame
             HostInput.Release(KeyCode.W);
             HostInput.Release(side);
             Step();
-            actor = Local(out _, out _);
-            Console.WriteLine("walk " + name + ": " + (corner >= corners.Length ? "arrived" : "stopped") + " at " + actor.position.ToString("0.0"));
+            return corner >= corners.Length;
         }
     }
 }

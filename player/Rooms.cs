@@ -87,10 +87,11 @@ namespace TeddyGame
         static Interactable West(string name, float z) => Sw(null, name, new Vector3(-9.4f, 0, z), 90);
         static Interactable East(string name, float z) => Sw(null, name, new Vector3(9.4f, 0, z), -90);
 
-        // A clue: its index is its slot in RoomPuzzle.readables; index -1 is a start board.
+        // A clue with its words written on it: its index is its slot in RoomPuzzle.readables; index -1 is a start board.
         static Readable Clue(string name, Vector3 at, float yaw, bool start = false, float h = 1.4f, float w = .6f)
         {
-            var r = Note(room, name, at, yaw, start ? -1 : clues.Count, h, w);
+            var r = Paper<Readable>(room, name, at, yaw, start ? -1 : clues.Count, new Vector2(w, w * 1.25f), h);
+            r.worldText = Text(r.transform, "Writing", new Vector3(0, h, .02f), "", .012f);
             if (!start) clues.Add(r);
             return r;
         }

@@ -26,20 +26,16 @@ namespace TeddyGame
         static AudioClip[] music;
         static readonly Dictionary<string, Material> mats = new Dictionary<string, Material>();
 
-        /// The build list and the assets. Cheap to call again: only the first call does anything.
-        public static void Register()
-        {
-            if (registered) return;
-            registered = true;
-            Assets();
-            EngineHost.AddScene(PathOf("Factory"), Factory);
-            foreach (var name in RoomNames) EngineHost.AddScene(PathOf(name), () => Room(name));
-        }
-
-        /// Builds the list if needed and loads a scene by build index, at once.
+        /// Builds the list and the assets if needed (only the first call does) and loads a scene by build index, at once.
         public static void Load(int index)
         {
-            Register();
+            if (!registered)
+            {
+                registered = true;
+                Assets();
+                EngineHost.AddScene(PathOf("Factory"), Factory);
+                foreach (var name in RoomNames) EngineHost.AddScene(PathOf(name), () => Room(name));
+            }
             EngineHost.Load(index);
         }
 
@@ -225,14 +221,6 @@ namespace TeddyGame
             r.hitArea.isTrigger = true;
             ((BoxCollider)r.hitArea).size = new Vector3(1, 1, .01f);
             if (board) Block(r.transform, "Board", new Vector3(0, h, -.04f), new Vector3(size.x + .1f, size.y + .1f, .06f), M("Board", .25f, .2f, .15f), true);
-            return r;
-        }
-
-        // A clue with its words written on it.
-        static Readable Note(Transform parent, string name, Vector3 at, float yaw, int index, float h = 1.4f, float w = .6f)
-        {
-            var r = Paper<Readable>(parent, name, at, yaw, index, new Vector2(w, w * 1.25f), h);
-            r.worldText = Text(r.transform, "Writing", new Vector3(0, h, .02f), "", .012f);
             return r;
         }
 

@@ -33,19 +33,18 @@ namespace UnityEngine
         // True while the player must run at real time (online play).
         public static bool RealTime { get; set; }
 
-        // Appends a scene to the build list (its build index is its place); adding a path again replaces its builder.
+        // Appends a scene to the build list (its build index is its place).
         public static void AddScene(string path, Action build)
         {
-            foreach (var entry in scenes) if (entry.path == path) { entry.build = build; return; }
             scenes.Add(new SceneEntry { path = path, build = build });
         }
 
         internal static int SceneCount => scenes.Count;
-        internal static int SceneIndex(string pathOrName)
+        internal static int SceneIndex(string scenePath)
         {
             for (int i = 0; i < scenes.Count; i++)
-                if (scenes[i].path == pathOrName || System.IO.Path.GetFileNameWithoutExtension(scenes[i].path) == pathOrName) return i;
-            throw new ArgumentException($"Scene '{pathOrName}' is not in the build list.");
+                if (scenes[i].path == scenePath) return i;
+            throw new ArgumentException($"Scene '{scenePath}' is not in the build list.");
         }
 
         internal static string ScenePath(int index) => index >= 0 && index < scenes.Count ? scenes[index].path : "";
@@ -81,8 +80,7 @@ namespace UnityEngine
             while (fixedClock + step <= frameClock + 1e-6)
             {
                 fixedClock += step;
-                Time.fixedTime = (float)fixedClock;
-                Time.time = Time.fixedTime;
+                Time.time = (float)fixedClock;
                 Time.deltaTime = step;
                 World.fixedSteps++;
                 World.FixedUpdatePass();
@@ -114,7 +112,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; } = 0.02f;
-        public static float fixedTime { get; internal set; }
         public static int frameCount { get; internal set; }
 
         // Real time, but never behind the frames run: the player may run faster than real time.
@@ -216,7 +213,7 @@ namespace UnityEngine.SceneManagement
         // Applied at the end of the frame, as Unity does.
         public static void LoadScene(int sceneBuildIndex) => EngineHost.pendingLoad = sceneBuildIndex;
 
-        // By path, or by the scene's name.
+        // By the scene's path.
         public static void LoadScene(string sceneName) => EngineHost.pendingLoad = EngineHost.SceneIndex(sceneName);
     }
 

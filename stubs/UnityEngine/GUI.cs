@@ -44,7 +44,6 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
         public TextAnchor alignment { get; set; }
-        public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
 
         public GUIStyle() { }
@@ -61,7 +60,6 @@ namespace UnityEngine
             wordWrap = other.wordWrap;
             richText = other.richText;
             alignment = other.alignment;
-            fixedWidth = other.fixedWidth;
             fixedHeight = other.fixedHeight;
         }
 
@@ -76,7 +74,7 @@ namespace UnityEngine
                 if (c == '\n') { lines++; run = 0; continue; }
                 longest = Mathf.Max(longest, ++run);
             }
-            return new Vector2(fixedWidth > 0 ? fixedWidth : longest * size * 0.5f,
+            return new Vector2(longest * size * 0.5f,
                 fixedHeight > 0 ? fixedHeight : lines * size * 1.2f);
         }
     }

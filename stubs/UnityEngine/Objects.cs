@@ -263,20 +263,6 @@ namespace UnityEngine
             return false;
         }
 
-        // A child by name, or by a path of names separated by '/'.
-        public Transform Find(string path)
-        {
-            Transform at = this;
-            foreach (string part in path.Split('/'))
-            {
-                Transform next = null;
-                foreach (var child in at.children) if (child.name == part) { next = child; break; }
-                if (next == null) return null;
-                at = next;
-            }
-            return at;
-        }
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             bool wasActive = owner.activeInHierarchy;
@@ -316,8 +302,7 @@ namespace UnityEngine
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self)
         {
             Quaternion turn = Quaternion.Euler(xAngle, yAngle, zAngle);
-            if (relativeTo == Space.Self) localRot = localRot * turn;
-            else rotation = turn * rotation;
+            localRot = localRot * turn;
         }
 
         public Vector3 TransformPoint(Vector3 p)

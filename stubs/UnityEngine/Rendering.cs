@@ -168,7 +168,6 @@ namespace UnityEngine
         private Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
 
         public Material(Shader shader)
         {
@@ -179,7 +178,6 @@ namespace UnityEngine
         {
             name = source.name;
             shader = source.shader;
-            renderQueue = source.renderQueue;
             colors = new Dictionary<string, Color>(source.colors);
             textures = new Dictionary<string, Texture>(source.textures);
         }
@@ -519,32 +517,9 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
-        // All module settings in one object, copied for a cloned system (see OnAttached).
-        private sealed class Settings
-        {
-            public bool loop = true, playOnAwake = true;
-            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, gravityModifier = 0f;
-            public MinMaxGradient startColor = Color.white;
-            public int maxParticles = 1000;
-            public MinMaxCurve rateOverTime = 10f;
-            public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public float angle = 25f, radius = 1f;
-            public bool colorEnabled;
-            public MinMaxGradient colorOverLifetime = Color.white;
-            public bool collisionEnabled;
-            public ParticleSystemCollisionType collisionType;
-            public MinMaxCurve dampen = 0f, bounce = 1f, lifetimeLoss = 0f;
-            public int collidesWith = -1;
-            public Settings Copy() => (Settings)MemberwiseClone();
-        }
-
-        private Settings settings;
-        private Settings S => settings ??= new Settings();
-
         internal override void OnAttached()
         {
             base.OnAttached();
-            if (settings != null) settings = settings.Copy();
             if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>();
         }
 
@@ -552,61 +527,51 @@ namespace UnityEngine
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { }
         public void Emit(int count) { }
 
-        public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule(this);
-        public ShapeModule shape => new ShapeModule(this);
-        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-        public CollisionModule collision => new CollisionModule(this);
+        public MainModule main => default;
+        public EmissionModule emission => default;
+        public ShapeModule shape => default;
+        public ColorOverLifetimeModule colorOverLifetime => default;
+        public CollisionModule collision => default;
 
-        // Modules are views onto their system, so setting one through a copy sets the system.
+        // Module settings are taken and dropped: nothing reads them.
         public struct MainModule
         {
-            private readonly ParticleSystem p;
-            internal MainModule(ParticleSystem p) { this.p = p; }
-            public bool loop { get { return p.S.loop; } set { p.S.loop = value; } }
-            public bool playOnAwake { get { return p.S.playOnAwake; } set { p.S.playOnAwake = value; } }
-            public MinMaxCurve startLifetime { get { return p.S.startLifetime; } set { p.S.startLifetime = value; } }
-            public MinMaxCurve startSpeed { get { return p.S.startSpeed; } set { p.S.startSpeed = value; } }
-            public MinMaxCurve startSize { get { return p.S.startSize; } set { p.S.startSize = value; } }
-            public MinMaxCurve gravityModifier { get { return p.S.gravityModifier; } set { p.S.gravityModifier = value; } }
-            public MinMaxGradient startColor { get { return p.S.startColor; } set { p.S.startColor = value; } }
-            public int maxParticles { get { return p.S.maxParticles; } set { p.S.maxParticles = value; } }
+            public bool loop { set { } }
+            public bool playOnAwake { set { } }
+            public MinMaxCurve startLifetime { set { } }
+            public MinMaxCurve startSpeed { set { } }
+            public MinMaxCurve startSize { set { } }
+            public MinMaxCurve gravityModifier { set { } }
+            public MinMaxGradient startColor { set { } }
+            public int maxParticles { set { } }
         }
 
         public struct EmissionModule
         {
-            private readonly ParticleSystem p;
-            internal EmissionModule(ParticleSystem p) { this.p = p; }
-            public MinMaxCurve rateOverTime { get { return p.S.rateOverTime; } set { p.S.rateOverTime = value; } }
+            public MinMaxCurve rateOverTime { set { } }
         }
 
         public struct ShapeModule
         {
-            private readonly ParticleSystem p;
-            internal ShapeModule(ParticleSystem p) { this.p = p; }
-            public ParticleSystemShapeType shapeType { get { return p.S.shapeType; } set { p.S.shapeType = value; } }
-            public float angle { get { return p.S.angle; } set { p.S.angle = value; } }
-            public float radius { get { return p.S.radius; } set { p.S.radius = value; } }
+            public ParticleSystemShapeType shapeType { set { } }
+            public float angle { set { } }
+            public float radius { set { } }
         }
 
         public struct ColorOverLifetimeModule
         {
-            private readonly ParticleSystem p;
-            internal ColorOverLifetimeModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get { return p.S.colorEnabled; } set { p.S.colorEnabled = value; } }
-            public MinMaxGradient color { get { return p.S.colorOverLifetime; } set { p.S.colorOverLifetime = value; } }
+            public bool enabled { set { } }
+            public MinMaxGradient color { set { } }
         }
 
         public struct CollisionModule
         {
-            private readonly ParticleSystem p;
-            internal CollisionModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get { return p.S.collisionEnabled; } set { p.S.collisionEnabled = value; } }
-            public ParticleSystemCollisionType type { get { return p.S.collisionType; } set { p.S.collisionType = value; } }
-            public MinMaxCurve dampen { get { return p.S.dampen; } set { p.S.dampen = value; } }
-            public MinMaxCurve bounce { get { return p.S.bounce; } set { p.S.bounce = value; } }
-            public MinMaxCurve lifetimeLoss { get { return p.S.lifetimeLoss; } set { p.S.lifetimeLoss = value; } }
-            public int collidesWith { get { return p.S.collidesWith; } set { p.S.collidesWith = value; } }
+            public bool enabled { set { } }
+            public ParticleSystemCollisionType type { set { } }
+            public MinMaxCurve dampen { set { } }
+            public MinMaxCurve bounce { set { } }
+            public MinMaxCurve lifetimeLoss { set { } }
+            public int collidesWith { set { } }
         }
     }
 

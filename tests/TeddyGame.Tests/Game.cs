@@ -8,7 +8,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using UnityEngine;
-using UnityEngine.AI;
 using Xunit;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
@@ -21,8 +20,6 @@ namespace TeddyGame.Tests
     public static class Game
     {
         public const float Dt = 1f / 60f;
-        static readonly Stopwatch clock = Stopwatch.StartNew();
-        static double paced;
 
         public static MatchManager Match => MatchManager.Instance;
         public static MatchSnapshot State => MatchManager.Instance.State;
@@ -44,15 +41,8 @@ namespace TeddyGame.Tests
 
         public static int RoomIndex(string name) => Array.IndexOf(Scenes.RoomNames, name) + 1;
 
-        // One frame of 1/60 s; while online, paced to the wall clock as the player does.
-        public static void Step()
-        {
-            EngineHost.Frame(Dt);
-            double now = clock.Elapsed.TotalSeconds;
-            if (!EngineHost.RealTime) { paced = now; return; }
-            paced = Math.Max(paced + Dt, now - .25);
-            if (paced > now) Thread.Sleep(TimeSpan.FromSeconds(paced - now));
-        }
+        // One frame of 1/60 s, as the player runs it.
+        public static void Step() => Program.Step();
 
         public static void Frames(int n)
         {
@@ -103,52 +93,12 @@ namespace TeddyGame.Tests
 
         public static ActorState Local => Session.localRole == Role.Human ? State.human : State.teddy;
 
-        // The mouse movement that turns the local player's look to a point, as `face` does in the player.
-        public static void Face(Vector3 at)
-        {
-            var input = LocalInput;
-            float eye = Session.localRole == Role.Human ? 1.6f : .65f;
-            Vector3 aim = Quaternion.LookRotation(at - (Local.position + Vector3.up * eye)).eulerAngles;
-            float k = Match.settings.mouseSensitivity;
-            HostInput.Mouse(Mathf.DeltaAngle(input.yaw, aim.y) / k, (input.pitch - Mathf.DeltaAngle(0, aim.x)) / k);
-            Frames(3);
-        }
+        // The look and the walk of the player's `face` and `walk`.
+        public static void Face(Vector3 at) => Program.Face(at);
 
         public static void Face(Interactable target) => Face(target.GetComponentInChildren<Collider>().bounds.center);
 
-        // Holds W along the NavMesh to a point, steering with the mouse, as `walk` does in the player.
-        public static bool WalkTo(Vector3 goal)
-        {
-            HumanBot.EnsureNavMesh(Match.world);
-            var path = new NavMeshPath();
-            Vector3[] corners = NavMesh.SamplePosition(Local.position, out var from, 2, NavMesh.AllAreas)
-                && NavMesh.CalculatePath(from.position, goal, NavMesh.AllAreas, path) ? path.corners : new[] { goal };
-            int corner = 0, stuck = 0;
-            Vector3 last = Local.position;
-            HostInput.Hold(KeyCode.W);
-            for (int frame = 0; frame < 1800 && corner < corners.Length; frame++)
-            {
-                Vector3 to = corners[corner] - Local.position;
-                to.y = 0;
-                if (to.magnitude < .3f) { corner++; continue; }
-                HostInput.Mouse(Mathf.DeltaAngle(LocalInput.yaw, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg) / Match.settings.mouseSensitivity,
-                    LocalInput.pitch / Match.settings.mouseSensitivity);
-                Step();
-                if (frame % 30 != 29) continue;
-                // The stand-in NavMesh's path is a straight line: when it runs into something, sidestep as a player would.
-                if (Vector3.Distance(last, Local.position) < .15f)
-                {
-                    var side = stuck++ / 3 % 2 == 0 ? KeyCode.D : KeyCode.A;
-                    HostInput.Hold(side);
-                    Frames(24);
-                    HostInput.Release(side);
-                }
-                last = Local.position;
-            }
-            HostInput.Release(KeyCode.W);
-            Frames(2);
-            return corner >= corners.Length;
-        }
+        public static bool WalkTo(Vector3 goal) => Program.WalkTo(goal);
 
         // Walks to where one stands to use the target, faces it and holds E.
         public static void Use(Interactable target, float seconds)

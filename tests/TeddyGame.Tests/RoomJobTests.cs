@@ -22,7 +22,7 @@ namespace TeddyGame.Tests
         }
 
         // As the Human: reads what the clue points at (E, then E to put it back), then makes the
-        // first use it asks for; that use raises a room event.
+        // first use it asks for; that use raises a room event, and not a wrong use's.
         static void FollowTheClue(RoomPuzzle puzzle)
         {
             var memory = new BotMemory();
@@ -54,7 +54,8 @@ namespace TeddyGame.Tests
                 Assert.Equal(BotAction.Use, goal.action);
                 int serial = Game.State.roomEventSerial;
                 Game.Use(goal.target, puzzle.Seconds(goal.target.index) + .15f);
-                Assert.True(Game.State.roomEventSerial > serial, "using " + goal.target.name + " did nothing");
+                Assert.True(Game.State.roomEventSerial > serial && !puzzle.DipsLamps(Game.State.roomEvent),
+                    "using " + goal.target.name + " did nothing, or went wrong: event " + Game.State.roomEvent);
                 return;
             }
         }

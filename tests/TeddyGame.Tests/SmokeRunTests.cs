@@ -22,6 +22,7 @@ namespace TeddyGame.Tests
             var first = Regex.Match(run.Output, @"TEDDY_ROOM_SMOKE_(PASS|FAIL) (\w+)");
             Assert.True(code != null && first.Success, $"exit {code}, no room result:\n" + run.Output);
             Assert.Equal("Cutting", first.Groups[2].Value);
+            Assert.Contains("PASS: room scene has a puzzle and an exit", run.Output);   // the room's scene did load
             // The run stops at the first failing room with 1, or passes all nine with 0.
             bool failed = run.Output.Contains("TEDDY_ROOM_SMOKE_FAIL");
             Assert.Equal(failed ? 1 : 0, code);

@@ -18,7 +18,7 @@ namespace TeddyGame.Tests
 
         static void Turn(float yaw)
         {
-            HostInput.Mouse(Mathf.DeltaAngle(Game.LocalInput.yaw, yaw) / Cfg.mouseSensitivity, Game.LocalInput.pitch / Cfg.mouseSensitivity);
+            Program.Turn(Game.LocalInput, yaw, 0);
             Game.Frames(3);
         }
 

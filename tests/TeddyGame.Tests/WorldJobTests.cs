@@ -83,11 +83,10 @@ namespace TeddyGame.Tests
             var world = Game.Match.world;
             var poses = TeddyPoseLibrary.Instance;
             Assert.All(world.PropBears, b => Assert.True(b.pose > 0 && b.baked.sharedMesh == poses.poses[b.pose].baked));
-            var belt = Object.FindFirstObjectByType<ConveyorBelt>().transform;
             var flywheel = Object.FindFirstObjectByType<MachineMotion>().motions[0].part;
             // As the Teddy, the AI's worker is seen walking.
             Game.Play("TEDDY VS AI");
-            var rider = belt.Find("Belt teddy");
+            var rider = GameObject.Find("Belt teddy").transform;
             Vector3 riding = rider.localPosition;
             Quaternion turned = flywheel.localRotation;
             var teddy = Game.Match.teddy.visual;
