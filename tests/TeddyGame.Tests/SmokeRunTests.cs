@@ -1,5 +1,8 @@
 // Jobs 35 and 36: the player's smoke runs, as separate processes, judged by their log and exit code.
+using System;
+using System.IO;
 using System.Text.RegularExpressions;
+using UnityEngine;
 using Xunit;
 
 namespace TeddyGame.Tests
@@ -12,6 +15,19 @@ namespace TeddyGame.Tests
             using var run = new PlayerProcess(PlayerProcess.FreePort(), "--smoke");
             int? code = run.Exit(120);
             Assert.True(code == 0 && run.Output.Contains("TEDDY_SMOKE_PASS"), $"exit {code}:\n" + run.Output);
+
+            // Rooms left empty, as a scene saves an unset array, still mean the Factory checks.
+            Game.Load(0);
+            var log = new StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                new GameObject("Gameplay smoke").AddComponent<GameplaySmoke>().rooms = new string[0];
+                Game.Until(() => EngineHost.QuitCode != null, 30);
+            }
+            finally { Console.SetOut(stdout); }
+            Assert.True(EngineHost.QuitCode == 0 && log.ToString().Contains("TEDDY_SMOKE_PASS"), $"exit {EngineHost.QuitCode}:\n" + log);
         }
 
         [Fact]

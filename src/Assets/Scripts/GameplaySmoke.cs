@@ -14,7 +14,7 @@ namespace TeddyGame
     /// </summary>
     public sealed class GameplaySmoke : MonoBehaviour
     {
-        /// <summary>Room scene paths to check one after another; left null, the Factory checks run instead.</summary>
+        /// <summary>Room scene paths to check one after another; left null or empty, the Factory checks run instead.</summary>
         public string[] rooms;
 
         static int passed;
@@ -42,7 +42,7 @@ namespace TeddyGame
             // Prop bears register with the pose library in their own Awake, and NavMesh
             // agents register on disable/enable: wait out one of each.
             yield return new WaitForFixedUpdate();
-            if (rooms != null)
+            if (rooms != null && rooms.Length > 0)
             {
                 yield return RunRooms();
                 yield break;

@@ -230,7 +230,7 @@ namespace TeddyGame
                 }
                 session.input.ResetLook();
             }
-            catch (Exception ex) { session.status = "Connection error: " + ex.Message; session.busy = false; Disconnect(); Debug.LogException(ex); }
+            catch (Exception ex) { session.Leave(); session.status = "Connection error: " + ex.Message; Debug.LogException(ex); }
         }
 
         public void StartRound()

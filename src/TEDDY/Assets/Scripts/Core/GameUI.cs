@@ -48,6 +48,8 @@ namespace TeddyGame
         private static readonly GUIContent promptContent = new GUIContent();
         private int respawnKey = -1;
         private string respawnText;
+        private int livesKey = -1;
+        private string livesText;
         private int offlineKey = -1;
         private string offlineText;
         private int pounceKey = -1, swapKey = -1;
@@ -254,7 +256,8 @@ namespace TeddyGame
                 {
                     int shown = Mathf.Max(0, Mathf.CeilToInt(remaining));
                     if (shown != respawnKey) { respawnKey = shown; respawnText = "Respawning in " + shown; }
-                    Center("1 LIFE REMAINING", respawnText);
+                    if (lives != livesKey) { livesKey = lives; livesText = lives == 1 ? "1 LIFE REMAINING" : lives + " LIVES REMAINING"; }
+                    Center(livesText, respawnText);
                 }
             }
             if (input.reading) ReadView(input.reading);
