@@ -1,4 +1,4 @@
-// Jobs 35 and 36: the player's smoke runs, as separate processes, judged by their log and exit code.
+// Jobs 35 and 36: the player's smoke runs, as separate processes (and one GameplaySmoke in this one), judged by their log and exit code.
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
