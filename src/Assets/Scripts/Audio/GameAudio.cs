@@ -276,18 +276,17 @@ namespace TeddyGame
         public void RoomEvent(MatchSnapshot s)
         {
             roomEventsPlayed++;
-            if (s.roomEvent == 6)
+            if (s.roomEvent == RoomPuzzle.Crushed)
             {
                 lastRoomClip = null;
                 return;
             }
-            if (s.roomEvent == 5 || s.roomEvent == 7)
+            if (s.roomEvent == 5 || s.roomEvent == RoomPuzzle.Rattle)
             {
                 RoomPuzzle p = match.world.puzzle;
-                AudioClip settled, fixed_;
-                settled = s.roomEvent == 7 ? locked :
-                    (p && clickClips != null && clickClips.TryGetValue(p.ClickSound, out fixed_)
-                        ? fixed_ : click);
+                AudioClip settled = s.roomEvent == RoomPuzzle.Rattle ? locked :
+                    (p && clickClips != null && clickClips.TryGetValue(p.ClickSound, out AudioClip named)
+                        ? named : click);
                 lastRoomClip = settled ? settled.name : null;
                 if (clicks)
                 {

@@ -135,7 +135,7 @@ namespace TeddyGame
                 case InteractKind.RoomExit:
                     Latched = true;
                     if (state.roomSolved) state.exitOpen = true;
-                    else RoomPuzzle.Event(state, 7);
+                    else RoomPuzzle.Event(state, RoomPuzzle.Rattle);
                     break;
             }
         }

@@ -143,7 +143,7 @@ namespace TeddyGame
                 Fail(s);
                 return;
             }
-            if (Current(s) != Stations - 1 || s.human.dead)
+            if (Current(s) != Crush || s.human.dead)
                 return;
             // Stepping off the pad on the other side from where the Human
             // stepped on passes CRUSH; stepping back off the same side doesn't.
@@ -178,7 +178,7 @@ namespace TeddyGame
 
         public override string Notice(int roomEvent) => roomEvent switch
         {
-            6 => "THE CRUSHER CAUGHT SOMETHING",
+            Crushed => "THE CRUSHER CAUGHT SOMETHING",
             1 => "TEST CYCLE FAILED",
             _ => null,
         };
@@ -357,7 +357,7 @@ namespace TeddyGame
             int before = m.State.teddyLives, hit = m.State.hitSerial;
             SetPhase(m, pad, 3.49f);
             m.Tick(GameplaySmoke.Idle(m.State.human), GameplaySmoke.Idle(m.State.teddy), 0.02f);
-            GameplaySmoke.Check(m.State.teddyLives == before - 1 && m.State.hitSerial == hit && m.State.roomEvent == 6 && Notice(6) == "THE CRUSHER CAUGHT SOMETHING",
+            GameplaySmoke.Check(m.State.teddyLives == before - 1 && m.State.hitSerial == hit && m.State.roomEvent == Crushed && Notice(Crushed) == "THE CRUSHER CAUGHT SOMETHING",
                 "Q7 a Teddy on the pad at phase 3.5 loses a life, but it isn't a Focus hit (no hitSerial), only a neutral crusher notice");
 
             // Q15 the gap is a shortcut: crossings on another leg neither pass nor fail.

@@ -35,7 +35,7 @@ namespace TeddyGame
             if (m.TeddyEnabled && !m.State.teddy.dead && Overlaps(m.State.teddy.position, m.teddy.controller.radius))
             {
                 m.Damage(Role.Teddy, false);
-                RoomPuzzle.Event(m.State, 6);
+                RoomPuzzle.Event(m.State, RoomPuzzle.Crushed);
             }
         }
     }

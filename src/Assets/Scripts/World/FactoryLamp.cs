@@ -20,7 +20,7 @@ namespace TeddyGame
 		[System.NonSerialized]
 		public float seed;
 		[System.NonSerialized]
-		public FactoryLamp.Fault fault;
+		public Fault fault;
 		private ParticleSystem sparks;
 		private void Awake()
 		{
@@ -29,11 +29,11 @@ namespace TeddyGame
 		}
 		public void SetLevel(float level)
 		{
-			if (this.fault == FactoryLamp.Fault.Dead)
+			if (this.fault == Fault.Dead)
 			{
 				level = 0f;
 			}
-			else if (this.fault == FactoryLamp.Fault.Flickering && level > 0f)
+			else if (this.fault == Fault.Flickering && level > 0f)
 			{
 				level *= this.Failing(Time.time);
 			}

@@ -59,15 +59,15 @@ namespace TeddyGame
 		}
 		public static void Fail(FactoryLamp[] lamps)
 		{
-			System.Array.Sort<FactoryLamp>(lamps, delegate(FactoryLamp a, FactoryLamp b)
+			System.Array.Sort(lamps, delegate(FactoryLamp a, FactoryLamp b)
 			{
-				Vector3 position = a.transform.position;
-				Vector3 position2 = b.transform.position;
-				if (position.x == position2.x)
+				Vector3 pa = a.transform.position;
+				Vector3 pb = b.transform.position;
+				if (pa.x == pb.x)
 				{
-					return position.z.CompareTo(position2.z);
+					return pa.z.CompareTo(pb.z);
 				}
-				return position.x.CompareTo(position2.x);
+				return pa.x.CompareTo(pb.x);
 			});
 			int[] order = new int[lamps.Length];
 			for (int i = 0; i < order.Length; i++)

@@ -8,8 +8,8 @@ namespace TeddyGame
 		public const int BearLayer = 9;
 		public const int HumanLayer = 10;
 		public const int MotorLayer = 11;
-		public const int SolidMask = 256;
-		public const int FocusMask = 768;
+		public const int SolidMask = 1 << SolidLayer;
+		public const int FocusMask = SolidMask | 1 << BearLayer;
 		[Tooltip("Moving these roots moves the whole objective, including its sign and status light.")]
 		public Transform generatorRoot;
 		[Tooltip("Moving these roots moves the whole objective, including its sign and status light.")]
@@ -91,56 +91,53 @@ namespace TeddyGame
 		}
 		private void CollectBears()
 		{
-			this.propBears = System.Array.FindAll<TeddyVisual>(base.GetComponentsInChildren<TeddyVisual>(true), (TeddyVisual b) => 
-            {
-                return !b.isPlayer;
-            });
-			System.Array.Sort<TeddyVisual>(this.propBears, delegate(TeddyVisual a, TeddyVisual b)
+			this.propBears = System.Array.FindAll(base.GetComponentsInChildren<TeddyVisual>(true), b => !b.isPlayer);
+			System.Array.Sort(this.propBears, delegate(TeddyVisual a, TeddyVisual b)
 			{
-				Vector3 position = a.transform.position;
-				Vector3 position2 = b.transform.position;
-				int num = Mathf.RoundToInt(position.x * 1000f).CompareTo(Mathf.RoundToInt(position2.x * 1000f));
-				if (num != 0)
+				Vector3 pa = a.transform.position;
+				Vector3 pb = b.transform.position;
+				int order = Mathf.RoundToInt(pa.x * 1000f).CompareTo(Mathf.RoundToInt(pb.x * 1000f));
+				if (order != 0)
 				{
-					return num;
+					return order;
 				}
-				num = Mathf.RoundToInt(position.z * 1000f).CompareTo(Mathf.RoundToInt(position2.z * 1000f));
-				if (num != 0)
+				order = Mathf.RoundToInt(pa.z * 1000f).CompareTo(Mathf.RoundToInt(pb.z * 1000f));
+				if (order != 0)
 				{
-					return num;
+					return order;
 				}
-				return Mathf.RoundToInt(position.y * 1000f).CompareTo(Mathf.RoundToInt(position2.y * 1000f));
+				return Mathf.RoundToInt(pa.y * 1000f).CompareTo(Mathf.RoundToInt(pb.y * 1000f));
 			});
-			this.home = new UnityEngine.Pose[this.propBears.Length];
+			this.home = new Pose[this.propBears.Length];
 			this.homePose = new int[this.propBears.Length];
 			for (int i = 0; i < this.propBears.Length; i++)
 			{
-				Transform transform = this.propBears[i].transform;
-				this.home[i] = new UnityEngine.Pose(transform.position, transform.rotation);
+				Transform bear = this.propBears[i].transform;
+				this.home[i] = new Pose(bear.position, bear.rotation);
 				this.homePose[i] = this.propBears[i].pose;
 			}
 		}
 		public void SyncBears(MatchSnapshot s)
 		{
-			TeddyVisual[] array = PropBears;
+			TeddyVisual[] bears = PropBears;
 			if (syncedRound != s.round)
 			{
 				syncedRound = s.round;
 				syncedSwap = 0;
-				for (int i = 0; i < array.Length; i++)
+				for (int i = 0; i < bears.Length; i++)
 				{
-					array[i].transform.SetPositionAndRotation(home[i].position, home[i].rotation);
-					array[i].ApplyPose(homePose[i]);
+					bears[i].transform.SetPositionAndRotation(home[i].position, home[i].rotation);
+					bears[i].ApplyPose(homePose[i]);
 				}
 			}
 			if (syncedSwap != s.swapSerial)
 			{
 				syncedSwap = s.swapSerial;
-				if (s.swapBear >= 0 && s.swapBear < array.Length)
+				if (s.swapBear >= 0 && s.swapBear < bears.Length)
 				{
-					TeddyVisual teddyVisual = array[s.swapBear];
-					teddyVisual.transform.SetPositionAndRotation(s.swapBearPosition, Quaternion.Euler(0f, s.swapBearYaw, 0f));
-					teddyVisual.ApplyPose(s.swapBearPose);
+					TeddyVisual bear = bears[s.swapBear];
+					bear.transform.SetPositionAndRotation(s.swapBearPosition, Quaternion.Euler(0f, s.swapBearYaw, 0f));
+					bear.ApplyPose(s.swapBearPose);
 					Physics.SyncTransforms();
 				}
 			}

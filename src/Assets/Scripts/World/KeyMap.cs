@@ -91,14 +91,14 @@ namespace TeddyGame
 				return;
 			}
 			Vector3 position = crates[keyCrate].transform.parent.position;
-			Vector2 vector = new Vector2(this.drawn.x + Mathf.InverseLerp(this.roomMin.x, this.roomMax.x, position.x) * this.drawn.width, this.drawn.y + Mathf.InverseLerp(this.roomMin.y, this.roomMax.y, position.z) * this.drawn.height);
-			bool flag = vector.x > 0.5f;
-			this.mark.sharedMaterial = ((!flag) ? this.pointLeft : this.pointRight);
-			float f = (!flag) ? KeyMap.CrossLeft : KeyMap.CrossRight;
-			float f2 = (vector.x - 0.5f) * this.size.x - (f - 0.5f) * KeyMap.MarkSize.x;
-			float f3 = (vector.y - 0.5f) * this.size.y;
-			this.mark.transform.localPosition = new Vector3(-f2, f3, 0.004f);
-			this.MarkUV = new Rect(0.5f + f2 / this.size.x - KeyMap.MarkSize.x / this.size.x / 2f, 0.5f + f3 / this.size.y - KeyMap.MarkSize.y / this.size.y / 2f, KeyMap.MarkSize.x / this.size.x, KeyMap.MarkSize.y / this.size.y);
+			Vector2 uv = new Vector2(this.drawn.x + Mathf.InverseLerp(this.roomMin.x, this.roomMax.x, position.x) * this.drawn.width, this.drawn.y + Mathf.InverseLerp(this.roomMin.y, this.roomMax.y, position.z) * this.drawn.height);
+			bool right = uv.x > 0.5f;
+			this.mark.sharedMaterial = right ? this.pointRight : this.pointLeft;
+			float cross = right ? CrossRight : CrossLeft;
+			float x = (uv.x - 0.5f) * this.size.x - (cross - 0.5f) * MarkSize.x;
+			float y = (uv.y - 0.5f) * this.size.y;
+			this.mark.transform.localPosition = new Vector3(-x, y, 0.004f);
+			this.MarkUV = new Rect(0.5f + x / this.size.x - MarkSize.x / this.size.x / 2f, 0.5f + y / this.size.y - MarkSize.y / this.size.y / 2f, MarkSize.x / this.size.x, MarkSize.y / this.size.y);
 		}
 	}
 }

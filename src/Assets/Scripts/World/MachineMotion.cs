@@ -14,7 +14,7 @@ namespace TeddyGame
 		public struct Motion
 		{
 			public Transform part;
-			public MachineMotion.Mode mode;
+			public Mode mode;
 			[Tooltip("Local axis: what Spin and Swing turn about, and what Slide moves along.")]
 			public Vector3 axis;
 			[Tooltip("Spin: degrees per second. Swing: degrees either side. Slide: metres either side.")]
@@ -22,7 +22,7 @@ namespace TeddyGame
 			[Tooltip("Swing and Slide: seconds per full cycle (Spin ignores it).")]
 			public float period;
 		}
-		public MachineMotion.Motion[] motions;
+		public Motion[] motions;
 		private Vector3[] homePosition;
 		private Quaternion[] homeRotation;
 		private float phase;
@@ -46,21 +46,21 @@ namespace TeddyGame
 			float time = Time.time + this.phase;
 			for (int i = 0; i < this.motions.Length; i++)
 			{
-				MachineMotion.Motion motion = this.motions[i];
+				Motion motion = this.motions[i];
 				if (!motion.part)
 				{
 					continue;
 				}
-				float wave = (motion.period > 0f) ? Mathf.Sin(time * 2f * 3.1415927f / motion.period) : 0f;
+				float wave = (motion.period > 0f) ? Mathf.Sin(time * 2f * Mathf.PI / motion.period) : 0f;
 				switch (motion.mode)
 				{
-				case MachineMotion.Mode.Spin:
+				case Mode.Spin:
 					motion.part.localRotation = this.homeRotation[i] * Quaternion.AngleAxis(Mathf.Repeat(time * motion.amount, 360f), motion.axis);
 					break;
-				case MachineMotion.Mode.Swing:
+				case Mode.Swing:
 					motion.part.localRotation = this.homeRotation[i] * Quaternion.AngleAxis(wave * motion.amount, motion.axis);
 					break;
-				case MachineMotion.Mode.Slide:
+				case Mode.Slide:
 					motion.part.localPosition = this.homePosition[i] + motion.axis.normalized * (wave * motion.amount);
 					break;
 				}

@@ -30,7 +30,7 @@ namespace TeddyGame
 		{
 			get
 			{
-				return new Vector2((float)this.Paper.width, (float)this.Paper.height);
+				return new Vector2(this.Paper.width, this.Paper.height);
 			}
 		}
 		public Vector3 Center
