@@ -238,7 +238,7 @@ namespace TeddyGame
 
             m.StartMatch(); Advance(m, 1.6f);
             Check(!m.State.generator && !m.State.doorsOpen && !m.State.hasKey && m.State.searchedCrates == 0, "new round resets objectives");
-            m.DebugCommand(1);
+            m.DebugCommand(RoomDebugCommand.KillHuman);
             Check(m.State.human.dead && m.State.humanLives == cfg.lives - 1, "Human loses a life");
             Advance(m, cfg.respawnSeconds + .1f);
             Check(!m.State.human.dead && Vector3.Distance(m.State.human.position, m.spawns.HumanSpawn) < .5f, "Human respawns at spawn");

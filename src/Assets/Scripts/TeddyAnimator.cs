@@ -88,7 +88,7 @@ namespace TeddyGame
             }
             speed = snap ? 0f : Mathf.Lerp(speed, step.magnitude / Mathf.Max(dt, 0.0001f), 1f - Mathf.Exp(-12f * dt));
 
-            var stand = library[0];
+            var stand = library[TeddyPoseLibrary.Stand];
             float moving = Mathf.Clamp01(speed / 1.5f);
             float run = Mathf.Clamp01((speed - settings.teddyWalk) / Mathf.Max(0.1f, settings.teddySprint - settings.teddyWalk));
             idleTime += dt;
@@ -98,7 +98,7 @@ namespace TeddyGame
 
             var gait = Clip(clips.walk, phase + clips.walk.phase, true, stand);
             gait.Blend(Clip(clips.run, phase + clips.run.phase, true, stand), run);
-            for (int joint = 1; joint <= 2; joint++)
+            for (int joint = TeddyPoseLibrary.ArmL; joint <= TeddyPoseLibrary.ArmR; joint++)
                 gait.joints[joint] = Quaternion.Slerp(stand.joints[joint], gait.joints[joint], Mathf.Lerp(1f, runArmSwing, run));
             pose.Blend(gait, moving);
 
@@ -259,7 +259,7 @@ namespace TeddyGame
 
             public static Frame Of(BearPose p)
             {
-                var f = new Frame { offset = p.offset, tilt = p.tilt, joints = new Quaternion[5] };
+                var f = new Frame { offset = p.offset, tilt = p.tilt, joints = new Quaternion[TeddyPoseLibrary.JointCount] };
                 p.joints.CopyTo(f.joints, 0);
                 return f;
             }
@@ -284,7 +284,7 @@ namespace TeddyGame
 
         private static Frame Clip(TeddyClip clip, float time, bool loop, BearPose stand)
         {
-            var f = new Frame { joints = new Quaternion[5] };
+            var f = new Frame { joints = new Quaternion[TeddyPoseLibrary.JointCount] };
             clip.Sample(time, loop, out f.tilt, out float lift, f.joints);
             f.offset = stand.offset + Vector3.up * lift;
             return f;

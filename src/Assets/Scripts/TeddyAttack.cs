@@ -51,7 +51,7 @@ namespace TeddyGame
 
             var toHuman = s.human.position - s.teddy.position;
             if (!s.human.dead && toHuman.magnitude < 0.85f && Vector3.Dot(direction, toHuman.normalized) > -0.2f
-                && !Physics.Linecast(s.teddy.position + Vector3.up * 0.5f, s.human.position + Vector3.up * 0.7f, 1 << 8))
+                && !Physics.Linecast(s.teddy.position + Vector3.up * 0.5f, s.human.position + Vector3.up * 0.7f, FactoryWorld.SolidMask))
             {
                 pending = false;
                 match.Damage(Role.Human, true);

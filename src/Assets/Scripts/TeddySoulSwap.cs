@@ -30,7 +30,7 @@ namespace TeddyGame
                 if (distance > settings.swapRange || distance < 0.5f) continue;
                 float angle = Vector3.Angle(aim, toBear);
                 if (angle >= bestAngle) continue;
-                if (Physics.Linecast(eye, at, 1 << 8, QueryTriggerInteraction.Ignore)) continue;
+                if (Physics.Linecast(eye, at, FactoryWorld.SolidMask, QueryTriggerInteraction.Ignore)) continue;
                 best = i;
                 bestAngle = angle;
             }
@@ -49,7 +49,7 @@ namespace TeddyGame
             s.swapBear = i;
             s.swapBearPosition = teddy.position;
             s.swapBearYaw = teddy.yaw;
-            s.swapBearPose = teddy.playingDead ? teddy.pose : 1;   // the husk flops into place in the view
+            s.swapBearPose = teddy.playingDead ? teddy.pose : TeddyPoseLibrary.Sit;   // the husk flops into place in the view
             s.swapSerial++;
             teddy.position = bear.transform.position;
             teddy.yaw = bear.transform.eulerAngles.y;

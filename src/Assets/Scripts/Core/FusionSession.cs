@@ -197,7 +197,7 @@ namespace TeddyGame
         public FusionMatchState matchState;
         public bool IsHost => runner && runner.IsServer;
 
-        public void Initialize(SessionManager value) => session = value;
+        public void Initialize(SessionManager session) => this.session = session;
 
         public async void Connect(bool host, string code, string appId)
         {
@@ -208,8 +208,7 @@ namespace TeddyGame
                 runner = go.AddComponent<NetworkRunner>();
                 runner.ProvideInput = true;
                 runner.AddCallbacks(this);
-                var cfg = PhotonAppSettings.Global.AppSettings;
-                var settings = cfg.GetCopy(); settings.AppIdFusion = appId; settings.FixedRegion = "us";
+                var settings = PhotonAppSettings.Global.AppSettings.GetCopy(); settings.AppIdFusion = appId; settings.FixedRegion = "us";
                 var args = new StartGameArgs
                 {
                     GameMode = host ? Fusion.GameMode.Host : Fusion.GameMode.Client, SessionName = code, PlayerCount = 2,

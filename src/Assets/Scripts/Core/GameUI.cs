@@ -209,22 +209,22 @@ namespace TeddyGame
             }
             else
             {
-                int pounceCeiling = local.attackAt > s.time
+                int pounceTenths = local.attackAt > s.time
                     ? Mathf.CeilToInt((local.attackAt - s.time) * 10) : 0;
-                if (pounceCeiling != pounceKey)
+                if (pounceTenths != pounceKey)
                 {
-                    pounceKey = pounceCeiling;
-                    pounceText = pounceCeiling > 0 ? "POUNCE  " + (pounceCeiling / 10f).ToString("0.0") + "s" : "POUNCE  READY";
+                    pounceKey = pounceTenths;
+                    pounceText = pounceTenths > 0 ? "POUNCE  " + (pounceTenths / 10f).ToString("0.0") + "s" : "POUNCE  READY";
                 }
                 GUI.Label(new Rect(40, 100, 280, 25), pounceText, small);
 
                 bool ready = TeddySoulSwap.Ready(s);
-                int swapCeiling = local.swapAt > s.time
+                int swapTenths = local.swapAt > s.time
                     ? Mathf.CeilToInt((local.swapAt - s.time) * 10) : 0;
-                if (swapCeiling != swapKey)
+                if (swapTenths != swapKey)
                 {
-                    swapKey = swapCeiling;
-                    swapText = swapCeiling > 0 ? "SOUL SWAP  " + (swapCeiling / 10f).ToString("0.0") + "s" : "SOUL SWAP  READY";
+                    swapKey = swapTenths;
+                    swapText = swapTenths > 0 ? "SOUL SWAP  " + (swapTenths / 10f).ToString("0.0") + "s" : "SOUL SWAP  READY";
                 }
                 GUI.Label(new Rect(40, 122, 280, 25), swapText, small);
                 GUI.Label(new Rect(631, 347, 20, 26), "+", body);
@@ -236,10 +236,10 @@ namespace TeddyGame
             GUI.Label(new Rect(25, 672, 1210, 30), human
                 ? "WASD  MOVE     SHIFT  SPRINT     SPACE  JUMP     F  FLASHLIGHT     RMB  FOCUS     E  INTERACT     ESC  MENU"
                 : "WASD  MOVE     SHIFT  RUN     SPACE  JUMP     Q  PLAY DEAD     LMB  POUNCE     R  SOUL SWAP     ESC  MENU", small);
-            int offlineCeiling = (match.TeddyEnabled ? 1 : 0) + (session.watchBot ? 2 : 0);
-            if (offlineCeiling != offlineKey)
+            int offlineFlags = (match.TeddyEnabled ? 1 : 0) + (session.watchBot ? 2 : 0);
+            if (offlineFlags != offlineKey)
             {
-                offlineKey = offlineCeiling;
+                offlineKey = offlineFlags;
                 offlineText = (match.TeddyEnabled ? "OFFLINE  /  TAB SWITCH ROLE" : "OFFLINE  /  TEDDY DISABLED")
                     + "  /  B " + (session.watchBot ? "TAKE OVER HUMAN" : "AI HUMAN");
             }
@@ -390,10 +390,10 @@ namespace TeddyGame
 
         private static Rect Page(Vector2 size, float maxWidth, float maxHeight, float top)
         {
-            float angle = Screen.height / 720f / (Screen.width / 1280f);
+            float aspect = Screen.height / 720f / (Screen.width / 1280f);
             float height = maxHeight;
-            float width = Mathf.Min(maxWidth, height * size.x / size.y * angle);
-            height = Mathf.Min(height, width * size.y / size.x / angle);
+            float width = Mathf.Min(maxWidth, height * size.x / size.y * aspect);
+            height = Mathf.Min(height, width * size.y / size.x / aspect);
             return new Rect(640 - width / 2f, top, width, height);
         }
 

@@ -50,7 +50,7 @@ namespace TeddyGame
         public void Connect(bool host)
         {
             if (busy) return;
-            if (!GameUI.OnlineAllowed()) { status = "Rooms are offline-only for now."; return; }
+            if (!GameUI.OnlineAllowed()) { status = GameUI.OfflineOnly; return; }
             if (network == null) { status = "Fusion 2 SDK is not installed. Offline validation is available."; return; }
             if (string.IsNullOrWhiteSpace(appId)) { status = "Enter your Fusion App ID first."; return; }
             offline = false; busy = true; localRole = host ? Role.Human : Role.Teddy;

@@ -32,7 +32,7 @@ namespace TeddyGame
             var origin = state.human.position + Vector3.up * 1.6f;
             var direction = Quaternion.Euler(state.human.pitch, state.human.yaw, 0f) * Vector3.forward;
             Physics.SyncTransforms();
-            if (Physics.Raycast(origin, direction, out var hit, settings.focusRange, 768, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(origin, direction, out var hit, settings.focusRange, FactoryWorld.FocusMask, QueryTriggerInteraction.Ignore))
             {
                 var visual = hit.collider.GetComponentInParent<TeddyVisual>();
                 if (visual && visual.isPlayer && !state.teddy.dead)
@@ -62,7 +62,7 @@ namespace TeddyGame
             var origin = state.human.position + Vector3.up * 1.6f;
             var direction = Quaternion.Euler(state.human.pitch, state.human.yaw, 0f) * Vector3.forward;
             return Physics.Raycast(origin, direction, out var hit, match.settings.interactionRange,
-                256, QueryTriggerInteraction.Ignore)
+                FactoryWorld.SolidMask, QueryTriggerInteraction.Ignore)
                 ? hit.collider.GetComponentInParent<Interactable>() : null;
         }
 

@@ -73,9 +73,9 @@ namespace TeddyGame
             // Inspecting a piece of paper: it's held in front of the Human alone.
             if (reading)
             {
-                var inspecting = !lockCursor || state.dead || session.localRole != Role.Human ||
+                var putDown = !lockCursor || state.dead || session.localRole != Role.Human ||
                                  Input.GetKeyDown(KeyCode.E);
-                if (inspecting)
+                if (putDown)
                     reading = null;
             }
             else if (lockCursor && session.localRole == Role.Human && Input.GetKeyDown(KeyCode.E))

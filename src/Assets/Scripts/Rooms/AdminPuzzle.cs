@@ -6,7 +6,7 @@ using UnityEngine.Rendering.Universal;
 
 namespace TeddyGame
 {
-    // Open puzzle 2: a 4-digit door code written on four YELLOW notes, one per zone. Each note
+    // The Admin office: a 4-digit door code written on four YELLOW notes, one per zone. Each note
     // names one digit, which position (first..last) it is for, and who wrote it; the last zone has
     // only three spots. The keypad takes the digits; a wrong code buzzes and clears. Only the code
     // notes carry the red signature, and no code note touches a CRT monitor.
@@ -14,7 +14,7 @@ namespace TeddyGame
     {
         public const int Clear = 10, Back = 11;
         // Room events: a wrong code, the solve, and the plain key click.
-        public const int EvFail = 1, EvSolved = 2, EvError = 5;
+        public const int EvFail = 1, EvSolved = 2, EvClick = 5;
 
         public static readonly int[] ZoneSize = { 4, 4, 4, 3 };
         static readonly string[] Positions = { "FIRST", "SECOND", "THIRD", "LAST" };
@@ -105,7 +105,7 @@ namespace TeddyGame
         public override IEnumerator FrameChecks(MatchManager m)
         {
             bool all = true;
-            var view = UnityEngine.Object.FindFirstObjectByType<PlayerView>();
+            var view = FindFirstObjectByType<PlayerView>();
             var done = new bool[readables.Length];
             for (int seed = m.State.roomSeed, tries = 0; tries < 200; seed++, tries++)
             {
@@ -128,7 +128,7 @@ namespace TeddyGame
                         + Vector3.up * (1.6f - note.Center.y);
                     if (Physics.Linecast(note.Center
                             + new Vector3(note.transform.forward.x, 0f, note.transform.forward.z).normalized * 0.2f,
-                            spot, out RaycastHit wall, 256, QueryTriggerInteraction.Ignore))
+                            spot, out RaycastHit wall, FactoryWorld.SolidMask, QueryTriggerInteraction.Ignore))
                         spot = wall.point - new Vector3(note.transform.forward.x, 0f, note.transform.forward.z)
                             .normalized * 0.3f;
                     var look = Quaternion.LookRotation(note.Center - spot);
@@ -160,7 +160,7 @@ namespace TeddyGame
                     System.IO.File.WriteAllBytes($"Logs/RoomGlare/Admin_note_{n}_5m.png", shot.EncodeToPNG());
                     // The hit area's screen rectangle, shrunk by a pixel; a 20-pixel ring around it
                     // is the backdrop.
-                    float west = 1, north = 1, east = 0f, south = 0f;
+                    float left = 1, bottom = 1, right = 0f, top = 0f;
                     foreach (var corner in new[]
                     {
                         new Vector3(-0.5f, -0.5f), new Vector3(0.5f, -0.5f), new Vector3(-0.5f, 0.5f),
@@ -168,13 +168,13 @@ namespace TeddyGame
                     })
                     {
                         var p = camera.WorldToViewportPoint(area.TransformPoint(corner));
-                        west = Mathf.Min(west, p.x);
-                        east = Mathf.Max(east, p.x);
-                        north = Mathf.Min(north, p.y);
-                        south = Mathf.Max(south, p.y);
+                        left = Mathf.Min(left, p.x);
+                        right = Mathf.Max(right, p.x);
+                        bottom = Mathf.Min(bottom, p.y);
+                        top = Mathf.Max(top, p.y);
                     }
-                    int x0 = (int)(west * 256) + 1, x1 = (int)(east * 256) - 1;
-                    int y0 = (int)(north * 256) + 1, y1 = (int)(south * 256) - 1;
+                    int x0 = (int)(left * 256) + 1, x1 = (int)(right * 256) - 1;
+                    int y0 = (int)(bottom * 256) + 1, y1 = (int)(top * 256) - 1;
                     float hue = 0f, sat = 0f, val = 0f, rHue = 0f, rVal = 0f;
                     int inside = 0, ring = 0;
                     for (int y = Mathf.Max(0, y0 - 20); y <= Mathf.Min(255, y1 + 20); y++)
@@ -198,21 +198,21 @@ namespace TeddyGame
                         }
                     camera.targetTexture = null;
                     target.Release();
-                    UnityEngine.Object.Destroy(cameraObject);
-                    UnityEngine.Object.Destroy(lamp.gameObject);
-                    UnityEngine.Object.Destroy(shot);
+                    Destroy(cameraObject);
+                    Destroy(lamp.gameObject);
+                    Destroy(shot);
                     hue = hue / Mathf.Max(1, inside) * 360f;
                     sat /= Mathf.Max(1, inside);
                     val /= Mathf.Max(1, inside);
                     rHue = rHue / Mathf.Max(1, ring) * 360f;
                     rVal /= Mathf.Max(1, ring);
                     // Saturated yellow, set apart from its backdrop by hue or by value.
-                    bool life = inside > 4 && sat >= 0.5f && hue >= 40f && hue <= 60f
+                    bool visible = inside > 4 && sat >= 0.5f && hue >= 40f && hue <= 60f
                         && (Mathf.Abs(Mathf.DeltaAngle(hue, rHue)) >= 15f || Mathf.Abs(val - rVal) >= 0.25f);
                     Debug.Log($"A11 note {n + 1} from {Vector3.Distance(spot, note.Center):0.0} m: hue {hue:0}"
                         + $" sat {sat:0.00} value {val:0.00}, ring hue {rHue:0} value {rVal:0.00}"
-                        + $" ({inside} px) -> {(life ? "ok" : "FAIL")}");
-                    all &= life;
+                        + $" ({inside} px) -> {(visible ? "ok" : "FAIL")}");
+                    all &= visible;
                 }
             }
             for (int n = 8; n < readables.Length; n++) all &= done[n];
@@ -252,7 +252,7 @@ namespace TeddyGame
             {
                 s.roomStep = 0;
                 s.roomBits = 0;
-                Event(s, EvError);
+                Event(s, EvClick);
                 return;
             }
             if (index == Back)
@@ -262,14 +262,14 @@ namespace TeddyGame
                     s.roomStep--;
                     s.roomBits &= ~(15 << (4 * s.roomStep));
                 }
-                Event(s, EvError);
+                Event(s, EvClick);
                 return;
             }
             s.roomBits |= index << (4 * s.roomStep);
             s.roomStep++;
             if (s.roomStep < 4)
             {
-                Event(s, EvError);
+                Event(s, EvClick);
                 return;
             }
             int[] code = For(s.roomSeed).digits;
@@ -386,7 +386,7 @@ namespace TeddyGame
             GameplaySmoke.Check(tiles, "A1 exactly four code notes, one per zone, giving positions 0-3 once each (50 seeds)");
             GameplaySmoke.Check(leading, "A2 the code never starts with 0");
 
-            var view = UnityEngine.Object.FindFirstObjectByType<AdminPuzzleView>();
+            var view = FindFirstObjectByType<AdminPuzzleView>();
             m.StartMatch();
             GameplaySmoke.Advance(m, 1.6f);
             int[] digits = For(m.State.roomSeed).digits;

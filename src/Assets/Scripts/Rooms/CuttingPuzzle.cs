@@ -20,11 +20,11 @@ namespace TeddyGame
         public static void Clue(int seed, out int[] target, out int[] start)
         {
             var rng = new SeedRng(seed ^ Salt);
-            var pieces = rng.Permutation(6);
+            var pieces = rng.Permutation(Pieces.Length);
             target = new int[Presses];
             start = new int[Presses];
             for (int i = 0; i < Presses; i++) target[i] = pieces[i];
-            for (int i = 0; i < Presses; i++) start[i] = (target[i] + 1 + rng.Range(5)) % 6;
+            for (int i = 0; i < Presses; i++) start[i] = (target[i] + 1 + rng.Range(5)) % Pieces.Length;
         }
 
         private static int cachedSeed;
@@ -58,7 +58,7 @@ namespace TeddyGame
         public override void Use(MatchManager m, int index)
         {
             var s = m.State;
-            int turned = (Value(s.roomBits, index) + 1) % 6;
+            int turned = (Value(s.roomBits, index) + 1) % Pieces.Length;
             s.roomBits = (s.roomBits & ~(7 << (index * 3))) | (turned << (index * 3));
             for (int i = 0; i < Presses; i++) if (!Matches(s, i)) { Event(s, 5); return; }
             s.roomSolved = true;
@@ -113,9 +113,9 @@ namespace TeddyGame
             GameplaySmoke.Check(allStartWrong, "C1 no press starts correct (50 seeds)");
 
             m.StartMatch(); GameplaySmoke.Advance(m, 1.6f);
-            int startBits = Value(m.State.roomBits, 0);
+            int start = Value(m.State.roomBits, 0);
             for (int i = 0; i < 6; i++) GameplaySmoke.Tap(m, switches[0]);
-            GameplaySmoke.Check(Value(m.State.roomBits, 0) == startBits, "C2 six taps bring a selector back to where it started");
+            GameplaySmoke.Check(Value(m.State.roomBits, 0) == start, "C2 six taps bring a selector back to where it started");
 
             m.StartMatch(); GameplaySmoke.Advance(m, 1.6f);
             int die = Value(m.State.roomBits, 1);
@@ -134,7 +134,7 @@ namespace TeddyGame
 
             m.StartMatch(); GameplaySmoke.Advance(m, 1.6f);
             while (!Matches(m.State, 2)) GameplaySmoke.Tap(m, switches[2]);
-            var view = UnityEngine.Object.FindFirstObjectByType<CuttingPuzzleView>();
+            var view = FindFirstObjectByType<CuttingPuzzleView>();
             view.LateUpdate();
             var bulbsRight = true;
             for (int i = 0; i < Presses; i++)

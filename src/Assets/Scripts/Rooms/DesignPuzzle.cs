@@ -57,11 +57,11 @@ namespace TeddyGame
         {
             if (!memory.read.Contains(readables[0])) return BotGoal.Read(readables[0]);
             var s = m.State;
-            int best = Solution(s.roomBits);
+            int solution = Solution(s.roomBits);
             Interactable go = null; float d = float.MaxValue;
             for (int i = 0; i < Tables; i++)
             {
-                if ((best & (1 << i)) == 0) continue;
+                if ((solution & (1 << i)) == 0) continue;
                 float v = (switches[i].transform.position - s.human.position).sqrMagnitude;
                 if (v < d) { d = v; go = switches[i]; }
             }
@@ -103,7 +103,7 @@ namespace TeddyGame
 
             m.StartMatch(); GameplaySmoke.Advance(m, 1.6f);
             GameplaySmoke.Tap(m, switches[4]);
-            var view = UnityEngine.Object.FindFirstObjectByType<DesignPuzzleView>();
+            var view = FindFirstObjectByType<DesignPuzzleView>();
             view.LateUpdate();
             bool mimics = true;
             for (int i = 0; i < Tables; i++)
@@ -193,7 +193,7 @@ namespace TeddyGame
                     if (Physics.ComputePenetration(box, box.transform.position, box.transform.rotation,
                             mc, mc.transform.position, mc.transform.rotation, out _, out float depth))
                         worstOverlap = Mathf.Max(worstOverlap, depth);
-                foreach (var mc in meshes) UnityEngine.Object.DestroyImmediate(mc);
+                foreach (var mc in meshes) DestroyImmediate(mc);
             }
             GameplaySmoke.Check(worstHeight <= 0.05f && spaced,
                 string.Format("D9 table bears sit on the tilted BearSurface (worst {0:0.000} m, within 0.05 m) and at least 0.4 m apart", worstHeight));

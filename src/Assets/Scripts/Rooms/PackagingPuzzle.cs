@@ -159,12 +159,12 @@ namespace TeddyGame
             var s = m.State;
             foreach (var r in readables)
                 if (!memory.read.Contains(r)) return BotGoal.Read(r);
-            if (InTransit(s) || Jammed(s)) return BotGoal.Wait(HumanBot.StandPoint(switches[Levers], s.human.position));
+            if (InTransit(s) || Jammed(s)) return BotGoal.Wait(HumanBot.StandPoint(switches[Send], s.human.position));
             var gates = s.roomBits & 0b111;
             var want = WantGates(For(s.roomSeed).target, gates);
             for (var l = 0; l < Levers; l++)
                 if ((want >> l & 1) != (gates >> l & 1)) return BotGoal.Use(switches[l]); // one lever per call even when two need flipping
-            return BotGoal.Use(switches[Levers]);
+            return BotGoal.Use(switches[Send]);
         }
 
         /// <summary>The gates that route to the dock: bit 0 always, then only bit 1
@@ -201,7 +201,7 @@ namespace TeddyGame
             GameplaySmoke.Check((m.State.roomBits & 0b111) == (before ^ 0b010) && m.State.roomEvent == 5, "P6 a lever tap flips exactly its own gate bit");
             // P7 + P8 + P11: panels and signs follow the gates, the board names the
             // customer, every panel shows both outcomes at a readable size
-            var view = Object.FindFirstObjectByType<PackagingPuzzleView>();
+            var view = FindFirstObjectByType<PackagingPuzzleView>();
             var panelsFollow = true;
             for (var tap = 0; tap < Levers; tap++)
             {
@@ -221,7 +221,7 @@ namespace TeddyGame
             GameplaySmoke.Advance(m, 1.6f);
             var route = Dock(m.State.roomBits & 0b111);
             var at = m.State.roomEventSerial;
-            GameplaySmoke.Hold(m, switches[Levers], Seconds(Levers) + 0.2f);
+            GameplaySmoke.Hold(m, switches[Send], Seconds(Send) + 0.2f);
             m.Tick(GameplaySmoke.Idle(m.State.human), GameplaySmoke.Idle(m.State.teddy), 0.02f);
             GameplaySmoke.Check(m.State.roomEventSerial == at + 1 && m.State.roomEvent == 5, "P9 SEND clicks (event 5), whatever the route");
             GameplaySmoke.Check(InTransit(m.State) && (m.State.roomBits >> 3 & 3) == route, "P3 SEND commits the routed dock into bits 3-4");
@@ -231,18 +231,18 @@ namespace TeddyGame
             GameplaySmoke.Check((m.State.roomBits >> 3 & 3) == route, "P3 flipping a lever after SEND doesn't change where the box goes");
             var win = m.State.roomEventSerial;
             GameplaySmoke.Advance(m, Ride);
-            GameplaySmoke.Check(m.State.roomStep == 0 && m.State.roomEvent == 1 && m.State.roomEventSerial > win && !Available(3, m.State), "P4 a wrong send arrives after 8 s: wrong event, line jammed");
+            GameplaySmoke.Check(m.State.roomStep == 0 && m.State.roomEvent == 1 && m.State.roomEventSerial > win && !Available(Send, m.State), "P4 a wrong send arrives after 8 s: wrong event, line jammed");
             GameplaySmoke.Advance(m, Jam - 1f);
-            GameplaySmoke.Check(!Available(3, m.State), "P4 SEND stays jammed for 12 s");
+            GameplaySmoke.Check(!Available(Send, m.State), "P4 SEND stays jammed for 12 s");
             GameplaySmoke.Advance(m, 1.2f);
-            GameplaySmoke.Check(Available(3, m.State), "P4 SEND is back once the jam clears");
+            GameplaySmoke.Check(Available(Send, m.State), "P4 SEND is back once the jam clears");
             // P5: the right route solves 8 s after SEND, not before
             m.StartMatch();
             GameplaySmoke.Advance(m, 1.6f);
             var want = WantGates(For(m.State.roomSeed).target, m.State.roomBits & 0b111);
             for (var l = 0; l < Levers; l++)
                 if ((want >> l & 1) != Gate(m.State, l)) GameplaySmoke.Tap(m, switches[l]);
-            GameplaySmoke.Hold(m, switches[Levers], Seconds(Levers) + 0.2f);
+            GameplaySmoke.Hold(m, switches[Send], Seconds(Send) + 0.2f);
             m.Tick(GameplaySmoke.Idle(m.State.human), GameplaySmoke.Idle(m.State.teddy), 0.02f);
             GameplaySmoke.Advance(m, Ride - 0.5f);
             var solved = m.State.roomSolved;

@@ -39,7 +39,7 @@ namespace TeddyGame
         public Material lampOff, lampRed, lampGreen;
         AudioClip beep;
         float[] cartonBorn;     // when each carton entered the belt
-        int[] cartonWest, cartonNorth; // each carton's route, read from the gates as it passes each diverter; -1 = not yet
+        int[] cartonEast, cartonSouth; // each carton's route, read from the gates as it passes each diverter; -1 = not yet
         static float Length(bool north) => 17 + (north ? 13 : 11) + 1.5f; // belt, side rail, then the drop
         void Start()
         {
@@ -50,12 +50,12 @@ namespace TeddyGame
             leverHome = new Quaternion[leverArms.Length];
             for (var i = 0; i < leverArms.Length; i++) if (leverArms[i]) leverHome[i] = leverArms[i].localRotation;
             cartonBorn = new float[cartons.Length];
-            cartonWest = new int[cartons.Length];
-            cartonNorth = new int[cartons.Length];
+            cartonEast = new int[cartons.Length];
+            cartonSouth = new int[cartons.Length];
             for (var i = 0; i < cartons.Length; i++)
             {
                 cartonBorn[i] = -cartonEvery * (cartons.Length - i); // already running before the player walked in
-                cartonWest[i] = cartonNorth[i] = -1;
+                cartonEast[i] = cartonSouth[i] = -1;
             }
             beep = GameAudio.Synth("Jam beep", 0.12f, 1400f, 0.05f, false);
         }
@@ -100,14 +100,14 @@ namespace TeddyGame
             for (var i = 0; i < cartons.Length; i++)
             {
                 var d = (t - cartonBorn[i]) * beltSpeed;
-                if (d > Length(cartonNorth[i] == 0)) { cartonBorn[i] += cartonEvery * cartons.Length; cartonWest[i] = cartonNorth[i] = -1; d = (t - cartonBorn[i]) * beltSpeed; }
+                if (d > Length(cartonSouth[i] == 0)) { cartonBorn[i] += cartonEvery * cartons.Length; cartonEast[i] = cartonSouth[i] = -1; d = (t - cartonBorn[i]) * beltSpeed; }
                 var on = d >= 0;
                 cartons[i].gameObject.SetActive(on);
                 if (on)
                 {
-                    if (cartonWest[i] < 0 && d >= 7f) cartonWest[i] = gates & 1;
-                    if (cartonNorth[i] < 0 && d >= 17f) cartonNorth[i] = cartonWest[i] == 0 ? gates >> 1 & 1 : gates >> 2 & 1;
-                    cartons[i].localPosition = Point(d, cartonWest[i] == 1, cartonNorth[i] != 1);
+                    if (cartonEast[i] < 0 && d >= 7f) cartonEast[i] = gates & 1;
+                    if (cartonSouth[i] < 0 && d >= 17f) cartonSouth[i] = cartonEast[i] == 0 ? gates >> 1 & 1 : gates >> 2 & 1;
+                    cartons[i].localPosition = Point(d, cartonEast[i] == 1, cartonSouth[i] != 1);
                 }
             }
             var show = PackagingPuzzle.InTransit(s);

@@ -48,7 +48,7 @@ namespace TeddyGame
         }
         public virtual bool MapMark(MatchSnapshot s, out Vector3 at) { at = default; return false; }
         public virtual string Banner(MatchSnapshot s) => null;
-        public virtual string Notice(int roomEvent) => roomEvent == 1 ? "WRONG" : (string)null;
+        public virtual string Notice(int roomEvent) => roomEvent == 1 ? "WRONG" : null;
         public virtual void RoomChecks(MatchManager m)
         {
         }
@@ -127,7 +127,7 @@ namespace TeddyGame
             }
         }
 
-        public override int Progress(MatchSnapshot s) => (int)s.roomStep;
+        public override int Progress(MatchSnapshot s) => s.roomStep;
         public override string Notice(int roomEvent) =>
             roomEvent == 2 ? "STATION RUNNING" :
             roomEvent == 1 ? "WRONG STATION — THE LINE TRIPPED" :
@@ -593,8 +593,8 @@ namespace TeddyGame
             // H2 — pick-up: parcel + 1, and every other parcel says HANDS FULL instead of pickup.
             m.StartMatch();
             GameplaySmoke.Advance(m, 1.6f);
-            int[] man2 = ManifestFor(m.State.roomSeed);
-            int held = man2[0];
+            int[] manifest = ManifestFor(m.State.roomSeed);
+            int held = manifest[0];
             GameplaySmoke.Tap(m, switches[held]);
             bool handsFull = true;
             for (int i = 0; i < Pallet0; i++) {
@@ -631,7 +631,7 @@ namespace TeddyGame
                              "H4/H12 the trailer refuses a parcel not on the manifest (authority event 1, still carrying)");
 
             // H6 — the carrier dies, the parcel goes back on its pallet.
-            m.DebugCommand(1);
+            m.DebugCommand(RoomDebugCommand.KillHuman);
             GameplaySmoke.Check(m.State.roomStep == 0 && Available(off, m.State), "H6 the Human dying while carrying drops the parcel back on its pallet");
             GameplaySmoke.Advance(m, m.settings.respawnSeconds + 0.2f);
 
@@ -640,7 +640,7 @@ namespace TeddyGame
             bool tallyOk = true;
             bool boardOk = true;
             for (int got = 0; got < Manifest; got++) {
-                GameplaySmoke.Tap(m, switches[man2[got]]);
+                GameplaySmoke.Tap(m, switches[manifest[got]]);
                 GameplaySmoke.Tap(m, switches[Trailer]);
                 view.LateUpdate();
                 tallyOk = tallyOk && view.tally.text == $"LOADED {got + 1}/3";

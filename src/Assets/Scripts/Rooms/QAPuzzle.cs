@@ -189,7 +189,7 @@ namespace TeddyGame
         {
             int current = Current(s);
             at = s.roomSolved ? default
-                : current != Console ? switches[current < 0 ? Console : current].transform.position
+                : current != Crush ? switches[current < 0 ? Console : current].transform.position
                 : hazards[0].transform.position;
             return !s.roomSolved;
         }
@@ -212,7 +212,7 @@ namespace TeddyGame
             {
                 bannerKey = key;
                 bannerText = key == -1 ? "CYCLE FAILED — RESTART IT AT THE TEST CONSOLE (ROOM CENTRE)"
-                    : cur == Console ? $"TEST {s.roomStep}/{Stations} — RUN THROUGH THE CRUSHER IN THE {Where[cur]}, ON GREEN — {SecondsLeft(s)} s"
+                    : cur == Crush ? $"TEST {s.roomStep}/{Stations} — RUN THROUGH THE CRUSHER IN THE {Where[cur]}, ON GREEN — {SecondsLeft(s)} s"
                     : $"TEST {s.roomStep}/{Stations} — RUN TO THE {Names[cur]} STATION, {Where[cur]} — {SecondsLeft(s)} s";
             }
             return bannerText;
@@ -268,7 +268,7 @@ namespace TeddyGame
             GameplaySmoke.Check(s.roomBits == 1 && s.roomStep == 1 && Mathf.Abs(s.roomTimer - (s.time + settings.qaLegSeconds)) < 0.5f && permuted,
                 $"Q1 the console starts attempt 1: a permutation order, roomStep 1, {settings.qaLegSeconds:0} s on the clock");
             GameplaySmoke.Check(Banner(s) != null
-                    && Banner(s).Contains(Current(s) == Console ? "THROUGH THE CRUSHER IN THE NORTH GAP" : Names[Current(s)] + " STATION, " + Where[Current(s)]),
+                    && Banner(s).Contains(Current(s) == Crush ? "THROUGH THE CRUSHER IN THE NORTH GAP" : Names[Current(s)] + " STATION, " + Where[Current(s)]),
                 "Q14 the HUD banner names the current test and where it is: " + Banner(s));
 
             // Q2 wrong Station: a wrong-index use clunks exactly once.
@@ -364,7 +364,7 @@ namespace TeddyGame
             m.StartMatch();
             GameplaySmoke.Advance(m, 1.6f);
             GameplaySmoke.Tap(m, switches[Console]);
-            if (Current(m.State) == Console)
+            if (Current(m.State) == Crush)
                 PassLeg(m);
             int safeSteps = m.State.roomStep;
             Cross(m, pad);
@@ -375,7 +375,7 @@ namespace TeddyGame
             m.StartMatch();
             GameplaySmoke.Advance(m, 1.6f);
             GameplaySmoke.Tap(m, switches[Console]);
-            while (Current(m.State) != Console) PassLeg(m);
+            while (Current(m.State) != Crush) PassLeg(m);
             int crushStep = m.State.roomStep;
             float pz = pad.size.z / 2f;
             GameplaySmoke.Place(m, Role.Human, pad.transform.TransformPoint(0, 0.05f, -pz - 0.6f));
@@ -434,7 +434,7 @@ namespace TeddyGame
                     m.Tick(bot.Think(m, 0.02f), GameplaySmoke.Idle(m.State.teddy), 0.02f);
                     exit.Step(0.02f);
                     Physics.SyncTransforms();
-                    onWrong |= pad.Overlaps(m.State.human.position, 0.05f) && Current(m.State) != Stations - 1;
+                    onWrong |= pad.Overlaps(m.State.human.position, 0.05f) && Current(m.State) != Crush;
                     died |= m.State.human.dead;
                 }
                 GameplaySmoke.Check(m.State.escaped && !onWrong && !died && m.State.roomBits == 1, $"Q8 the AI Human crosses the pad only for the CRUSH test, survives and passes on its first attempt for seed {seed}, in {m.State.time - t0:0}s");
@@ -443,7 +443,7 @@ namespace TeddyGame
 
         private void PassLeg(MatchManager manager)
         {
-            if (Current(manager.State) == Stations - 1)
+            if (Current(manager.State) == Crush)
                 Cross(manager, hazards[0]);
             else
                 GameplaySmoke.Tap(manager, switches[Current(manager.State)]);

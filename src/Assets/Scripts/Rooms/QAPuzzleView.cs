@@ -92,15 +92,15 @@ namespace TeddyGame
             // fail / dark off; the repeater numbers the current test's
             // remaining seconds; the screen paraphrases the room banner.
             int cur = QAPuzzle.Current(s);
-            bool risk = s.time < failedAt + 2f;
+            bool failed = s.time < failedAt + 2f;
             bool flash = Mathf.Repeat(s.time, 0.5f) < 0.25f;
             for (int i = 0; i < beaconDomes.Length; i++)
             {
-                var mat = risk ? (flash ? beaconRed : beaconOff) : i == cur ? beaconAmber : beaconOff;
+                var mat = failed ? (flash ? beaconRed : beaconOff) : i == cur ? beaconAmber : beaconOff;
                 if (beaconDomes[i].sharedMaterial != mat) beaconDomes[i].sharedMaterial = mat;
                 var light = beaconLights[i];
                 light.enabled = mat != beaconOff;
-                light.color = risk ? Color.red : new Color(1f, 0.65f, 0.15f);
+                light.color = failed ? Color.red : new Color(1f, 0.65f, 0.15f);
                 light.transform.localRotation = Quaternion.Euler(20f, Time.time * 360f + i * 90, 0f);
                 var button = i == cur ? buttonLit : buttonDark;
                 if (passButtons[i].sharedMaterial != button) passButtons[i].sharedMaterial = button;
@@ -114,7 +114,7 @@ namespace TeddyGame
                     repeaters[i].text = i == cur ? Numbers[Mathf.Min(sec, 99)] : "--";
                 screen.text = s.roomSolved ? "CYCLE PASSED"
                     : s.roomStep == 0 ? "READY\nHOLD E TO START"
-                    : cur == QAPuzzle.Stations - 1
+                    : cur == QAPuzzle.Crush
                         ? $"TEST {s.roomStep}/{QAPuzzle.Stations}: CRUSH TEST\nRUN THROUGH THE CRUSHER\nNORTH GAP, ON GREEN — {sec} s"
                         : $"TEST {s.roomStep}/{QAPuzzle.Stations}: GO TO {QAPuzzle.Names[cur]}\n{QAPuzzle.Where[cur]}\n{sec} s";
             }

@@ -118,7 +118,7 @@ namespace TeddyGame
                 if ((memory.value & 2) == 0) return BotGoal.Wait(reading);
             }
             int valve = TargetValve(s);
-            if (memory.forceWrongValve && (memory.value & 1) == 0) valve = (valve + 1) % 4;
+            if (memory.forceWrongValve && (memory.value & 1) == 0) valve = (valve + 1) % Hoppers;
             return BotGoal.Use(switches[Valve0 + valve]);
         }
 
@@ -152,7 +152,7 @@ namespace TeddyGame
             m.StartMatch();
             GameplaySmoke.Advance(m, 1.6f);
             MatchSnapshot s = m.State;
-            int target = TargetValve(s), wrong = (target + 1) % 4, full = Full(s.roomSeed);
+            int target = TargetValve(s), wrong = (target + 1) % Hoppers, full = Full(s.roomSeed);
             GameplaySmoke.Check(!Available(Stuffer, s), "F5 the stuffer is unavailable until the line is fed");
 
             GameplaySmoke.Hold(m, switches[Valve0 + wrong], Seconds(Valve0) + 0.2f);
@@ -176,7 +176,7 @@ namespace TeddyGame
             GameplaySmoke.Check(steadyRed & blink, "F8/F9 while blown back every valve lamp is red and the full hopper's lamp blinks");
 
             // Holding an EMPTY hopper does nothing; the full one re-primes.
-            GameplaySmoke.Hold(m, switches[(full + 1) % 4], Seconds(0) + 0.2f);
+            GameplaySmoke.Hold(m, switches[(full + 1) % Hoppers], Seconds(0) + 0.2f);
             m.Tick(GameplaySmoke.Idle(m.State.human), GameplaySmoke.Idle(m.State.teddy), 0.02f);
             GameplaySmoke.Check(Blown(m.State), "F4 holding an empty hopper does nothing");
             GameplaySmoke.Hold(m, switches[full], Seconds(0) + 0.2f);

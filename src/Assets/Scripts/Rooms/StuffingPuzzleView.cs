@@ -56,14 +56,14 @@ namespace TeddyGame
             bool blown = StuffingPuzzle.Blown(s), half = Mathf.Repeat(s.time, 1f) < 0.5f;
             for (int i = 0; i < hoppers.Length; i++)
             {
-                bool full_i = i == full;
-                Set(hopperLamps[i], full_i && (!blown || half) ? lampRed : lampOff);
-                if (needles[i]) needles[i].localRotation = Quaternion.Euler(0, 0, -(full_i ? 300 + Mathf.Sin(Time.time * 23 + i) * 4 : 20));
-                hoppers[i].localPosition = hopperHome[i] + (full_i ? new Vector3(Mathf.Sin(Time.time * 126), 0, Mathf.Cos(Time.time * 131)) * 0.003f : Vector3.zero);
+                bool isFull = i == full;
+                Set(hopperLamps[i], isFull && (!blown || half) ? lampRed : lampOff);
+                if (needles[i]) needles[i].localRotation = Quaternion.Euler(0, 0, -(isFull ? 300 + Mathf.Sin(Time.time * 23 + i) * 4 : 20));
+                hoppers[i].localPosition = hopperHome[i] + (isFull ? new Vector3(Mathf.Sin(Time.time * 126), 0, Mathf.Cos(Time.time * 131)) * 0.003f : Vector3.zero);
                 // Only the full hopper's loop plays.
-                if (rumbles[i] && rumbles[i].Source && rumbles[i].Source.isPlaying != full_i)
+                if (rumbles[i] && rumbles[i].Source && rumbles[i].Source.isPlaying != isFull)
                 {
-                    if (full_i) rumbles[i].Source.Play(); else rumbles[i].Source.Stop();
+                    if (isFull) rumbles[i].Source.Play(); else rumbles[i].Source.Stop();
                 }
             }
             // A wheel turns with the hold progress while its valve is the interaction target, and
@@ -74,10 +74,8 @@ namespace TeddyGame
                 Set(valveLamps[i], blown ? lampRed : s.roomStep == 1 && i == valve ? lampGreen : lampOff);
                 if (wheels[i])
                 {
-                    Transform w = wheels[i];
-                    Quaternion home = wheelHome[i];
                     float along = held == valves[i] ? s.interactionProgress : s.roomStep == 1 && i == valve ? 1 : 0;
-                    w.localRotation = home * Quaternion.Euler(0, along * 720, 0);
+                    wheels[i].localRotation = wheelHome[i] * Quaternion.Euler(0, along * 720, 0);
                 }
                 lanes[i].localPosition = laneHome[i] + (s.roomStep == 1 && Lane(i, full, s.roomBits) ? Vector3.up * Mathf.Sin(Time.time * 90 + i) * 0.005f : Vector3.zero);
             }

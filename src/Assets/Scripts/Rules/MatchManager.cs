@@ -26,8 +26,8 @@ namespace TeddyGame
         void Awake()
         {
             instance = this;
-            Physics.IgnoreLayerCollision(11, 9);
-            Physics.IgnoreLayerCollision(11, 10);
+            Physics.IgnoreLayerCollision(FactoryWorld.MotorLayer, FactoryWorld.BearLayer);
+            Physics.IgnoreLayerCollision(FactoryWorld.MotorLayer, FactoryWorld.HumanLayer);
             // Frame rate and VSync for the match.
             Application.targetFrameRate = 120;
             QualitySettings.vSyncCount = 1;
@@ -195,7 +195,7 @@ namespace TeddyGame
             switch (command)
             {
                 case 0: StartMatch(); break;                          // start
-                case 1: Damage(Role.Human); break;                    // kill_human
+                case RoomDebugCommand.KillHuman: Damage(Role.Human); break;                    // kill_human
                 case 2: Damage(Role.Teddy); break;                    // kill_teddy
                 case 3: State.charges = settings.focusCapacity; State.rechargeAt = 0; break;
                 case 4: State.generator = true; break;                // gen

@@ -52,7 +52,7 @@ namespace TeddyGame
             Bounds bounds = world.navBounds.size != Vector3.zero ? world.navBounds
                 : new Bounds(new Vector3(10f, 4f, -3f), new Vector3(90f, 14f, 60f));
             var sources = new List<NavMeshBuildSource>();
-            NavMeshBuilder.CollectSources(bounds, 256, NavMeshCollectGeometry.PhysicsColliders, 0, new List<NavMeshBuildMarkup>(), sources);
+            NavMeshBuilder.CollectSources(bounds, FactoryWorld.SolidMask, NavMeshCollectGeometry.PhysicsColliders, 0, new List<NavMeshBuildMarkup>(), sources);
 
             Transform[] moving =
             {
@@ -320,7 +320,7 @@ namespace TeddyGame
             Vector3 to = point - eye;
             if (to.magnitude > match.settings.focusRange
                 || Vector3.Angle(Quaternion.Euler(0f, yaw, 0f) * Vector3.forward, Flat(to)) > 60f) return false;
-            return !Physics.Linecast(eye, point, 256, QueryTriggerInteraction.Ignore);
+            return !Physics.Linecast(eye, point, FactoryWorld.SolidMask, QueryTriggerInteraction.Ignore);
         }
 
         static Vector3 Center(TeddyVisual bear)

@@ -48,7 +48,7 @@ namespace TeddyGame
             var reach = flashlightFullDistance;
             foreach (var ray in BeamRays)
                 if (Physics.Raycast(eye, look * ray, out var hit, reach,
-                                    (1 << 8) | (1 << 9), QueryTriggerInteraction.Ignore))
+                                    FactoryWorld.SolidMask | 1 << FactoryWorld.BearLayer, QueryTriggerInteraction.Ignore))
                     reach = hit.distance;
             return Mathf.Max(flashlightMinimum,
                 Mathf.Pow((reach + flashlightPullback) / (flashlightFullDistance + flashlightPullback), 2f));
@@ -92,7 +92,7 @@ namespace TeddyGame
             {
                 var direction = -(look * Vector3.forward);
                 var distance = match.settings.teddyCameraDistance;
-                if (Physics.SphereCast(position, 0.16f, direction, out var wall, distance, 1 << 8))
+                if (Physics.SphereCast(position, 0.16f, direction, out var wall, distance, FactoryWorld.SolidMask))
                     distance = Mathf.Max(0.1f, wall.distance - 0.05f);
                 cameraPosition += direction * distance;
             }

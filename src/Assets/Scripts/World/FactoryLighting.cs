@@ -26,8 +26,8 @@ namespace TeddyGame
 		{
 			this.world = base.GetComponent<FactoryWorld>();
 			this.dip = base.GetComponent<RoomLampDip>();
-			this.lamps = Object.FindObjectsByType<FactoryLamp>(FindObjectsSortMode.None);
-			FactoryLighting.Fail(this.lamps);
+			this.lamps = FindObjectsByType<FactoryLamp>(FindObjectsSortMode.None);
+			Fail(this.lamps);
 			this.powered = (this.alwaysPowered || MatchManager.Instance.State.generator);
 			this.poweredAt = (this.powered ? -999f : 0f);
 		}

@@ -49,7 +49,7 @@ namespace TeddyGame
             {
                 var p = t.position;
                 var d = Vector3.Distance(human, p);
-                var blocked = Physics.Linecast(human + Vector3.up * 1.6f, p + Vector3.up * 0.45f, 1 << 8);
+                var blocked = Physics.Linecast(human + Vector3.up * 1.6f, p + Vector3.up * 0.45f, FactoryWorld.SolidMask);
                 var score = d + (blocked ? 50f : 0f);
                 if (score > bestScore)
                 {
@@ -109,7 +109,7 @@ namespace TeddyGame
                 var posed = new GameObject("Pose").transform;
                 posed.SetParent(r, false);
                 var pose = new GameObject("Baked pose");
-                pose.layer = 9;
+                pose.layer = FactoryWorld.BearLayer;
                 pose.transform.SetParent(posed, false);
                 var mr = pose.AddComponent<MeshRenderer>();
                 mr.sharedMaterials = baked.sharedMaterials;
