@@ -92,7 +92,7 @@ namespace TeddyGame.Tests
             // An ordinary bear in the line of fire takes the shot: a charge spent, no life lost.
             var decoy = Object.Instantiate(M.world.bearPrefab, human.position + ahead * 5.75f, Quaternion.identity);
             decoy.gameObject.SetActive(true);
-            decoy.ApplyPose(1);
+            decoy.ApplyPose(TeddyPoseLibrary.Sit);
             Physics.SyncTransforms();
             HostInput.Press(KeyCode.Mouse1);
             Game.Frames(3);

@@ -20,21 +20,8 @@ namespace TeddyGame
         static int passed;
 
         const float Tick = 0.02f;
-        const int WallMask = 256;
-        const int FocusMask = 768;
-
-        const string Instructions =
-            "GENERATOR ROOM  —  the factory has no power. Find the generator and hold E to start it, then open the double doors into the next room.\n" +
-            "PROCESSING ROOM  —  the exit key is in one of dozens of crates. A worker pinned a map somewhere on the big notice board, with an X on the right pile. Read it (E), search the marked crates (hold E), then take the key to the EXIT.\n" +
-            "CUTTING ROOM  —  read the pattern sheet on the master cutting table, then tap E on each die press’s selector until its dial shows the right piece. The status board beside the sheet lights green for every press that’s set.\n" +
-            "SEWING ROOM  —  the foreman’s whiteboard lists tonight’s stitch order. Find each station by its hanging sign and hold E to start it, in that order. One wrong station trips the whole line.\n" +
-            "STUFFING ROOM  —  one hopper is full. Follow its pipe across the ceiling (some pipes cross over each other), open the valve where it comes down, then run the stuffer. A wrong valve blows back.\n" +
-            "PACKAGING ROOM  —  the board above SEND names the customer and the dock rota says which dock serves them. Set the three diverter levers so the belt leads there, then hold E on SEND. A wrong dock jams the line for a while.\n" +
-            "SHIPPING ROOM  —  the manifest on the dispatch desk lists three parcels by colour and number. Find each on its coloured pallet, carry it to the trailer (no sprinting with your hands full) and load it.\n" +
-            "ADMIN ROOM  —  four yellow sticky notes, signed in red, each give one digit of the new door code. Find one in each part of the office and type the code on the keypad by the exit (standing at it, you can type the digits and Backspace on your keyboard).\n" +
-            "DESIGN ROOM  —  every table switch also flips the tables north, south, east and west of it. Light all nine drafting tables to release the exit.\n" +
-            "QUALITY ASSURANCE ROOM  —  start the test cycle at the console, then reach each lit station and press its PASS button before the timer runs out. The crusher in the north racks is a shortcut: cross only on green.\n" +
-            "In every room, once the puzzle is solved the EXIT sign turns green: hold E to open the doors and walk out.";
+        const int WallMask = FactoryWorld.SolidMask;
+        const int FocusMask = FactoryWorld.FocusMask;
 
         IEnumerator Start()
         {
@@ -127,7 +114,7 @@ namespace TeddyGame
             session.Offline(Role.Human, false);
             float until = Time.realtimeSinceStartup + 5f;
             while (m.State.state != MatchState.PLAYING && Time.realtimeSinceStartup < until) yield return null;
-            var send = m.world.puzzle.switches[3];
+            var send = m.world.puzzle.switches[PackagingPuzzle.Send];
             // Hold the room at its first step, aiming at SEND, while the prompt settles.
             for (int frame = 0; frame < 20; frame++)
             {
@@ -171,8 +158,8 @@ namespace TeddyGame
             Check(visuals.Length > 0 && Array.TrueForAll(visuals, b => !b.isPlayer || cfg.teddyEnabled), "prop bears present; Teddy player only when enabled");
             Check(m.teddy.gameObject.activeSelf == cfg.teddyEnabled, "Teddy player visibility follows settings");
             var poses = TeddyPoseLibrary.Instance;
-            Check(poses && poses.poses[0].kind == BearPoseKind.Stand && poses.poses[poses.dead].kind != BearPoseKind.Stand
-                        && Array.TrueForAll(poses.poses, p => p.baked && p.joints.Length == 5),
+            Check(poses && poses.poses[TeddyPoseLibrary.Stand].kind == BearPoseKind.Stand && poses.poses[poses.dead].kind != BearPoseKind.Stand
+                        && Array.TrueForAll(poses.poses, p => p.baked && p.joints.Length == TeddyPoseLibrary.JointCount),
                 "pose library: every pose baked and jointed");
             Check(Array.TrueForAll(world.PropBears, b => b.pose > 0 && b.pose < poses.Count
                         && b.baked.sharedMesh == poses.poses[b.pose].baked), "every factory bear draws its pose's baked mesh");
@@ -219,13 +206,13 @@ namespace TeddyGame
             var session = FindFirstObjectByType<SessionManager>();
             string shown = session.status;
             session.Connect(true);
-            Check(!session.connected && session.status != "Rooms are offline-only for now.",
+            Check(!session.connected && session.status != GameUI.OfflineOnly,
                 "hosting from the Factory still goes through the network path (" + session.status + ")");
             session.status = shown;
             // The instructions paper describes every room: one paragraph per room, its title ending in " ROOM".
             bool instructions = true;
             foreach (string room in new[] { "GENERATOR", "PROCESSING", "CUTTING", "SEWING", "STUFFING", "PACKAGING", "SHIPPING", "ADMIN", "DESIGN", "QUALITY ASSURANCE" })
-                instructions &= Instructions.Contains(room + " ROOM");
+                instructions &= GameUI.RoomsText.Contains(room + " ROOM");
             Check(instructions, "the instructions describe all 10 rooms");
             Check(Hold(m, world.doors, cfg.doorSeconds + 0.3f) && m.State.doorsOpen, "hold E opens double doors");
             var exit = world.exitRoot.GetComponent<Interactable>();
@@ -351,25 +338,25 @@ namespace TeddyGame
                 && Vector3.Angle(Flat3(r.Center - startEye), Flat3(startLook)) < 40f
                 && !Physics.Linecast(startEye, r.Center, WallMask, QueryTriggerInteraction.Ignore));
             Check(start && !string.IsNullOrEmpty(start.Text(p, m.State)), "G18 a start board is in view from the spawn (" + (start ? start.name : "none") + ")");
-            foreach (var look in w.Readables)
+            foreach (var board in w.Readables)
             {
                 // Stand where a reader would and aim at the board.
-                var spot = HumanBot.ReadPoint(look.transform);
+                var spot = HumanBot.ReadPoint(board.transform);
                 Place(m, Role.Human, spot);
-                Look(m, Aim(m.State.human.position + Vector3.up * 1.6f, look.Center));
-                Check(look.LookedAt(m), "G4 " + look.name + " is readable from its stand point");
+                Look(m, Aim(m.State.human.position + Vector3.up * 1.6f, board.Center));
+                Check(board.LookedAt(m), "G4 " + board.name + " is readable from its stand point");
 
                 // The stand point mirrored across the board: with something solid between the two
                 // and open space there, the board must not read from that side.
-                var behind = Flat3(look.Center) * 2f - Flat3(spot) + Vector3.up * .05f;
+                var behind = Flat3(board.Center) * 2f - Flat3(spot) + Vector3.up * .05f;
                 var standEye = spot + Vector3.up * 1.6f;
-                var lookEye = behind + Vector3.up * 1.6f;
-                if (Physics.Linecast(standEye, lookEye, WallMask, QueryTriggerInteraction.Ignore)
-                    && !Physics.CheckSphere(lookEye, .25f, WallMask, QueryTriggerInteraction.Ignore))
+                var behindEye = behind + Vector3.up * 1.6f;
+                if (Physics.Linecast(standEye, behindEye, WallMask, QueryTriggerInteraction.Ignore)
+                    && !Physics.CheckSphere(behindEye, .25f, WallMask, QueryTriggerInteraction.Ignore))
                 {
-                    var back = Aim(lookEye, look.Center);
-                    Check(!look.LookedAt(new ActorState { position = behind, yaw = back.y, pitch = back.x }, cfg.interactionRange),
-                        "G4 " + look.name + " can't be read through the solid behind it");
+                    var back = Aim(behindEye, board.Center);
+                    Check(!board.LookedAt(new ActorState { position = behind, yaw = back.y, pitch = back.x }, cfg.interactionRange),
+                        "G4 " + board.name + " can't be read through the solid behind it");
                 }
             }
             ReadableChecks(m, room);
@@ -383,10 +370,10 @@ namespace TeddyGame
             var session = FindFirstObjectByType<SessionManager>();
             string shown = session.status;
             session.Connect(true);
-            bool hostRefused = !session.connected && session.status == "Rooms are offline-only for now.";
+            bool hostRefused = !session.connected && session.status == GameUI.OfflineOnly;
             session.status = shown;
             session.Connect(false);
-            bool joinRefused = !session.connected && session.status == "Rooms are offline-only for now.";
+            bool joinRefused = !session.connected && session.status == GameUI.OfflineOnly;
             session.status = shown;
             Check(hostRefused && joinRefused && !GameUI.OnlineAllowed(), "G12 rooms are offline-only: HOST and JOIN refuse with a status");
 
@@ -455,7 +442,7 @@ namespace TeddyGame
             // Client side: the snapshot that replicated it replays the sound exactly once.
             var replica = JsonUtility.FromJson<MatchSnapshot>(JsonUtility.ToJson(m.State));
             m.IsAuthority = false; m.ApplySnapshot(replica); listener.Update(); m.IsAuthority = true;
-            Check(opened && emitted == 1 && m.State.roomEvent == 7
+            Check(opened && emitted == 1 && m.State.roomEvent == RoomPuzzle.Rattle
                 && listener.roomEventsPlayed == played + 1 && listener.lastRoomClip == "Locked door rattle",
                 $"G14 holding E on the locked exit raises one authority event and plays the rattle from the snapshot ({opened}, {emitted}, {listener.lastRoomClip})");
             RoomPuzzle.Event(m.State, 5);
@@ -487,7 +474,7 @@ namespace TeddyGame
             // G19: the minimap points at the bot's first goal, and moves on once that readable has been read.
             var map = new Minimap();
             var step = p.NextBotGoal(m, new BotMemory());
-            Check(map.Goal(m, null, out var spot19) && (step.action != BotAction.Read || spot19 == step.readable.Center),
+            Check(map.Goal(m, null, out var goal) && (step.action != BotAction.Read || goal == step.readable.Center),
                 "G19 the minimap's goal starts on " + step.Name);
             if (step.action == BotAction.Read)
             {
@@ -586,18 +573,18 @@ namespace TeddyGame
             var w = m.world;
             HumanBot.EnsureNavMesh(w);
             var stands = new List<(string name, Vector3 eye, Vector3 at)>();
-            foreach (var puzzle in w.GetComponentsInChildren<Interactable>(true))
+            foreach (var part in w.GetComponentsInChildren<Interactable>(true))
             {
-                var col = puzzle.GetComponentInChildren<Collider>();
+                var col = part.GetComponentInChildren<Collider>();
                 if (!col) continue;
-                Vector3 eye = HumanBot.StandPoint(puzzle, m.spawns.HumanSpawn) + Vector3.up * 1.6f;
-                stands.Add((puzzle.name, eye, col.bounds.center));
+                Vector3 eye = HumanBot.StandPoint(part, m.spawns.HumanSpawn) + Vector3.up * 1.6f;
+                stands.Add((part.name, eye, col.bounds.center));
             }
             foreach (var read in w.Readables) stands.Add((read.name, HumanBot.ReadPoint(read.transform) + Vector3.up * 1.6f, read.Center));
 
             float worst = 0f;
             string worstAt = "";
-            System.IO.Directory.CreateDirectory("Logs/RoomGlare");
+            Directory.CreateDirectory("Logs/RoomGlare");
             var player = FindFirstObjectByType<PlayerView>();
             bool wasLit = player.flashlight.enabled;
             player.flashlight.enabled = false;      // the probe light stands in for it
@@ -609,11 +596,11 @@ namespace TeddyGame
             cam.backgroundColor = Color.black;
             cam.GetUniversalAdditionalCameraData().renderPostProcessing = true;
             var torch = new GameObject("Glare flashlight").AddComponent<Light>();
-            var probeLight = player.flashlight;                                 // copy the real cone
+            var flashlight = player.flashlight;                                 // copy the real cone
             torch.type = LightType.Spot;
-            torch.range = probeLight.range; torch.spotAngle = probeLight.spotAngle;
-            torch.innerSpotAngle = probeLight.innerSpotAngle;
-            torch.color = probeLight.color;
+            torch.range = flashlight.range; torch.spotAngle = flashlight.spotAngle;
+            torch.innerSpotAngle = flashlight.innerSpotAngle;
+            torch.color = flashlight.color;
             var target = new RenderTexture(256, 256, 24);
             cam.targetTexture = target;
             var frame = new Texture2D(256, 256, TextureFormat.RGB24, false);
@@ -810,7 +797,7 @@ namespace TeddyGame
                     float straight = Vector3.Distance(points[i], points[j]);
                     if (straight < 1.5f) continue;
                     float along = NavMesh.CalculatePath(points[i], points[j], NavMesh.AllAreas, path) && path.status == NavMeshPathStatus.PathComplete ? 0f : 999f;
-                    for (int i2 = 1; i2 < path.corners.Length; i2++) along += Vector3.Distance(path.corners[i2 - 1], path.corners[i2]);
+                    for (int k = 1; k < path.corners.Length; k++) along += Vector3.Distance(path.corners[k - 1], path.corners[k]);
                     if (along - straight > detour) { detour = along - straight; worstAt = place; }
                 }
             }
@@ -904,7 +891,7 @@ namespace TeddyGame
             var decoy = Instantiate(m.world.bearPrefab, spawn + forward * 5.75f, Quaternion.identity);
             decoy.gameObject.SetActive(true);
             decoy.isPlayer = false;
-            decoy.ApplyPose(1);
+            decoy.ApplyPose(TeddyPoseLibrary.Sit);
             Physics.SyncTransforms();
             Physics.Raycast(m.State.human.position + Vector3.up * 1.6f, Quaternion.Euler(aim.x, aim.y, 0) * Vector3.forward,
                 out var aimed, cfg.focusRange, FocusMask, QueryTriggerInteraction.Ignore);
@@ -965,7 +952,7 @@ namespace TeddyGame
             var binSpot = swapTarget.transform.position;
             var teddyAt = m.State.teddy.position;
             var bearSpot = spawn + forward * 4.5f;
-            int kind = swapTarget.pose;
+            int pose = swapTarget.pose;
             swapTarget.transform.position = bearSpot; Physics.SyncTransforms();
             var swapAim = Aim(teddyAt + Vector3.up * .65f, bearSpot + Vector3.up * .2f);
             m.Tick(Idle(m.State.human), new PlayerCommand { soulSwap = true, yaw = swapAim.y, pitch = swapAim.x }, Tick);
@@ -973,8 +960,8 @@ namespace TeddyGame
                 && m.State.teddy.playingDead, "Soul Swap moves the Teddy into the bear, playing dead");
             Check(Vector3.Distance(swapTarget.transform.position, teddyAt) < .01f, "the factory bear is left where the Teddy stood");
             // The bears swap poses too: the bear left behind takes the Teddy's pose.
-            Check(m.State.teddy.pose == kind && swapTarget.pose == 1
-                && swapTarget.baked.sharedMesh == TeddyPoseLibrary.Instance.poses[1].baked,
+            Check(m.State.teddy.pose == pose && swapTarget.pose == TeddyPoseLibrary.Sit
+                && swapTarget.baked.sharedMesh == TeddyPoseLibrary.Instance.poses[TeddyPoseLibrary.Sit].baked,
                 "Soul Swap trades poses: the Teddy takes the bear's, the bear left behind sits");
             Check(Mathf.Approximately(m.State.teddy.swapAt, m.State.time + cfg.swapCooldown) && !TeddySoulSwap.TrySwap(m, swapAim.y, swapAim.x),
                 $"Soul Swap cooldown is {cfg.swapCooldown}s");
@@ -993,7 +980,7 @@ namespace TeddyGame
             Check(TeddySoulSwap.Ready(m.State), "Soul Swap recharges");
             m.StartMatch();
             Check(Vector3.Distance(swapTarget.transform.position, binSpot) < .01f
-                && swapTarget.pose == kind, "new round puts swapped bears back, in their own pose");
+                && swapTarget.pose == pose, "new round puts swapped bears back, in their own pose");
 
             // AI Human: the Teddy playing dead is invisible.
             m.StartMatch(); Advance(m, 1.6f);

@@ -153,7 +153,7 @@ namespace TeddyGame
                 bool any = false;
                 foreach (var c in w.GetComponentsInChildren<Collider>())
                 {
-                    if (c.gameObject.layer != 8 || c.isTrigger) continue;
+                    if (c.gameObject.layer != FactoryWorld.SolidLayer || c.isTrigger) continue;
                     if (any) box.Encapsulate(c.bounds); else { box = c.bounds; any = true; }
                 }
                 if (!any) return;
@@ -170,9 +170,9 @@ namespace TeddyGame
             {
                 var p = new Vector3(area.xMin + (i + 0.5f) * s, 0, area.yMin + (j + 0.5f) * s);
                 bool solid = Physics.CheckBox(p + Vector3.up, probe, Quaternion.identity,
-                    1 << 8, QueryTriggerInteraction.Ignore);
+                    FactoryWorld.SolidMask, QueryTriggerInteraction.Ignore);
                 bool open = solid || Physics.Raycast(p + Vector3.up * 0.5f, Vector3.down,
-                    1f, 1 << 8, QueryTriggerInteraction.Ignore);
+                    1f, FactoryWorld.SolidMask, QueryTriggerInteraction.Ignore);
                 cells[j * nx + i] = solid ? Solid : open ? Floor : Color.clear;
             }
 
