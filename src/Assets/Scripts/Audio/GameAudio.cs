@@ -236,7 +236,7 @@ namespace TeddyGame
             if (s.generator != buzz.isPlaying) { if (s.generator) buzz.Play(); else buzz.Stop(); }
             if (!key && s.hasKey) human.PlayOneShot(unlock, .9f);
             key = s.hasKey;
-            //Second room: a new event plays at the Human's position.
+            //A new room event plays at the Human's position.
             if (roomEvent != s.roomEventSerial)
             {
                 roomEvent = s.roomEventSerial;

@@ -15,11 +15,8 @@ namespace TeddyGame
         public Texture2D notePaper;
         [Header("Movement")]
         public float humanWalk = 5;
-        [Header("Movement")]
         public float humanSprint = 7.5f;
-        [Header("Movement")]
         public float teddyWalk = 4.5f;
-        [Header("Movement")]
         public float teddySprint = 6;
         public float staminaSeconds = 5;
         public float staminaRecoverySeconds = 5;
@@ -37,7 +34,6 @@ namespace TeddyGame
 
         [Header("Combat")]
         public int lives = 2;
-        [Header("Combat")]
         public int focusCapacity = 3;
         public float focusRecharge = 10;
         public float focusRange = 32;
